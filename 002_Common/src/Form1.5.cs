@@ -454,10 +454,140 @@ namespace Common
                 // Controller analog stick -> InputManager
                 bool[] _stickUpHeld   = new bool[4];
                 bool[] _stickDownHeld = new bool[4];
-                window.OnControllerAxis += (idx, axis, val) =>
+                window.OnControllerAxis += (idx, axis, value) =>
                 {
-                    // Forward controller analog stick changes to InputManager
-                    InputManager.HandleControllerAxis(idx, axis, val);
+                    // Raw axis data is forwarded before any mode check, so InputManager sees every event,
+                    // even ones blocked below.
+                    InputManager.HandleControllerAxis(idx, axis, value);
+
+                    // Block stick input during viewport setup
+                    if (_isViewportSetupActive && axis == 1)
+                        return;
+                    if (_isViewportSetupActive && axis == 0)
+                        return;
+
+                    // During pause menu or load screen, left stick vertical navigates menu
+                    if ((_isPaused || _isLoadScreenActive) && axis == 1)
+                    {
+                        // The dead zone is ±8000 of the signed 16-bit axis range, about a quarter of full
+                        // deflection. A value of exactly ±8000 counts as centred.
+                        bool up = value < -8000;
+                        bool down = value > 8000;
+
+                        // A menu step fires only on the edge from released to held, so holding the stick
+                        // moves the menu one entry, not one entry per axis event.
+                        if (up && !_stickUpHeld[idx])
+                        {
+                            if (_isLoadScreenActive) HandleLoadInput(Keys.Up);
+                            else HandlePauseInput(Keys.Up);
+                        }
+                        if (down && !_stickDownHeld[idx])
+                        {
+                            if (_isLoadScreenActive) HandleLoadInput(Keys.Down);
+                            else HandlePauseInput(Keys.Down);
+                        }
+
+                        // The held flags are stored after the edge checks. Storing them first would hide
+                        // every edge and the menu would never move.
+                        _stickUpHeld[idx] = up;
+                        _stickDownHeld[idx] = down;
+                        // Returning here keeps stick motion from also reaching gameplay keys while a menu
+                        // is open.
+                        return;
+                    }
+
+                    // Normal gameplay: left stick drives player movement via key injection
+                    int playerIndex = idx;
+                    // A non-empty controller-to-player map decides the player, but a controller missing
+                    // from it still becomes idx + 1, the same as when the map is empty. Player numbers are
+                    // 1-based, so controller 0 is player 1 by default.
+                    if (_controllerToPlayer.Count > 0 && _controllerToPlayer.TryGetValue(idx, out int val))
+                        playerIndex = val;
+                    else
+                        playerIndex = idx + 1;
+                    // In local mode each mapped player has its own Game; a player with no entry, and every
+                    // player outside local mode, falls back to localGame.
+                    Game g = (isLocalMode && localModeGames.TryGetValue(playerIndex, out Game gVal)) ? gVal : localGame;
+
+                    // GetControllerPlayerKeys takes a 0-based slot, hence playerIndex - 1. The tuple names
+                    // do not match the stick directions below: vertical drives leftKey and rightKey,
+                    // horizontal drives downKey and upKey.
+                    var (leftKey, rightKey, upKey, downKey) = GetControllerPlayerKeys(playerIndex - 1);
+
+                    // Vertical stick up injects leftKey and down injects rightKey. Each key is added or
+                    // removed on every event, so centring the stick releases it.
+                    if (axis == 1) // Left stick vertical
+                    {
+                        if (value < -8000) // Up
+                        {
+                            // The Contains check keeps Pressedkeys free of duplicates while the stick
+                            // stays deflected, so one Remove always releases the key.
+                            if (!g.Pressedkeys.Contains(leftKey))
+                                g.Pressedkeys.Add(leftKey);
+                        }
+                        else
+                        {
+                            g.Pressedkeys.Remove(leftKey);
+                        }
+
+                        if (value > 8000) // Down
+                        {
+                            if (!g.Pressedkeys.Contains(rightKey))
+                                g.Pressedkeys.Add(rightKey);
+                        }
+                        else
+                        {
+                            g.Pressedkeys.Remove(rightKey);
+                        }
+                    }
+                    else if (axis == 0) // Left stick horizontal
+                    {
+                        bool left = value < -8000;
+                        bool right = value > 8000;
+
+                        // Action + stick L/R = cycle tabs for this controller
+                        if (_sdlActionHeld[idx] && hudEnabled)
+                        {
+                            if (left && !_sdlTabLeftHeld[idx])
+                            {
+                                _sdlTabLeftHeld[idx] = true;
+                                HudRenderer.CycleTabLeft(playerIndex);
+                            }
+                            if (right && !_sdlTabRightHeld[idx])
+                            {
+                                _sdlTabRightHeld[idx] = true;
+                                HudRenderer.CycleTabRight(playerIndex);
+                            }
+                            if (!left) _sdlTabLeftHeld[idx] = false;
+                            if (!right) _sdlTabRightHeld[idx] = false;
+                            // Ensure horizontal keys are not stuck
+                            g.Pressedkeys.Remove(downKey);
+                            g.Pressedkeys.Remove(upKey);
+                            return;
+                        }
+
+                        // Horizontal stick left injects downKey and right injects upKey, using the same
+                        // add-or-remove pattern as the vertical axis.
+                        if (left)
+                        {
+                            if (!g.Pressedkeys.Contains(downKey))
+                                g.Pressedkeys.Add(downKey);
+                        }
+                        else
+                        {
+                            g.Pressedkeys.Remove(downKey);
+                        }
+
+                        if (right)
+                        {
+                            if (!g.Pressedkeys.Contains(upKey))
+                                g.Pressedkeys.Add(upKey);
+                        }
+                        else
+                        {
+                            g.Pressedkeys.Remove(upKey);
+                        }
+                    }
                 };
 
                 // The loop ends when the window closes, the form is disposed, or a demo-mode input
@@ -551,78 +681,7 @@ namespace Common
                     }
 
                     if (!_isPaused && !_isLoadScreenActive)
-                    {
-                        if (botEnabled)
-                        {
-                            UpdateBotInput();
-                        }
-
-                        if (isLocalMode)
-                        {
-                            // Every local game is updated before any state is published, so all
-                            // players' shared state comes from the same tick.
-                            foreach (var lg in localModeGames.Values)
-                                lg.Update();
-                            foreach (var kvp in localModeGames)
-                            {
-                                var lg = kvp.Value;
-                                if (lg.AnimationController != null)
-                                    GameState.UpdatePlayer(
-                                        lg.PlayerNumber, lg.PlayerPos, new Angle(lg.PlayerAngle),
-                                        lg.AnimationController.CurrentFrameIndex,
-                                        lg.IsRotating, lg.RotateLeftDirection, lg.CurrentFacingQuadrant,
-                                        lg.IsMoving, lg.CurrentSkyTexture, lg.IsFiring, lg.CurrentFloor);
-                            }
-                        }
-                        else
-                        {
-                            // Single-player or network mode
-                            localGame.Update();
-                            if (localGame.AnimationController != null)
-                            {
-                                GameState.UpdatePlayer(
-                                    localGame.PlayerNumber, localGame.PlayerPos, new Angle(localGame.PlayerAngle),
-                                    localGame.AnimationController.CurrentFrameIndex,
-                                    localGame.IsRotating, localGame.RotateLeftDirection, localGame.CurrentFacingQuadrant,
-                                    localGame.IsMoving, localGame.CurrentSkyTexture, localGame.IsFiring, localGame.CurrentFloor);
-
-                                if (_networkSession != null)
-                                {
-                                    var state = new PlayerNetworkState
-                                    {
-                                        PlayerNumber = localGame.PlayerNumber,
-                                        X = localGame.PlayerPos.X,
-                                        Y = localGame.PlayerPos.Y,
-                                        AngleDegrees = localGame.PlayerAngle,
-                                        FrameIndex = localGame.AnimationController.CurrentFrameIndex,
-                                        IsRotating = localGame.IsRotating,
-                                        RotateLeft = localGame.RotateLeftDirection,
-                                        FacingQuadrant = localGame.CurrentFacingQuadrant,
-                                        IsMoving = localGame.IsMoving,
-                                        SkyTexture = localGame.CurrentSkyTexture,
-                                        IsFiring = localGame.IsFiring,
-                                        CurrentFloor = localGame.CurrentFloor
-                                    };
-
-                                    long nowMs = Environment.TickCount64;
-                                    // Local state is sent at most once every 50 ms, which is about
-                                    // 20 sends per second, however fast the loop runs.
-                                    if (nowMs - _lastNetworkSendMs >= 50)
-                                    {
-                                        _lastNetworkSendMs = nowMs;
-                                        _networkSession.SendLocalState(state);
-
-                                        // Host: periodically send enemy positions.
-                                        if (_networkSession.IsHost && (nowMs - _lastEnemySyncMs) >= EnemySyncIntervalMs)
-                                        {
-                                            _lastEnemySyncMs = nowMs;
-                                            SendEnemySync();
-                                        }
-                                    }
-                                }
-                            }
-                        }
-                    }
+                        UpdateGameStep();
                     // Ambient sound keeps updating while paused or on the load screen.
                     AmbientSoundManager.Update();
 
@@ -634,28 +693,7 @@ namespace Common
                         continue;
                     }
 
-                    Bitmap bmp;
-                    // A game-over frame takes priority over multiview, and multiview over the
-                    // single view.
-                    if (AreAllPlayersDead())
-                        bmp = RenderGameOverFrame();
-                    else if (multiviewEnabled)
-                        bmp = RenderMultiviewFrame();
-                    else
-                    {
-                        // Single-player or network (Renderer3D.GameInstances has 1 entry)
-                        bmp = Renderer3D.DrawFrame(localGame);
-                        bmp = DrawHud(bmp, localGame.PlayerNumber, localGame.PlayerAngle, localGame);
-                    }
-
-                    // Overlays are drawn in this order: pause, load, viewport setup, then touch
-                    // controls on top of everything.
-                    if (_isPaused)
-                        RenderPauseOverlay(bmp);
-                    if (_isLoadScreenActive)
-                        RenderLoadOverlay(bmp);
-                    if (_isViewportSetupActive)
-                        RenderViewportSetupOverlay(bmp);
+                    Bitmap bmp = RenderGameFrame();
                     Common.Platform.TouchOverlayRenderer.DrawOverlay(bmp.SKBitmap);
 
                     window.PresentFrame(bmp.SKBitmap);
@@ -670,6 +708,121 @@ namespace Common
             {
                 window?.Dispose();
             }
+        }
+
+        /// <summary>
+        /// One game tick: bot input, then every local game's update and its shared player state
+        /// (and, in network games, the local state sent to the others).
+        /// </summary>
+        internal void UpdateGameStep()
+        {
+            // A new level (SwitchToGame) starts with nobody through the exit.
+            if (_exitPortalResetNeeded)
+            {
+                _exitPortalResetNeeded = false;
+                Renderer3D.ExitedPlayers.Clear();
+            }
+
+            if (botEnabled)
+            {
+                UpdateBotInput();
+            }
+
+            if (isLocalMode)
+            {
+                // Every local game is updated before any state is published, so all
+                // players' shared state comes from the same tick.
+                foreach (var lg in localModeGames.Values)
+                    lg.Update();
+                foreach (var kvp in localModeGames)
+                {
+                    var lg = kvp.Value;
+                    if (lg.AnimationController != null)
+                        GameState.UpdatePlayer(
+                            lg.PlayerNumber, lg.PlayerPos, new Angle(lg.PlayerAngle),
+                            lg.AnimationController.CurrentFrameIndex,
+                            lg.IsRotating, lg.RotateLeftDirection, lg.CurrentFacingQuadrant,
+                            lg.IsMoving, lg.CurrentSkyTexture, lg.IsFiring, lg.CurrentFloor);
+                }
+            }
+            else
+            {
+                // Single-player or network mode
+                localGame.Update();
+                if (localGame.AnimationController != null)
+                {
+                    GameState.UpdatePlayer(
+                        localGame.PlayerNumber, localGame.PlayerPos, new Angle(localGame.PlayerAngle),
+                        localGame.AnimationController.CurrentFrameIndex,
+                        localGame.IsRotating, localGame.RotateLeftDirection, localGame.CurrentFacingQuadrant,
+                        localGame.IsMoving, localGame.CurrentSkyTexture, localGame.IsFiring, localGame.CurrentFloor);
+
+                    if (_networkSession != null)
+                    {
+                        var state = new PlayerNetworkState
+                        {
+                            PlayerNumber = localGame.PlayerNumber,
+                            X = localGame.PlayerPos.X,
+                            Y = localGame.PlayerPos.Y,
+                            AngleDegrees = localGame.PlayerAngle,
+                            FrameIndex = localGame.AnimationController.CurrentFrameIndex,
+                            IsRotating = localGame.IsRotating,
+                            RotateLeft = localGame.RotateLeftDirection,
+                            FacingQuadrant = localGame.CurrentFacingQuadrant,
+                            IsMoving = localGame.IsMoving,
+                            SkyTexture = localGame.CurrentSkyTexture,
+                            IsFiring = localGame.IsFiring,
+                            CurrentFloor = localGame.CurrentFloor
+                        };
+
+                        long nowMs = Environment.TickCount64;
+                        // Local state is sent at most once every 50 ms, which is about
+                        // 20 sends per second, however fast the loop runs.
+                        if (nowMs - _lastNetworkSendMs >= 50)
+                        {
+                            _lastNetworkSendMs = nowMs;
+                            _networkSession.SendLocalState(state);
+
+                            // Host: periodically send enemy positions.
+                            if (_networkSession.IsHost && (nowMs - _lastEnemySyncMs) >= EnemySyncIntervalMs)
+                            {
+                                _lastEnemySyncMs = nowMs;
+                                SendEnemySync();
+                            }
+                        }
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// The game frame with its overlays, at the render resolution.
+        /// </summary>
+        private Bitmap RenderGameFrame()
+        {
+            Bitmap bmp;
+            // A game-over frame takes priority over multiview, and multiview over the
+            // single view.
+            if (AreAllPlayersDead())
+                bmp = RenderGameOverFrame();
+            else if (multiviewEnabled)
+                bmp = RenderMultiviewFrame();
+            else
+            {
+                // Single-player or network (Renderer3D.GameInstances has 1 entry)
+                bmp = Renderer3D.DrawFrame(localGame);
+                bmp = DrawHud(bmp, localGame.PlayerNumber, localGame.PlayerAngle, localGame);
+            }
+
+            // Overlays are drawn in this order: pause, load, viewport setup, then touch
+            // controls on top of everything.
+            if (_isPaused)
+                RenderPauseOverlay(bmp);
+            if (_isLoadScreenActive)
+                RenderLoadOverlay(bmp);
+            if (_isViewportSetupActive)
+                RenderViewportSetupOverlay(bmp);
+            return bmp;
         }
 
         // ─── Key-Mapping: SDL Scancode → WinForms Keys ────────────

@@ -649,22 +649,6 @@ namespace Common
         private long _lastEnemySyncMs;
         private const int EnemySyncIntervalMs = 100; // 10 Hz
         private readonly List<InputAssignment> _inputAssignments;
-        private readonly Dictionary<int, Game> localModeGames;
-
-        private void SetBotAction(params Keys[] keys)
-        {
-            // The pressed keys are copied first because the set is changed while it is being
-            // walked; this clears every pressed key, not only the ones the bot set.
-            foreach (var key in localGame.Pressedkeys.ToList())
-            {
-                localGame.Pressedkeys.Remove(key);
-            }
-
-            foreach (var key in keys)
-            {
-                localGame.Pressedkeys.Add(key);
-            }
-        }
         private long botTargetRefreshMs;
         private long demoStartMs;
         private long botNextActionMs;
