@@ -33,7 +33,7 @@ public class WorldMapForm : Form
     // Input tracking
     private readonly HashSet<Keys> _keysHeld = [];
 
-    private class LevelNode
+    internal class LevelNode
     {
         public int Level;
         public string Name = "";
@@ -65,8 +65,8 @@ public class WorldMapForm : Form
         // exists.
         Cursor.Hide();
 
-        LoadWorldMap();
-        LoadLevels();
+        LoadWorldMap(out _worldMapImage, out _lockedLevelIcon);
+        LoadLevels(_nodes);
         // ClientSize may not be the final maximized size yet, so the Shown handler clamps again
         // once the form has dimensions.
         _crosshairPos = ClampPointToMap(new Point(ClientSize.Width / 2, ClientSize.Height / 2), GetMapBounds(ClientSize.Width, ClientSize.Height));
@@ -93,11 +93,13 @@ public class WorldMapForm : Form
         KeyUp += OnKeyUp;
     }
 
-    private void LoadWorldMap()
+    internal static void LoadWorldMap(out Bitmap? worldMapImage, out Bitmap? lockedLevelIcon)
     {
+        worldMapImage = null;
+        lockedLevelIcon = null;
         string mapPath = Path.Combine("Campaign", "WorldMap.png");
         if (File.Exists(mapPath))
-            _worldMapImage = new Bitmap(mapPath);
+            worldMapImage = new Bitmap(mapPath);
 
         // Looks for the lock icon in the Levels folder first, then in Campaign. Without the icon,
         // locked levels get no lock image.
@@ -105,12 +107,12 @@ public class WorldMapForm : Form
         if (!File.Exists(lockedPath))
             lockedPath = Path.Combine("Campaign", "Levelcon.png");
         if (File.Exists(lockedPath))
-            _lockedLevelIcon = new Bitmap(lockedPath);
+            lockedLevelIcon = new Bitmap(lockedPath);
     }
 
     private Bitmap? _lockedLevelIcon;
 
-    private void LoadLevels()
+    internal static void LoadLevels(List<LevelNode> nodes)
     {
         string jsonPath = Path.Combine("Texts", "Levels.json");
         if (!File.Exists(jsonPath)) return;
@@ -148,7 +150,7 @@ public class WorldMapForm : Form
                 if (File.Exists(imgPath))
                     node.Avatar = new Bitmap(imgPath);
 
-                _nodes.Add(node);
+                nodes.Add(node);
                 fallbackIndex++;
             }
         }
@@ -297,61 +299,78 @@ public class WorldMapForm : Form
 
     private void OnTick(object? sender, EventArgs e)
     {
-        int dx = 0, dy = 0;
+        var (dx, dy, confirm, cancel) = ReadCrosshairInput(_keysHeld);
 
-        // Keyboard
-        if (_keysHeld.Contains(Keys.Left) || _keysHeld.Contains(Keys.A)) dx -= CrosshairSpeed;
-        if (_keysHeld.Contains(Keys.Right) || _keysHeld.Contains(Keys.D)) dx += CrosshairSpeed;
-        if (_keysHeld.Contains(Keys.Up) || _keysHeld.Contains(Keys.W)) dy -= CrosshairSpeed;
-        if (_keysHeld.Contains(Keys.Down) || _keysHeld.Contains(Keys.S)) dy += CrosshairSpeed;
-
-        // Controller
-        if (XInput.GetState(0, out var state))
+        // A button confirms
+        if (confirm)
         {
-            var gp = state.Gamepad;
-            if (XInput.IsThumbLeft(gp.ThumbLX) || gp.IsButtonPressed(XInput.DPadLeft)) dx -= CrosshairSpeed;
-            if (XInput.IsThumbRight(gp.ThumbLX) || gp.IsButtonPressed(XInput.DPadRight)) dx += CrosshairSpeed;
-
-            if (XInput.IsThumbUp(gp.ThumbLY) || gp.IsButtonPressed(XInput.DPadUp)) dy -= CrosshairSpeed;
-            if (XInput.IsThumbDown(gp.ThumbLY) || gp.IsButtonPressed(XInput.DPadDown)) dy += CrosshairSpeed;
-
-            // A button confirms
-            if (gp.IsButtonPressed(XInput.A))
+            if (_hoveredNode >= 0 && _nodes[_hoveredNode].IsUnlocked)
             {
-                if (_hoveredNode >= 0 && _nodes[_hoveredNode].IsUnlocked)
-                {
-                    SelectedLevel = _nodes[_hoveredNode].Level;
-                    DialogResult = DialogResult.OK;
-                    Close();
-                    return;
-                }
-            }
-
-            // B button cancels
-            if (gp.IsButtonPressed(XInput.B))
-            {
-                DialogResult = DialogResult.Cancel;
+                SelectedLevel = _nodes[_hoveredNode].Level;
+                DialogResult = DialogResult.OK;
                 Close();
                 return;
             }
         }
 
+        // B button cancels
+        if (cancel)
+        {
+            DialogResult = DialogResult.Cancel;
+            Close();
+            return;
+        }
+
         // Apply movement with clamping
         if (dx != 0 || dy != 0)
         {
-            int w = ClientSize.Width;
-            int h = ClientSize.Height;
-            // Keeps the crosshair inside the window first. ClampCrosshairToMap then narrows it to
-            // the letterboxed image.
-            _crosshairPos.X = Math.Clamp(_crosshairPos.X + dx, 0, w - 1);
-            _crosshairPos.Y = Math.Clamp(_crosshairPos.Y + dy, 0, h - 1);
-            ClampCrosshairToMap();
+            _crosshairPos = MoveCrosshair(_crosshairPos, dx, dy, ClientSize.Width, ClientSize.Height, GetMapBounds(ClientSize.Width, ClientSize.Height));
             UpdateHoveredNode();
         }
 
         // Repaints on every tick, even without movement, so unlock state and the gamepad feedback
         // stay current.
         Invalidate();
+    }
+
+    /// <summary>
+    /// Held keys and controller 0 as one crosshair step; the A button confirms and B cancels.
+    /// </summary>
+    internal static (int dx, int dy, bool confirm, bool cancel) ReadCrosshairInput(HashSet<Keys> keysHeld)
+    {
+        int dx = 0, dy = 0;
+        bool confirm = false, cancel = false;
+
+        // Keyboard
+        if (keysHeld.Contains(Keys.Left) || keysHeld.Contains(Keys.A)) dx -= CrosshairSpeed;
+        if (keysHeld.Contains(Keys.Right) || keysHeld.Contains(Keys.D)) dx += CrosshairSpeed;
+        if (keysHeld.Contains(Keys.Up) || keysHeld.Contains(Keys.W)) dy -= CrosshairSpeed;
+        if (keysHeld.Contains(Keys.Down) || keysHeld.Contains(Keys.S)) dy += CrosshairSpeed;
+
+        // Controller
+        if (XInput.GetState(0, out var state))
+        {
+            var gp = state.Gamepad;
+            if (XInput.IsThumbLeft(gp.ThumbLX) || gp.IsButtonPressed(XInputGamepad.DPadLeft)) dx -= CrosshairSpeed;
+            if (XInput.IsThumbRight(gp.ThumbLX) || gp.IsButtonPressed(XInputGamepad.DPadRight)) dx += CrosshairSpeed;
+
+            if (XInput.IsThumbUp(gp.ThumbLY) || gp.IsButtonPressed(XInputGamepad.DPadUp)) dy -= CrosshairSpeed;
+            if (XInput.IsThumbDown(gp.ThumbLY) || gp.IsButtonPressed(XInputGamepad.DPadDown)) dy += CrosshairSpeed;
+
+            confirm = gp.IsButtonPressed(XInputGamepad.A);
+            cancel = gp.IsButtonPressed(XInputGamepad.B);
+        }
+        return (dx, dy, confirm, cancel);
+    }
+
+    /// <summary>
+    /// Keeps the crosshair inside the window first, then narrows it to the letterboxed image.
+    /// </summary>
+    internal static Point MoveCrosshair(Point crosshairPos, int dx, int dy, int w, int h, RectangleF mapBounds)
+    {
+        crosshairPos.X = Math.Clamp(crosshairPos.X + dx, 0, w - 1);
+        crosshairPos.Y = Math.Clamp(crosshairPos.Y + dy, 0, h - 1);
+        return ClampPointToMap(crosshairPos, mapBounds);
     }
 
     private void OnMouseClick(object? sender, MouseEventArgs e)
@@ -379,20 +398,21 @@ public class WorldMapForm : Form
     /// </summary>
     private void UpdateHoveredNode()
     {
-        var mapBounds = GetMapBounds(ClientSize.Width, ClientSize.Height);
-        _hoveredNode = -1;
+        _hoveredNode = FindHoveredNode(_nodes, _crosshairPos, GetMapBounds(ClientSize.Width, ClientSize.Height));
+    }
+
+    internal static int FindHoveredNode(List<LevelNode> nodes, Point crosshairPos, RectangleF mapBounds)
+    {
         float threshold = 30f;
-        for (int i = 0; i < _nodes.Count; i++)
+        for (int i = 0; i < nodes.Count; i++)
         {
-            var pt = GetNodeScreenPosition(_nodes[i], mapBounds);
-            float cx = _crosshairPos.X - pt.X;
-            float cy = _crosshairPos.Y - pt.Y;
+            var pt = GetNodeScreenPosition(nodes[i], mapBounds);
+            float cx = crosshairPos.X - pt.X;
+            float cy = crosshairPos.Y - pt.Y;
             if (cx * cx + cy * cy < threshold * threshold)
-            {
-                _hoveredNode = i;
-                break;
-            }
+                return i;
         }
+        return -1;
     }
 
     /// <summary>
@@ -429,16 +449,33 @@ public class WorldMapForm : Form
         int w = ClientSize.Width;
         int h = ClientSize.Height;
 
+        DrawWorldMap(g, w, h, _worldMapImage, _nodes, _hoveredNode, _lockedLevelIcon, _showLevelNumbers, _editorMode, _editorPlacingIndex, _crosshairPos);
+
+        // Editor mode overlay
+        if (_editorMode)
+            DrawEditorOverlay(g, w, h);
+
+        // Crosshair
+        DrawCrosshair(g, _crosshairPos, _editorMode);
+    }
+
+    /// <summary>
+    /// Background, map, nodes and the hovered level's tooltip; the editor bar and the crosshair
+    /// go on top of this.
+    /// </summary>
+    internal static void DrawWorldMap(Graphics g, int w, int h, Bitmap? worldMapImage, List<LevelNode> nodes, int hoveredNode,
+        Bitmap? lockedLevelIcon, bool showLevelNumbers, bool editorMode, int editorPlacingIndex, Point crosshairPos)
+    {
         // Background
         MenuStyleHelper.DrawFormBackground(g, w, h);
 
-        var mapBounds = GetMapBounds(w, h);
+        var mapBounds = GetMapBounds(worldMapImage, w, h);
 
         // World map image
-        if (_worldMapImage != null)
+        if (worldMapImage != null)
         {
             g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-            g.DrawImage(_worldMapImage, mapBounds);
+            g.DrawImage(worldMapImage, mapBounds);
         }
 
         const float nodeSize = 28f;
@@ -449,21 +486,21 @@ public class WorldMapForm : Form
         using var lockedLabelBrush = new SolidBrush(Color.FromArgb(150, 120, 120, 120));
         using var shadowBrush = new SolidBrush(Color.FromArgb(180, 0, 0, 0));
 
-        for (int i = 0; i < _nodes.Count; i++)
+        for (int i = 0; i < nodes.Count; i++)
         {
-            var node = _nodes[i];
+            var node = nodes[i];
             var screenPos = GetNodeScreenPosition(node, mapBounds);
             float x = screenPos.X;
             float y = screenPos.Y;
-            bool isHovered = i == _hoveredNode;
+            bool isHovered = i == hoveredNode;
             bool isLocked = !node.IsUnlocked;
             // A locked node without the icon file is drawn like an unlocked one, so it can still
             // get the hover ring.
-            bool hasLockedIcon = isLocked && _lockedLevelIcon != null;
+            bool hasLockedIcon = isLocked && lockedLevelIcon != null;
 
             // Number mode replaces icons and rings with the level number, greyed out for locked
             // levels.
-            if (_showLevelNumbers && !_editorMode)
+            if (showLevelNumbers && !editorMode)
             {
                 // Level number mode: draw level number at node position instead of icons
                 string numStr = node.Level.ToString();
@@ -475,13 +512,13 @@ public class WorldMapForm : Form
                 g.DrawString(numStr, labelFont, shadowBrush, numX + 1, numY + 1);
                 g.DrawString(numStr, labelFont, isLocked ? lockedLabelBrush : labelBrush, numX, numY);
             }
-            else if (!_editorMode)
+            else if (!editorMode)
             {
                 // Locked level: only draw the lock icon image
                 if (hasLockedIcon)
                 {
                     g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                    g.DrawImage(_lockedLevelIcon!, x - nodeSize / 2f, y - nodeSize / 2f, nodeSize, nodeSize);
+                    g.DrawImage(lockedLevelIcon!, x - nodeSize / 2f, y - nodeSize / 2f, nodeSize, nodeSize);
                 }
                 if (isHovered && !hasLockedIcon)
                 {
@@ -489,32 +526,25 @@ public class WorldMapForm : Form
                 }
             }
             // Editor mode: show which level is being placed
-            if (_editorMode && i == _editorPlacingIndex)
+            if (editorMode && i == editorPlacingIndex)
             {
-                string indicator = _nodes[i].Level.ToString();
+                string indicator = nodes[i].Level.ToString();
                 var indSize = g.MeasureString(indicator, labelFont);
-                float indX = _crosshairPos.X - indSize.Width / 2f;
+                float indX = crosshairPos.X - indSize.Width / 2f;
                 // The indicator follows the crosshair, 14 pixels above its centre, not the node's
                 // stored position.
-                float indY = _crosshairPos.Y - 14 - indSize.Height;
+                float indY = crosshairPos.Y - 14 - indSize.Height;
                 g.DrawString(indicator, labelFont, shadowBrush, indX + 1, indY + 1);
                 g.DrawString(indicator, labelFont, labelBrush, indX, indY);
             }
         }
 
         // Hovered level tooltip
-        if (_hoveredNode >= 0 && !_editorMode)
-            DrawTooltip(g, _nodes[_hoveredNode], w, h);
-
-        // Editor mode overlay
-        if (_editorMode)
-            DrawEditorOverlay(g, w, h);
-
-        // Crosshair
-        DrawCrosshair(g);
+        if (hoveredNode >= 0 && !editorMode)
+            DrawTooltip(g, nodes[hoveredNode], crosshairPos, w, h);
     }
 
-    private void DrawTooltip(Graphics g, LevelNode node, int w, int h)
+    internal static void DrawTooltip(Graphics g, LevelNode node, Point crosshairPos, int w, int h)
     {
         // The width is at least 280 pixels, but grows with the window.
         float tooltipW = Math.Max(280, w * 0.25f);
@@ -527,11 +557,11 @@ public class WorldMapForm : Form
         var descSize = g.MeasureString(node.Description, descFont, (int)(tooltipW - pad * 2 - avatarSize - 8));
         float tooltipH = Math.Max(avatarSize + pad * 2, pad * 2 + 24f + descSize.Height + 8f);
 
-        float tx = _crosshairPos.X + 20;
-        float ty = _crosshairPos.Y - tooltipH / 2;
+        float tx = crosshairPos.X + 20;
+        float ty = crosshairPos.Y - tooltipH / 2;
         // Flips the tooltip to the left of the crosshair when it would run off the right edge.
         // Vertically it is kept 5 pixels inside the window.
-        if (tx + tooltipW > w) tx = _crosshairPos.X - tooltipW - 20;
+        if (tx + tooltipW > w) tx = crosshairPos.X - tooltipW - 20;
         if (ty < 5) ty = 5;
         if (ty + tooltipH > h) ty = h - tooltipH - 5;
 
@@ -563,16 +593,16 @@ public class WorldMapForm : Form
             new RectangleF(nameX, ty + pad + 22, tooltipW - pad - avatarSize - 8 - pad, tooltipH - pad*2 - 22));
     }
 
-    private void DrawCrosshair(Graphics g)
+    internal static void DrawCrosshair(Graphics g, Point crosshairPos, bool editorMode)
     {
-        int cx = _crosshairPos.X;
-        int cy = _crosshairPos.Y;
+        int cx = crosshairPos.X;
+        int cy = crosshairPos.Y;
         int len = 14;
         // Leaves the centre pixels open so the target point stays visible under the crosshair.
         int gap = 4;
 
         float thickness = 2f;
-        using var pen = new Pen(_editorMode ? Color.Lime : Color.Red, thickness);
+        using var pen = new Pen(editorMode ? Color.Lime : Color.Red, thickness);
         g.DrawLine(pen, cx - len, cy, cx - gap, cy);
         g.DrawLine(pen, cx + gap, cy, cx + len, cy);
         g.DrawLine(pen, cx, cy - len, cx, cy - gap);
@@ -642,22 +672,24 @@ public class WorldMapForm : Form
     /// is drawn at 1920x960 with offsetY = 60. Without an image, the whole client area (at least
     /// 1x1) is the map.
     /// </summary>
-    private RectangleF GetMapBounds(int width, int height)
+    private RectangleF GetMapBounds(int width, int height) => GetMapBounds(_worldMapImage, width, height);
+
+    internal static RectangleF GetMapBounds(Bitmap? worldMapImage, int width, int height)
     {
-        if (_worldMapImage == null || width <= 0 || height <= 0)
+        if (worldMapImage == null || width <= 0 || height <= 0)
             return new RectangleF(0, 0, Math.Max(1, width), Math.Max(1, height));
 
         float scale = Math.Min(
-            width / (float)_worldMapImage.Width,
-            height / (float)_worldMapImage.Height);
-        float drawW = _worldMapImage.Width * scale;
-        float drawH = _worldMapImage.Height * scale;
+            width / (float)worldMapImage.Width,
+            height / (float)worldMapImage.Height);
+        float drawW = worldMapImage.Width * scale;
+        float drawH = worldMapImage.Height * scale;
         float offsetX = (width - drawW) * 0.5f;
         float offsetY = (height - drawH) * 0.5f;
         return new RectangleF(offsetX, offsetY, drawW, drawH);
     }
 
-    private static PointF GetNodeScreenPosition(LevelNode node, RectangleF mapBounds)
+    internal static PointF GetNodeScreenPosition(LevelNode node, RectangleF mapBounds)
     {
         return new PointF(
             mapBounds.Left + node.RelativePos.X * mapBounds.Width,
@@ -682,7 +714,7 @@ public class WorldMapForm : Form
     /// edge from leaving a point one pixel outside. If the map is narrower than one pixel, the
     /// point is returned unchanged rather than clamped to an empty range.
     /// </summary>
-    private static Point ClampPointToMap(Point point, RectangleF mapBounds)
+    internal static Point ClampPointToMap(Point point, RectangleF mapBounds)
     {
         int minX = (int)Math.Ceiling(mapBounds.Left);
         int maxX = (int)Math.Floor(mapBounds.Right) - 1;
