@@ -1,5 +1,6 @@
 using System.Drawing;
 using System.Drawing.Drawing2D;
+using System.Windows.Forms;
 using Common.Platform;
 using Common.Rendering;
 using Common.SaveSystem;

@@ -1,6 +1,6 @@
 using System.Drawing;
 using System.Drawing.Text;
-using Common.SaveSystem;
+using System.Windows.Forms;
 
 namespace Common;
 
@@ -25,8 +25,8 @@ public sealed class WorldMapScreen : IDisposable
     private bool _loaded;
     private int _width = 1, _height = 1;
 
-    public volatile bool LevelSelected;
-    public volatile bool Cancelled;
+    public bool LevelSelected { get; set; }
+    public bool Cancelled { get; set; }
     public int SelectedLevel { get; set; } = -1;
     public bool IsReadOnly { get; set; }
     public Point CrosshairPosition => _crosshairPos;
@@ -47,7 +47,6 @@ public sealed class WorldMapScreen : IDisposable
         _keysHeld.Clear();
         LevelSelected = false;
         Cancelled = false;
-        IsReadOnly = false;
         _crosshairPos = WorldMapForm.ClampPointToMap(new Point(_width / 2, _height / 2), MapBounds);
         UpdateHoveredNode();
     }
