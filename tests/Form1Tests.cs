@@ -1,0 +1,98 @@
+using System.Reflection;
+using System.Windows.Forms;
+using Common;
+
+namespace Common.Tests;
+
+/// <summary>
+/// Form1 as the start builds it for a local game (constructor with games that Game.Init loaded),
+/// driven through its own key handler and game step, without opening the SDL window.
+/// </summary>
+public class Form1Tests
+{
+    private static Dictionary<int, Game> LoadGames(int count)
+    {
+        var games = new Dictionary<int, Game>();
+        for (int n = 1; n <= count; n++)
+        {
+            var game = new Game { PlayerNumber = n };
+            game.Init();
+            games[n] = game;
+        }
+        return games;
+    }
+
+    private static void Key(Form1 form, Keys key, bool down = true)
+    {
+        var handler = typeof(Form1).GetMethod(down ? "Form1_KeyDown" : "Form1_KeyUp", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        handler.Invoke(form, new object[] { form, new KeyEventArgs(key) });
+    }
+
+    /// <summary>
+    /// Runs the game step until the condition holds or three seconds pass.
+    /// </summary>
+    private static void StepUntil(Form1 form, Func<bool> done)
+    {
+        var until = Environment.TickCount64 + 3000;
+        while (!done() && Environment.TickCount64 < until)
+        {
+            form.UpdateGameStep();
+            Thread.Sleep(5);
+        }
+    }
+
+    [Fact]
+    public void PlayerKeyTurnsOnlyThatPlayersGame()
+    {
+        var games = LoadGames(2);
+        using var form = new Form1(isLocalMode: true, sharedGames: games);
+        double start1 = games[1].PlayerAngle, start2 = games[2].PlayerAngle;
+
+        Key(form, Keys.D); // player 1 (WASD): turn right
+        StepUntil(form, () => !games[1].IsRotating && Math.Abs(games[1].PlayerAngle - start1) > 1);
+        Key(form, Keys.D, down: false);
+
+        double turned = ((double)games[1].PlayerAngle - start1 + 360) % 360;
+        Assert.Equal(90, turned, 0);
+        Assert.Equal(start2, (double)games[2].PlayerAngle);
+        Assert.Empty(games[2].Pressedkeys);
+    }
+
+    [Fact]
+    public void ReachingTheExitCompletesTheLevel()
+    {
+        var games = LoadGames(1);
+        var game = games[1];
+        using var form = new Form1(isLocalMode: true, sharedGames: games);
+        var exit = game.GameEntities.FirstOrDefault(e => e.EntityType == "ExitPortal");
+        if (exit == null)
+        {
+            var floor = game.Floors.First(f => f.Value.GameEntities.Any(e => e.EntityType == "ExitPortal"));
+            game.SwitchToFloor(floor.Key);
+            exit = game.GameEntities.First(e => e.EntityType == "ExitPortal");
+        }
+        Assert.False(form.LevelCompleted);
+
+        game.PlayerPos = new Vector2(exit.Position.X, exit.Position.Y);
+        StepUntil(form, () => form.LevelCompleted);
+
+        Assert.True(game.HasReachedExit);
+        Assert.True(form.LevelCompleted);
+    }
+
+    [Fact]
+    public void PauseKeyOpensTheMenuAndResumeClosesIt()
+    {
+        var games = LoadGames(1);
+        using var form = new Form1(isLocalMode: true, sharedGames: games);
+
+        Key(form, Keys.F12);
+        Key(form, Keys.D); // the open menu takes the key
+        Assert.DoesNotContain(Keys.D, games[1].Pressedkeys);
+        Key(form, Keys.D, down: false);
+
+        Key(form, Keys.Return); // "Resume" is the first, selected entry
+        Key(form, Keys.D);
+        Assert.Contains(Keys.D, games[1].Pressedkeys);
+    }
+}
