@@ -348,7 +348,8 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
                 string info = GetDebugInfo();
                 var size = g.MeasureString(info, font);
                 g.FillRectangle(back, 0, h - size.Height - 4, size.Width + 8, size.Height + 4);
-                g.DrawString(info, font, Brushes.Lime, 4, h - size.Height - 2);
+                using var text = new SolidBrush(Color.Lime);
+                g.DrawString(info, font, text, 4, h - size.Height - 2);
             }
         }
         frame.Dispose();
@@ -372,6 +373,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
         float itemH = Math.Max(12f, h / 14f);
         using var font = new Font("Segoe UI", itemH * 0.7f, FontStyle.Bold, GraphicsUnit.Pixel);
         using var selBrush = new SolidBrush(Color.FromArgb(200, 40, 90, 140));
+        using var itemBrush = new SolidBrush(Color.LightGray);
         var rects = new RectangleF[_pauseMenuItems.Length];
         float y = h * 0.35f;
         for (int i = 0; i < _pauseMenuItems.Length; i++)
@@ -381,7 +383,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
             rects[i] = new RectangleF((w - itemW) / 2f, y, itemW, itemH);
             if (i == _pauseSelectedIndex)
                 g.FillRectangle(selBrush, rects[i].X, rects[i].Y, rects[i].Width, rects[i].Height);
-            g.DrawString(_pauseMenuItems[i], font, i == _pauseSelectedIndex ? Brushes.White : Brushes.LightGray,
+            g.DrawString(_pauseMenuItems[i], font, i == _pauseSelectedIndex ? Brushes.White : itemBrush,
                 (w - size.Width) / 2f, y + (itemH - size.Height) / 2f);
             y += itemH * 1.25f;
         }
@@ -404,6 +406,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
         float rowH = Math.Max(10f, h / 16f);
         using var font = new Font("Segoe UI", rowH * 0.6f, FontStyle.Regular, GraphicsUnit.Pixel);
         using var selBrush = new SolidBrush(Color.FromArgb(200, 40, 90, 140));
+        using var rowBrush = new SolidBrush(Color.LightGray);
         if (_loadSaves == null || _loadSaves.Count == 0)
             DrawCenteredText(g, "No saved games", w, h, h * 0.45f, rowH * 0.7f, Color.LightGray);
         else
@@ -416,7 +419,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
                 if (i == _loadSelectedIndex)
                     g.FillRectangle(selBrush, w * 0.1f, y, w * 0.8f, rowH);
                 string text = SaveGameManager.GetSaveDescription(_loadSaves[i].Save);
-                g.DrawString(text, font, i == _loadSelectedIndex ? Brushes.White : Brushes.LightGray, w * 0.1f + 6, y + rowH * 0.15f);
+                g.DrawString(text, font, i == _loadSelectedIndex ? Brushes.White : rowBrush, w * 0.1f + 6, y + rowH * 0.15f);
                 y += rowH;
             }
         }
@@ -456,7 +459,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
             if (image != null)
                 g.DrawImage(image, ix, iy, iconSize, iconSize);
             else
-                g.FillRectangle(Brushes.DimGray, ix, iy, iconSize, iconSize);
+                g.FillRectangle(Brushes.Gray, ix, iy, iconSize, iconSize);
             string label = (icon.Type == InputDeviceType.Controller ? "Pad " : "Keys ") + (icon.DeviceIndex + 1);
             var size = g.MeasureString(label, font);
             g.DrawString(label, font, Brushes.White, icon.X * w - size.Width / 2f, iy + iconSize);
