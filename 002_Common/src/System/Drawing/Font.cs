@@ -34,8 +34,9 @@ public sealed class Font : IDisposable
                     style.HasFlag(FontStyle.Bold) ? SKFontStyleWeight.Bold : SKFontStyleWeight.Normal,
                     SKFontStyleWidth.Normal,
                     style.HasFlag(FontStyle.Italic) ? SKFontStyleSlant.Italic : SKFontStyleSlant.Upright);
+                // A family that is not installed falls back to the generic family it belongs to.
                 typeface = SKFontManager.Default.MatchFamily(familyName, skStyle)
-                    ?? SKTypeface.FromFamilyName(familyName, skStyle)
+                    ?? SKFontManager.Default.MatchFamily(familyName == "Consolas" ? "monospace" : "sans-serif", skStyle)
                     ?? SKTypeface.Default;
                 typefaces[(familyName, style)] = typeface;
             }

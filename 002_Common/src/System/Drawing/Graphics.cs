@@ -32,6 +32,10 @@ public sealed class Graphics : IDisposable
     /// <summary>NearestNeighbor scales images without filtering; the default is bilinear.</summary>
     public InterpolationMode InterpolationMode { get; set; } = InterpolationMode.Bilinear;
 
+    /// <summary>
+    /// Half moves lines and outlines half a pixel up and left; fills and images always sample at
+    /// pixel centres, as Half gives in GDI+.
+    /// </summary>
     public PixelOffsetMode PixelOffsetMode { get; set; } = PixelOffsetMode.Default;
 
     /// <summary>The single-bit hints draw text without anti-aliasing; the others with it.</summary>
