@@ -349,8 +349,8 @@ namespace Common
                     {
                         // In viewport setup B cancels and A applies the assignments. Every other
                         // button press is swallowed while setup is open.
-                        if (btn == (int)GamePadButton.B) { _isViewportSetupActive = false; return; }
-                        if (btn == (int)GamePadButton.A)
+                        if (btn == SDL2.SDL_CONTROLLER_BUTTON_B) { _isViewportSetupActive = false; return; }
+                        if (btn == SDL2.SDL_CONTROLLER_BUTTON_A)
                         {
                             ApplyViewportSetupAssignments();
                             _isViewportSetupActive = false;
@@ -369,7 +369,7 @@ namespace Common
                     }
 
                     // Action button (A) hold state — used for A+Left/B+Right tab cycling.
-                    if (btn == (int)GamePadButton.A)
+                    if (btn == SDL2.SDL_CONTROLLER_BUTTON_A)
                     {
                         _sdlActionHeld[idx] = isDown;
                         if (!isDown) { _sdlTabLeftHeld[idx] = false; _sdlTabRightHeld[idx] = false; }
@@ -389,13 +389,13 @@ namespace Common
                                         _controllerToPlayer.TryGetValue(idx, out int hp) ? hp : idx + 1;
                         // The held flags make one tab step per D-pad press. Returning here keeps
                         // that press from also moving the player.
-                        if (btn == (int)GamePadButton.DPAD_LEFT && !_sdlTabLeftHeld[idx])
+                        if (btn == SDL2.SDL_CONTROLLER_BUTTON_DPAD_LEFT && !_sdlTabLeftHeld[idx])
                         {
                             _sdlTabLeftHeld[idx] = true;
                             HudRenderer.CycleTabLeft(hudPlayer);
                             return;
                         }
-                        if (btn == (int)GamePadButton.DPAD_RIGHT && !_sdlTabRightHeld[idx])
+                        if (btn == SDL2.SDL_CONTROLLER_BUTTON_DPAD_RIGHT && !_sdlTabRightHeld[idx])
                         {
                             _sdlTabRightHeld[idx] = true;
                             HudRenderer.CycleTabRight(hudPlayer);
@@ -406,8 +406,8 @@ namespace Common
                     // A+direction press can cycle again.
                     if (!isDown)
                     {
-                        if (btn == (int)GamePadButton.DPAD_LEFT)  _sdlTabLeftHeld[idx]  = false;
-                        if (btn == (int)GamePadButton.DPAD_RIGHT) _sdlTabRightHeld[idx] = false;
+                        if (btn == SDL2.SDL_CONTROLLER_BUTTON_DPAD_LEFT)  _sdlTabLeftHeld[idx]  = false;
+                        if (btn == SDL2.SDL_CONTROLLER_BUTTON_DPAD_RIGHT) _sdlTabRightHeld[idx] = false;
                     }
 
                     Keys key = MapControllerButtonToKeys(idx, btn);

@@ -66,7 +66,7 @@ public static class GraphicsSettingsStore
 
     private static GraphicsPresetMode NormalizePreset(GraphicsPresetMode preset)
     {
-        return preset == GraphicsPresetMode.Low || preset == GraphicsPresetMode.High
+        return preset == GraphicsPresetMode.Medium || preset == GraphicsPresetMode.High
             ? preset
             : GraphicsPresetMode.High;
     }
@@ -79,7 +79,7 @@ public static class GraphicsSettingsStore
         preset = NormalizePreset(preset);
         // Both presets keep hi-res textures on and differ only in resolution and the per-texture
         // size cap.
-        if (preset == GraphicsPresetMode.Low)
+        if (preset == GraphicsPresetMode.Medium)
         {
             RenderingConfig.Resolution = new Vector2(640d, 400d);
             Textures.UseHiRes = true;

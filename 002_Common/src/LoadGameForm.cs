@@ -113,26 +113,26 @@ public class LoadGameForm : Form
             ushort pressedButtons = (ushort)(currentButtons & ~prevControllerButtons);
             prevControllerButtons = currentButtons;
 
-            if ((pressedButtons & XInput.XINPUT_GAMEPAD_DPAD_UP) != 0)
+            if ((pressedButtons & XInputGamepad.DPadUp) != 0)
             {
                 if (_saves.Count > 0) { _selectedIndex = (_selectedIndex - 1 + _saves.Count) % _saves.Count; Invalidate(); }
             }
-            else if ((pressedButtons & XInput.XINPUT_GAMEPAD_DPAD_DOWN) != 0)
+            else if ((pressedButtons & XInputGamepad.DPadDown) != 0)
             {
                 if (_saves.Count > 0) { _selectedIndex = (_selectedIndex + 1) % _saves.Count; Invalidate(); }
             }
 
-            if ((pressedButtons & XInput.XINPUT_GAMEPAD_A) != 0)
+            if ((pressedButtons & XInputGamepad.A) != 0)
             {
                 ConfirmLoad();
             }
 
-            if ((pressedButtons & XInput.XINPUT_GAMEPAD_X) != 0)
+            if ((pressedButtons & XInputGamepad.X) != 0)
             {
                 ConfirmDelete();
             }
 
-            if ((pressedButtons & XInput.XINPUT_GAMEPAD_B) != 0)
+            if ((pressedButtons & XInputGamepad.B) != 0)
             {
                 DialogResult = DialogResult.Cancel;
                 Close();
@@ -350,7 +350,7 @@ public class LoadGameForm : Form
             prevButtons = currentButtons;
 
             // D-pad left/right to switch focus
-            if ((pressedButtons & XInput.XINPUT_GAMEPAD_DPAD_LEFT) != 0 || (pressedButtons & XInput.XINPUT_GAMEPAD_DPAD_RIGHT) != 0)
+            if ((pressedButtons & XInputGamepad.DPadLeft) != 0 || (pressedButtons & XInputGamepad.DPadRight) != 0)
             {
                 if (yesButton.Focused)
                 {
@@ -363,7 +363,7 @@ public class LoadGameForm : Form
             }
 
             // A button - activate focused button
-            if ((pressedButtons & XInput.XINPUT_GAMEPAD_A) != 0)
+            if ((pressedButtons & XInputGamepad.A) != 0)
             {
                 // With no button focused, A counts as No. This leans toward not deleting.
                 if (yesButton.Focused)
@@ -379,7 +379,7 @@ public class LoadGameForm : Form
             }
 
             // B button - cancel
-            if ((pressedButtons & XInput.XINPUT_GAMEPAD_B) != 0)
+            if ((pressedButtons & XInputGamepad.B) != 0)
             {
                 dialog.DialogResult = DialogResult.No;
                 dialog.Close();

@@ -481,7 +481,7 @@ namespace Common
                         if (fa < _model.Floors.Count && _model.Floors[fa] is not null)
                         {
                             var ga = MapEditorModel.IdentifyPixel(_model.Floors[fa][x, y]);
-                            if (ga.HasValue && ga != MapEditorModel.BrushType.Empty)
+                            if (ga.HasValue && ga != MapEditorModel.BrushType.Eraser)
                             {
                                 using var aboveBrush = new SolidBrush(Color.FromArgb(60, 80, 140, 255));
                                 g.FillRectangle(aboveBrush,
@@ -492,7 +492,7 @@ namespace Common
                         if (fb >= 0 && fb < _model.Floors.Count && _model.Floors[fb] is not null)
                         {
                             var gb = MapEditorModel.IdentifyPixel(_model.Floors[fb][x, y]);
-                            if (gb.HasValue && gb != MapEditorModel.BrushType.Empty)
+                            if (gb.HasValue && gb != MapEditorModel.BrushType.Eraser)
                             {
                                 using var belowBrush = new SolidBrush(Color.FromArgb(50, 255, 160, 40));
                                 g.FillRectangle(belowBrush,

@@ -589,7 +589,7 @@ public class MapViewerForm : Form
                     if (upFloor < _model.Floors.Count && _model.Floors[upFloor] != null)
                     {
                         var upBrush = MapEditorModel.IdentifyPixel(_model.Floors[upFloor][cx, cy]);
-                        if (upBrush != null && upBrush.Value != MapEditorModel.BrushType.Empty)
+                        if (upBrush != null && upBrush.Value != MapEditorModel.BrushType.Eraser)
                         {
                             using var adjBrush = new SolidBrush(Color.FromArgb(60, 80, 140, 255));
                             g.FillRectangle(adjBrush, sx + 2, sy + 2, _cellSize - 4, _cellSize - 4);
@@ -599,7 +599,7 @@ public class MapViewerForm : Form
                     if (downFloor >= 0 && downFloor < _model.Floors.Count && _model.Floors[downFloor] != null)
                     {
                         var downBrush = MapEditorModel.IdentifyPixel(_model.Floors[downFloor][cx, cy]);
-                        if (downBrush != null && downBrush.Value != MapEditorModel.BrushType.Empty)
+                        if (downBrush != null && downBrush.Value != MapEditorModel.BrushType.Eraser)
                         {
                             using var adjBrush = new SolidBrush(Color.FromArgb(50, 255, 160, 40));
                             g.FillRectangle(adjBrush, sx + 2, sy + 2, _cellSize - 4, _cellSize - 4);
@@ -1083,7 +1083,7 @@ public class MapViewerForm : Form
         // The brush is read from the shown floor's pixels, while the floor argument is used only
         // for lookups and text. Callers pass the current floor.
         var brush = MapEditorModel.IdentifyPixel(_model.Pixels[cx, cy]);
-        if (brush == null || brush.Value == MapEditorModel.BrushType.Empty)
+        if (brush == null || brush.Value == MapEditorModel.BrushType.Eraser)
             return $"Empty cell at ({cx}, {cy}) Floor {floor}";
 
         var sb = new StringBuilder();
@@ -1783,7 +1783,7 @@ public class MapViewerForm : Form
                     if (bt == null) continue;
                     var rc = (f, x, y);
 
-                    if (bt == MapEditorModel.BrushType.Empty) { allCells.Add(rc); continue; }
+                    if (bt == MapEditorModel.BrushType.Eraser) { allCells.Add(rc); continue; }
 
                     switch (bt.Value)
                     {

@@ -309,14 +309,14 @@ public class WorldMapForm : Form
         if (XInput.GetState(0, out var state))
         {
             var gp = state.Gamepad;
-            if (XInput.IsThumbLeft(gp.ThumbLX) || gp.IsButtonPressed(XInput.DPadLeft)) dx -= CrosshairSpeed;
-            if (XInput.IsThumbRight(gp.ThumbLX) || gp.IsButtonPressed(XInput.DPadRight)) dx += CrosshairSpeed;
+            if (XInput.IsThumbLeft(gp.ThumbLX) || gp.IsButtonPressed(XInputGamepad.DPadLeft)) dx -= CrosshairSpeed;
+            if (XInput.IsThumbRight(gp.ThumbLX) || gp.IsButtonPressed(XInputGamepad.DPadRight)) dx += CrosshairSpeed;
 
-            if (XInput.IsThumbUp(gp.ThumbLY) || gp.IsButtonPressed(XInput.DPadUp)) dy -= CrosshairSpeed;
-            if (XInput.IsThumbDown(gp.ThumbLY) || gp.IsButtonPressed(XInput.DPadDown)) dy += CrosshairSpeed;
+            if (XInput.IsThumbUp(gp.ThumbLY) || gp.IsButtonPressed(XInputGamepad.DPadUp)) dy -= CrosshairSpeed;
+            if (XInput.IsThumbDown(gp.ThumbLY) || gp.IsButtonPressed(XInputGamepad.DPadDown)) dy += CrosshairSpeed;
 
             // A button confirms
-            if (gp.IsButtonPressed(XInput.A))
+            if (gp.IsButtonPressed(XInputGamepad.A))
             {
                 if (_hoveredNode >= 0 && _nodes[_hoveredNode].IsUnlocked)
                 {
@@ -328,7 +328,7 @@ public class WorldMapForm : Form
             }
 
             // B button cancels
-            if (gp.IsButtonPressed(XInput.B))
+            if (gp.IsButtonPressed(XInputGamepad.B))
             {
                 DialogResult = DialogResult.Cancel;
                 Close();

@@ -336,7 +336,7 @@ public static class HudRenderer
         // weapon.
         int equippedIndex = Math.Clamp(game.EquippedWeaponIndex, 0, weapons.Count - 1);
         var weapon = weapons[equippedIndex];
-        if (weapon.AmmoType == AmmoTypes.None || weapon.MagazineSize <= 0)
+        if (weapon.AmmoType == AmmoType.None || weapon.MagazineSize <= 0)
         {
             return; // no ammo indicator for melee weapons
         }
@@ -913,7 +913,7 @@ public static class HudRenderer
                 using var nameBrush = new SolidBrush(Color.FromArgb(240, 230, 245, 235));
                 DrawHudTextWithShadow(g, name, font, nameBrush, textX, nameY);
 
-                if (weapon.AmmoType != AmmoTypes.None && weapon.MagazineSize > 0)
+                if (weapon.AmmoType != AmmoType.None && weapon.MagazineSize > 0)
                 {
                     int rounds = game.Inventory.GetCurrentRounds(equippedIndex);
                     int reserve = game.Inventory.GetAmmoReserve(weapon.AmmoType);
@@ -1793,11 +1793,11 @@ public static class HudRenderer
             bool holdsThis = entry.ContainsEquipped;
             string prefix = holdsThis ? "▶ " : "  ";
             string countText = entry.Count > 1 ? $" x{entry.Count}" : "";
-            string ammoNote = weapon.AmmoType == AmmoTypes.None ? " AMO:N/A" : $" AMO:{weapon.AmmoType}";
+            string ammoNote = weapon.AmmoType == AmmoType.None ? " AMO:N/A" : $" AMO:{weapon.AmmoType}";
 
             // Show magazine / reserve for ranged weapons
             string magText = "";
-            if (weapon.AmmoType != AmmoTypes.None && weapon.MagazineSize > 0)
+            if (weapon.AmmoType != AmmoType.None && weapon.MagazineSize > 0)
             {
                 // The equipped copy shows its live magazine count. Any other row shows the rounds
                 // of its first copy.
@@ -1892,7 +1892,7 @@ public static class HudRenderer
 
             // Ammo text
             int tx = rx + rowSize + 4;
-            string secNote = ammo.SecondaryAmmoType != AmmoTypes.None ? $"+{ammo.SecondaryAmmoType}" : "";
+            string secNote = ammo.SecondaryAmmoType != AmmoType.None ? $"+{ammo.SecondaryAmmoType}" : "";
             string line = $"{ammo.Name} ({ammo.AmmoType}{secNote}) x{ammo.Amount} Wt:{ammo.Weight}";
 
             var accent = isCursor ? Color.FromArgb(200, 180, 220, 255) : Color.FromArgb(150, 120, 160, 180);
