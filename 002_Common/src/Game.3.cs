@@ -350,8 +350,8 @@ namespace Common
 
                 // This converts cell to pixel. The 1.0 tolerance below treats any entity within
                 // one pixel as the same box.
-                double posX = cellX * Common.Game.BlockSize;
-                double posY = cellY * Common.Game.BlockSize;
+                double posX = cellX * BlockSize;
+                double posY = cellY * BlockSize;
 
                 bool alreadyPresent = false;
                 foreach (var existing in entities)
@@ -392,8 +392,8 @@ namespace Common
         private void AddEntityToList(List<Entity> entities, string entityType, int cellX, int cellY)
         {
             // The position is the cell's top-left pixel, not its centre.
-            double posX = cellX * Common.Game.BlockSize;
-            double posY = cellY * Common.Game.BlockSize;
+            double posX = cellX * BlockSize;
+            double posY = cellY * BlockSize;
             entities.Add(new Entity(entityType, new Vector2(posX, posY)));
         }
 

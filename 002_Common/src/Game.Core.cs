@@ -371,7 +371,7 @@ namespace Common
 
                             // The position is overwritten right after, with the arrival tile
                             // centre.
-                            SwitchToFloor(targetFloor, updatePlayerPos: true);
+                            SwitchToFloor(targetFloor, preservePosition: false);
                             // Snap to center of arrival stair tile
                             PlayerPos = new Vector2(
                                 matchingStair.Position.X + BlockSize / 2.0,

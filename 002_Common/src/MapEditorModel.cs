@@ -152,7 +152,7 @@ namespace Common
         /// IdentifySkyPixel for the Sky group); a new brush needs an entry here and an arm in the
         /// matching decoder.
         /// </summary>
-        public static readonly Dictionary<BrushType, (string Label, Color Color, string Category)> BrushDefs = new()
+        public static readonly Dictionary<BrushType, (string Name, Color Color, string Category)> BrushDefs = new()
         {
             { BrushType.Eraser, ("Eraser (Empty)", Color.Black, "Tools") },
             { BrushType.Wall, ("Wall", Color.FromArgb(0, 255, 0), "Walls") },

@@ -780,7 +780,7 @@ public class MapViewerForm : Form
         {
             var brush = MapEditorModel.IdentifyPixel(_model.Pixels[c.X, c.Y]);
             string contents = brush == null ? "Empty"
-                : MapEditorModel.BrushDefs.GetValueOrDefault(brush.Value).name ?? "Unknown";
+                : MapEditorModel.BrushDefs.GetValueOrDefault(brush.Value).Name ?? "Unknown";
             _coordLabel.Text = $"Cell: ({c.X}, {c.Y})  |  Content: {contents}";
         }
         else
@@ -898,7 +898,7 @@ public class MapViewerForm : Form
             // A new game starts on floor 0, so it must be switched when another floor is shown.
             // Floors the game does not know are left on floor 0.
             if (_model.CurrentFloor != 0 && _viewportGame.Floors.ContainsKey(_model.CurrentFloor))
-                _viewportGame.SwitchToFloor(_model.CurrentFloor, forceSwitch: true);
+                _viewportGame.SwitchToFloor(_model.CurrentFloor);
 
             double bs = _viewportGame.BlockSize;
             // The player is placed at the cell's centre. For example, with BlockSize 64, cell
@@ -1087,7 +1087,7 @@ public class MapViewerForm : Form
             return $"Empty cell at ({cx}, {cy}) Floor {floor}";
 
         var sb = new StringBuilder();
-        string name = MapEditorModel.BrushDefs.TryGetValue(brush.Value, out var def) ? def.name : brush.Value.ToString();
+        string name = MapEditorModel.BrushDefs.TryGetValue(brush.Value, out var def) ? def.Name : brush.Value.ToString();
         sb.AppendLine($"{name}");
         sb.AppendLine($"Position: ({cx}, {cy}) Floor {floor}");
         sb.AppendLine();
@@ -1186,7 +1186,7 @@ public class MapViewerForm : Form
             default:
                 // For brushes missing from BrushDefs, def is the default value, so its category
                 // may be null.
-                sb.AppendLine($"Category: {def.category}");
+                sb.AppendLine($"Category: {def.Category}");
                 break;
         }
         return sb.ToString();
@@ -1199,7 +1199,7 @@ public class MapViewerForm : Form
             var pd = kvp.Value;
             if ((pd.ActionType == "UnlockDoor" && pd.TargetUnlockDoorFloor == doorFloor && pd.TargetUnlockDoorX == doorX && pd.TargetUnlockDoorY == doorY)
                 || (pd.ActionType == "OpenDoor" && pd.TargetDoorFloor == doorFloor && pd.TargetDoorX == doorX && pd.TargetDoorY == doorY))
-                return (kvp.Key.floor, kvp.Key.cx, kvp.Key.cy);
+                return (kvp.Key.floor, kvp.Key.x, kvp.Key.y);
         }
         return null;
     }
@@ -1213,7 +1213,7 @@ public class MapViewerForm : Form
             {
                 if (item.Id == keycardId)
                 {
-                    lines.AppendLine($"  Key location: ({kvp.Key.cx}, {kvp.Key.cy}) Floor {kvp.Key.floor}");
+                    lines.AppendLine($"  Key location: ({kvp.Key.x}, {kvp.Key.y}) Floor {kvp.Key.floor}");
                     return;
                 }
             }
@@ -1242,7 +1242,7 @@ public class MapViewerForm : Form
                 && kvp.Value.TargetLiftX == cx && kvp.Value.TargetLiftY == cy
                 && reachableFloors.Contains(kvp.Value.TargetLiftFloor))
             {
-                lines.AppendLine($"Activation: Pushbutton at ({kvp.Key.cx}, {kvp.Key.cy}) Floor {kvp.Key.floor}");
+                lines.AppendLine($"Activation: Pushbutton at ({kvp.Key.x}, {kvp.Key.y}) Floor {kvp.Key.floor}");
                 return;
             }
         }
@@ -1395,7 +1395,7 @@ public class MapViewerForm : Form
                             if (_viewportGame != null)
                             {
                                 if (f != 0 && _viewportGame.Floors.ContainsKey(f))
-                                    _viewportGame.SwitchToFloor(f, forceSwitch: true);
+                                    _viewportGame.SwitchToFloor(f);
                                 _recordedLastCell = (f, x, y);
                                 _recordedActions.Add(new RecordedAction(Environment.TickCount64, f, x, y, "Start"));
                             }
@@ -1489,7 +1489,7 @@ public class MapViewerForm : Form
         InitViewportGame(startX, startY);
         if (_viewportGame == null) return;
         if (startFloor != 0 && _viewportGame.Floors.ContainsKey(startFloor))
-            _viewportGame.SwitchToFloor(startFloor, forceSwitch: true);
+            _viewportGame.SwitchToFloor(startFloor);
 
         double bs = _viewportGame.BlockSize;
         _viewportGame.PlayerPos = new Vector2(startX * bs + bs / 2, startY * bs + bs / 2);
@@ -1567,7 +1567,7 @@ public class MapViewerForm : Form
         if (floor != ncf)
         {
             if (_viewportGame.Floors.ContainsKey(floor))
-                _viewportGame.SwitchToFloor(floor, forceSwitch: true);
+                _viewportGame.SwitchToFloor(floor);
             _viewportGame.PlayerPos = new Vector2(tx * ncs + ncs / 2, ty * ncs + ncs / 2);
             _walkthroughLastStepTime = now;
             return;
@@ -2012,7 +2012,7 @@ public class MapViewerForm : Form
             string oldKey = doorKeyReq.ContainsKey(btn) ? doorKeyReq[btn] : "?";
             // The door is rewritten by painting the brush's defined colour. Brush identity is
             // stored only as pixel colour.
-            var regularColor = MapEditorModel.BrushDefs[regular].color;
+            var regularColor = MapEditorModel.BrushDefs[regular].Color;
             _model.Floors[btn.Item1][btn.Item2, btn.Item3] = regularColor;
             // Pixels is the buffer for the current floor only, so it is patched too; otherwise the
             // canvas would still show the old lock.
