@@ -585,7 +585,7 @@ namespace Common
             if (File.Exists(path))
                 _congratulationsImage = new Bitmap(path);
 
-            MusicPlayer.Play(Path.Combine("Sound", "MainMenu.mp3"), loop: true);
+            MusicPlayer.Play(Path.Combine("Sound", "MainMenu.mp3"), looping: true);
             _screenMode = ScreenMode.Congratulations;
         }
         private void MoveBotTowards(Point targetCell)

@@ -298,12 +298,12 @@ namespace Common
             return btn;
         }
 
-        public static void SetupMenuNavigation(Form form, Button[] buttons)
+        public static void SetupMenuNavigation(Form form, params Button[] buttons)
         {
             SetupMenuNavigation(form, buttons, Array.Empty<ListBox>());
         }
 
-        public static void SetupMenuNavigation(Form form, Button[] buttons, ListBox[] lists)
+        public static void SetupMenuNavigation(Form form, Button[] buttons, params ListBox[] lists)
         {
             // With no controls there is nothing to focus or cycle, and no handlers or timers are
             // attached.
