@@ -184,7 +184,7 @@ public partial class Game : GameEngineBase
     /// Does nothing for a floor with no Floors entry. When preservePosition is true, PlayerPos is
     /// kept, as for elevators and falls.
     /// </summary>
-    public void SwitchToFloor(int floor, bool preservePosition = false)
+    public override void SwitchToFloor(int floor, bool preservePosition = false)
 {
     if (!Floors.ContainsKey(floor))
         return;
@@ -785,7 +785,7 @@ private void UpdateHorizontalElevator(Entity elevator, long now)
         }
     }
     
-    private void UpdateHorizontalElevatorVisuals(Entity elevator, Vector2 fromPos, Vector2 toPos, int floor)
+    public override void UpdateHorizontalElevatorVisuals(Entity elevator, Vector2 fromPos, Vector2 toPos, int floor)
 {
     // Update textures for the floor the elevator is on
     Dictionary<Vector2, string>? floorTexture;
@@ -826,7 +826,7 @@ private void UpdateHorizontalElevator(Entity elevator, long now)
     }
 }
 
-    private void UpdateElevatorVisuals(Entity elevator, int fromFloor, int toFloor)
+    public override void UpdateElevatorVisuals(Entity elevator, int fromFloor, int toFloor)
     {
         Vector2 pos = elevator.Position;
         int cellX = (int)(pos.X / BlockSize);

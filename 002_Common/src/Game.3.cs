@@ -201,8 +201,8 @@ namespace Common
         private int lastAnimationFrame = -1;
 
         // === PLAYER PROGRESSION & BUFFS ===
-        public PlayerStats Stats { get; set; } = new PlayerStats();
-        public Common.Items.ActiveBuffs Buffs { get; } = new Common.Items.ActiveBuffs();
+        public override PlayerStats Stats { get; set; } = new PlayerStats();
+        public override Common.Items.ActiveBuffs Buffs { get; } = new Common.Items.ActiveBuffs();
 
         /// <summary>
         /// The player's selected character species. Defaults to "human".

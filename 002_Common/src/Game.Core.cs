@@ -714,7 +714,7 @@ namespace Common
                 CurrentFloor);
         }
 
-        private void StartRotation(double deltaDeg)
+        protected override void StartRotation(double deltaDeg)
         {
             // Rotation is tracked in degrees and written back in radians. The target is start plus
             // delta, with no wrap, so angles can grow past 360.
@@ -724,7 +724,7 @@ namespace Common
             rotating = true;
         }
 
-        private void UpdateRotation()
+        protected override void UpdateRotation()
         {
             double elapsed = Now - rotationStartTimeMs;
             // t is clamped by the check below. A late frame ends exactly on the target, never
@@ -745,7 +745,7 @@ namespace Common
             }
         }
 
-        private void UpdateMovement()
+        protected override void UpdateMovement()
         {
             double elapsed = Now - moveStartTimeMs;
             // A move takes MoveDurationMs. At half time the position is halfway between start and

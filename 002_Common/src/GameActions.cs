@@ -103,9 +103,9 @@ namespace Common
         /// Zero health counts as dead, so a crush that sets health to exactly 0 is enough to make
         /// this true.
         /// </summary>
-        public bool IsDead => Stats.CurrentHealth <= 0;
+        public override bool IsDead => Stats.CurrentHealth <= 0;
 
-		public bool IsBotControlled { get; set; }
+		public override bool IsBotControlled { get; set; }
 
 		public PlayerBio PlayerBioProfile { get; set; }
 
@@ -196,7 +196,7 @@ namespace Common
         /// correct sky for the player's current floor.
         /// Call this after changing CurrentFloor.
         /// </summary>
-        public void UpdateCurrentSkyTexture()
+        public override void UpdateCurrentSkyTexture()
         {
             roomSkyManager.CurrentFloor = CurrentFloor;
             CurrentSkyTexture = roomSkyManager.GetSkyTextureForPosition(PlayerPos);
@@ -207,7 +207,7 @@ namespace Common
             return controlScheme != null && controlScheme.IsActionPressed(Pressedkeys, action);
         }
 
-        public bool CanSeeDoor(Vector2 doorPosition)
+        public override bool CanSeeDoor(Vector2 doorPosition)
         {
             // 1. Proximity Check (Render Distance)
             // Limit is 300 units
@@ -236,7 +236,7 @@ namespace Common
             return true;
         }
 
-        private int CalculateFacingQuadrant(Angle angle)
+        public override int CalculateFacingQuadrant(Angle angle)
         {
             double rad = angle.GetRad();
             // C# % keeps the sign of the dividend, so -90 degrees stays -90 here and is moved into
@@ -271,7 +271,7 @@ namespace Common
             return centeredX && centeredY;
         }
 
-        private bool IsBlockedCell(Vector2 cell)
+        public override bool IsBlockedCell(Vector2 cell)
         {
             if (IsOutsideMapBounds(cell))
             {

@@ -216,7 +216,7 @@ namespace Common
             SfxPlayer.Play(System.IO.Path.Combine("Sound","Misc","switch.wav"));
         }
 
-        internal void ExecutePushbuttonAction(PushbuttonState pb)
+        public override void ExecutePushbuttonAction(PushbuttonState pb)
         {
             if (string.Equals(pb.ActionType, "OpenDoor", StringComparison.OrdinalIgnoreCase))
             {
@@ -275,7 +275,7 @@ namespace Common
             }
         }
 
-        internal void ExecutePushbuttonDeactivation(PushbuttonState pb)
+        public override void ExecutePushbuttonDeactivation(PushbuttonState pb)
         {
             // Only OpenDoor and ActivateLift have a release action. BlockOff, UnlockDoor and
             // RemoveForceField stay done when the button goes back to red.
@@ -307,7 +307,7 @@ namespace Common
             }
         }
 
-        public void SetLiftActive(int targetX, int targetY, bool active)
+        public override void SetLiftActive(int targetX, int targetY, bool active)
         {
             // First tries a lift whose resting cell matches. If none does, it falls back to
             // horizontal lifts whose path begins at that cell, since a moving platform may no
@@ -351,7 +351,7 @@ namespace Common
             return false;
         }
 
-        public void RemoveBlockAtPosition(int targetX, int targetY, int targetFloor)
+        public override void RemoveBlockAtPosition(int targetX, int targetY, int targetFloor)
         {
             Vector2 pos = new Vector2(targetX * BlockSize, targetY * BlockSize);
             Dictionary<Vector2, Tile>? targetTileMap = null;
@@ -390,7 +390,7 @@ namespace Common
             }
         }
 
-        public void RemoveForceFieldAtPosition(int targetX, int targetY, int targetFloor)
+        public override void RemoveForceFieldAtPosition(int targetX, int targetY, int targetFloor)
         {
             Vector2 pos = new Vector2(targetX * BlockSize, targetY * BlockSize);
             Dictionary<Vector2, Tile>? targetTileMap = null;
@@ -412,7 +412,7 @@ namespace Common
             Ambushes.OnForceFieldRemoved(EnemyManager, targetFloor, targetX, targetY);
         }
 
-        public void UnlockDoorAtPosition(int targetX, int targetY, int targetFloor)
+        public override void UnlockDoorAtPosition(int targetX, int targetY, int targetFloor)
         {
             Vector2 pos = new Vector2(targetX * BlockSize, targetY * BlockSize);
             // Unlocking clears the required card to an empty value. It does not open the door.
@@ -423,7 +423,7 @@ namespace Common
             }
         }
 
-        private void OpenDoorAtPosition(Vector2 doorPos, int targetFloor)
+        public override void OpenDoorAtPosition(Vector2 doorPos, int targetFloor)
         {
             Dictionary<Vector2, Entity>? targetDoors = targetFloor == CurrentFloor ? Doors : (Floors.TryGetValue(targetFloor, out var f) ? f.Doors : null);
             if (targetDoors != null && targetDoors.TryGetValue(doorPos, out var door))
@@ -640,7 +640,7 @@ namespace Common
             }
         }
 
-        public bool HasFloorBelow(Vector2 worldPos)
+        public override bool HasFloorBelow(Vector2 worldPos)
         {
             int belowFloor = CurrentFloor - 1;
             if (!Floors.TryGetValue(belowFloor, out var belowData)) return false;
@@ -649,7 +649,7 @@ namespace Common
             return true; // allow access even if there is a wall block or not
         }
 
-        public bool FloorBelowHasWall(Vector2 worldPos)
+        public override bool FloorBelowHasWall(Vector2 worldPos)
         {
             int belowFloor = CurrentFloor - 1;
             if (!Floors.TryGetValue(belowFloor, out var belowData)) return false;
@@ -661,7 +661,7 @@ namespace Common
             return belowData.TileMap.ContainsKey(cell) || belowData.Blocks.ContainsKey(cell);
         }
 
-        public bool FloorAboveHasWall(Vector2 worldPos)
+        public override bool FloorAboveHasWall(Vector2 worldPos)
         {
             int aboveFloor = CurrentFloor + 1;
             if (!Floors.TryGetValue(aboveFloor, out var aboveData)) return false;
@@ -672,12 +672,12 @@ namespace Common
         }
 
         // Public accessor for a floor's data snapshot.
-        public FloorData? GetFloorData(int floor)
+        public override FloorData? GetFloorData(int floor)
         {
             return Floors.TryGetValue(floor, out var fd) ? fd : null;
         }
 
-        public bool IsGapOnCurrentFloor(Vector2 worldPos)
+        public override bool IsGapOnCurrentFloor(Vector2 worldPos)
         {
             Vector2 cell = new Vector2(
                 worldPos.X - (worldPos.X % BlockSize),

@@ -257,7 +257,7 @@ namespace Common
 			return new Vector2(Math.Floor(position.X / BlockSize) * BlockSize, Math.Floor(position.Y / BlockSize) * BlockSize);
 		}
 
-		public int CalculateFacingQuadrant(Angle angle)
+		public virtual int CalculateFacingQuadrant(Angle angle)
 		{
 			// Normalize angle to 0-360 range
 			double degrees = angle % 360.0;
@@ -276,7 +276,7 @@ namespace Common
 			return 3;
 		}
 
-		protected void StartRotation(double deltaDeg)
+		protected virtual void StartRotation(double deltaDeg)
 		{
 			rotating = true;
 			rotationStartDeg = PlayerAngle;
@@ -286,7 +286,7 @@ namespace Common
 			rotationStartTimeMs = Now;
 		}
 
-		protected void UpdateRotation()
+		protected virtual void UpdateRotation()
 		{
 			// Progress is measured against the Now clock, which follows VirtualTickCount when it
 			// is set. Example: a 90 degree turn that is 50 ms into a 200 ms duration gives t =
@@ -353,7 +353,7 @@ namespace Common
 		}
 
 		// Room-based sky lookup.
-		public void UpdateCurrentSkyTexture()
+		public virtual void UpdateCurrentSkyTexture()
 		{
 			roomSkyManager.CurrentFloor = this.CurrentFloor;
 			CurrentSkyTexture = roomSkyManager.GetSkyTextureForPosition(PlayerPos);
@@ -376,7 +376,7 @@ namespace Common
 		/// <summary>
 		/// Gets the data for a specific floor
 		/// </summary>
-		public FloorData? GetFloorData(int floor)
+		public virtual FloorData? GetFloorData(int floor)
 		{
 			return Floors.TryGetValue(floor, out var data) ? data : null;
 		}
@@ -384,7 +384,7 @@ namespace Common
 		/// <summary>
 		/// Checks if the cell at the given world position has a tile or block on the floor below.
 		/// </summary>
-		public bool HasFloorBelow(Vector2 worldPos)
+		public virtual bool HasFloorBelow(Vector2 worldPos)
 		{
 			// Floors are numbered consecutively, so the floor below is CurrentFloor - 1. If that
 			// floor is not loaded, the answer is false.
@@ -398,7 +398,7 @@ namespace Common
 		/// <summary>
 		/// True if there is a wall (level starter or other tile) at the given world position on the floor below.
 		/// </summary>
-		public bool FloorBelowHasWall(Vector2 worldPos)
+		public virtual bool FloorBelowHasWall(Vector2 worldPos)
 		{
 			int belowFloor = CurrentFloor - 1;
 			if (!Floors.TryGetValue(belowFloor, out var floor))
@@ -408,7 +408,7 @@ namespace Common
 		}
 
 		/// <summary>True if there is a wall at the given world position on the floor above.</summary>
-		public bool FloorAboveHasWall(Vector2 worldPos)
+		public virtual bool FloorAboveHasWall(Vector2 worldPos)
 		{
 			int aboveFloor = CurrentFloor + 1;
 			if (!Floors.TryGetValue(aboveFloor, out var floor))
@@ -418,7 +418,7 @@ namespace Common
 		}
 
 		/// <summary>True if a floor gap entity occupies the cell at the given world position on the current floor.</summary>
-		public bool IsGapOnCurrentFloor(Vector2 worldPos)
+		public virtual bool IsGapOnCurrentFloor(Vector2 worldPos)
 		{
 			var cell = GetCellForPosition(worldPos);
 
@@ -432,7 +432,7 @@ namespace Common
 			return false;
 		}
 
-		public bool CanSeeDoor(Vector2 doorPosition)
+		public virtual bool CanSeeDoor(Vector2 doorPosition)
 		{
 			double angleRad = PlayerAngle.GetRad();
 
