@@ -201,8 +201,8 @@ namespace Common
         private int lastAnimationFrame = -1;
 
         // === PLAYER PROGRESSION & BUFFS ===
-        public PlayerStats Stats { get; set; } = new PlayerStats();
-        public Common.Items.ActiveBuffs Buffs { get; } = new Common.Items.ActiveBuffs();
+        public override PlayerStats Stats { get; set; } = new PlayerStats();
+        public override Common.Items.ActiveBuffs Buffs { get; } = new Common.Items.ActiveBuffs();
 
         /// <summary>
         /// The player's selected character species. Defaults to "human".
@@ -350,8 +350,8 @@ namespace Common
 
                 // This converts cell to pixel. The 1.0 tolerance below treats any entity within
                 // one pixel as the same box.
-                double posX = cellX * Common.Game.BlockSize;
-                double posY = cellY * Common.Game.BlockSize;
+                double posX = cellX * BlockSize;
+                double posY = cellY * BlockSize;
 
                 bool alreadyPresent = false;
                 foreach (var existing in entities)
@@ -392,8 +392,8 @@ namespace Common
         private void AddEntityToList(List<Entity> entities, string entityType, int cellX, int cellY)
         {
             // The position is the cell's top-left pixel, not its centre.
-            double posX = cellX * Common.Game.BlockSize;
-            double posY = cellY * Common.Game.BlockSize;
+            double posX = cellX * BlockSize;
+            double posY = cellY * BlockSize;
             entities.Add(new Entity(entityType, new Vector2(posX, posY)));
         }
 
