@@ -333,7 +333,7 @@ namespace Common
         /// Place ItemBox entities into the specified floor's entity list so they survive room transitions.
         /// Called once per floor at load time only — does NOT accumulate across transitions.
         /// </summary>
-        private void PlaceItemBoxEntities(int floor, List<Entity>? targetEntities = null)
+        internal void PlaceItemBoxEntities(int floor, List<Entity>? targetEntities = null)
         {
             // When targetEntities is null, the call falls back to the live GameEntities list,
             // which belongs to whichever floor is active.
@@ -377,7 +377,7 @@ namespace Common
         /// Remove ItemBox entities whose stored state is null or empty.
         /// This makes emptied boxes leave the floor.
         /// </summary>
-        private void RemoveEmptyItemBoxEntities(int floor, List<Entity> entities)
+        internal void RemoveEmptyItemBoxEntities(int floor, List<Entity> entities)
         {
             // The pixel position is truncated back to a cell. Entities at negative coordinates
             // would round toward zero and hit the wrong cell.
