@@ -140,15 +140,8 @@ public class MapEditorForm : Form
 		};
 
 		using var form = new Form1(
-			debugMode: false,
-			numPlayers: 0,
-			combatTest: false,
-			punchy: false,
-			punchyIsVR: false,
-			editorTest: null,
-			editorTestPlayerNumber: -1,
-			gameInstances: gameInstances,
-			viewports: viewports
+			sharedGames: gameInstances,
+			inputAssignments: viewports
 		);
 		// This blocks until the game form closes; ViewMode is reset only afterwards, and not if
 		// Run throws.
