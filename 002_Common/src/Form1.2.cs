@@ -5,7 +5,6 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using Common.Input;
-using Common.Levels;
 using Common.Enemies;
 using Common.SaveSystem;
 using Common.Bot;

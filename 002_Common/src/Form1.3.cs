@@ -1,7 +1,6 @@
 using Common.Bot;
 using Common.Enemies;
 using Common.Items;
-using Common.Maps;
 using Common.Protocol;
 using Common.Rendering;
 using System;

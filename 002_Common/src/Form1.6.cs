@@ -1,9 +1,6 @@
 using Common.Bot;
 using Common.Rendering;
-using Common.Audio;
-using Common.Menus;
 using Common.Networking;
-using Common.Persistence;
 using Common.Protocol;
 using Common.Platform;
 using SkiaSharp;

@@ -2,8 +2,6 @@ using Common;
 using Common.Bot;
 using Common.Enemies;
 using Common.Items;
-using Common.Items.Containers;
-using Common.Weapons;
 using SkiaSharp;
 using System;
 using System.Collections.Generic;
@@ -14,7 +12,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Windows.Forms;
 using Common.Input;
-using Common.Music;
 using Common.SaveSystem;
 using Common.Networking;
 
@@ -28,15 +25,15 @@ namespace Common
 
         IReadOnlyDictionary<int, Game> IBotEnvironment.Games => localModeGames;
 
-        Rectangle IBotEnvironment.CreateNavigationBounds(Game game) => CreateBotNavigationBoundsForGame(game);
+        Common.Bot.Rectangle IBotEnvironment.CreateNavigationBounds(Game game) { var r = CreateBotNavigationBoundsForGame(game); return new Common.Bot.Rectangle(r.X, r.Y, r.Width, r.Height); }
 
-        HashSet<Point> IBotEnvironment.CreateTraversableCells(Game game, Rectangle bounds)
+        HashSet<Point> IBotEnvironment.CreateTraversableCells(Game game, Common.Bot.Rectangle bounds)
         {
             // The navigation walk reads the botNavigationBounds field, so the bounds are swapped
             // in only for this call and put back afterwards; the field's previous value is
             // restored once the walk returns.
             var prev = botNavigationBounds;
-            botNavigationBounds = bounds;
+            botNavigationBounds = new System.Drawing.Rectangle((int)bounds.X, (int)bounds.Y, (int)bounds.Width, (int)bounds.Height);
             var result = CreateTraversableBotCellsForGame(game);
             botNavigationBounds = prev;
             return result;
@@ -694,7 +691,7 @@ namespace Common
         private Bitmap _congratulationsImage;
         private volatile bool _exitPortalResetNeeded;
         private bool fullscreen;
-        public Rectangle originalBounds;
+        public System.Drawing.Rectangle originalBounds;
         private System.ComponentModel.IContainer components = null;
     }
 }

@@ -4,15 +4,9 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
-using Common.Entities;
 using Common.Items;
 using Common.Rendering;
-using Common.Combat;
-using Common.Flora;
-using Common.Npcs;
-using Common.Dialogue;
 using Common.Enemies;
-using Common.Crafting;
 
 public partial class Game : GameEngineBase
 {

@@ -10,11 +10,8 @@ using System.Text;
 using System.Text.Json;
 using System.Threading;
 using SkiaSharp;
-using Common.Packets;
-using Common.Player;
 using Common.Enemies;
 using Common.Items;
-using NetStatus = Common.Packets.NetworkStatus;
 
 namespace Common
 {

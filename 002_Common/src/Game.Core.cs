@@ -1,4 +1,3 @@
-using Common.Data;
 using Common.Enemies;
 using Common.Items;
 using Common.Protocol;

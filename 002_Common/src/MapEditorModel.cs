@@ -810,28 +810,7 @@ namespace Common
 
         private void LoadItemBoxes(string path)
         {
-            ItemBoxes.Clear();
-            if (!File.Exists(path)) return;
-            // Any read or parse failure leaves whatever boxes were added before the fault, and no
-            // error is reported.
-            try
-            {
-                var json = File.ReadAllText(path);
-                var data = JsonSerializer.Deserialize<MapItemBoxes>(json);
-                if (data == null) return;
-                foreach (var box in data.Boxes)
-                {
-                    var items = new List<ItemDefinition>();
-                    foreach (var r in box.Items)
-                    {
-                        var item = ItemCatalog.Resolve(r);
-                        if (item != null) items.Add(item);
-                    }
-                    // A repeated (floor, x, y) in the file overwrites the earlier box.
-                    ItemBoxes[(box.Floor, box.X, box.Y)] = items;
-                }
-            }
-            catch { }
+            MapItemBoxes.Load(path, ItemBoxes);
         }
 
         private void LoadPushbuttons(string path)

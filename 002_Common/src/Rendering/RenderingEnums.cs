@@ -18,4 +18,16 @@ namespace Common.Rendering
         R1280x720 = 3,
         R1600x900 = 4,
     }
+
+    /// <summary>
+    /// The inventory tabs, in the order of the HUD's tab labels; tab 4 (bio) and tab 5 (command)
+    /// have no inventory of their own.
+    /// </summary>
+    public enum InventoryTab
+    {
+        Weapons = 0,
+        Ammo = 1,
+        Items = 2,
+        Equipment = 3,
+    }
 }

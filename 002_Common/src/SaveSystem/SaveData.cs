@@ -99,4 +99,44 @@ namespace Common.SaveSystem
         /// </summary>
         public string DeviceType { get; set; } = "";
     }
+
+    /// <summary>
+    /// Persisted state of an enemy.
+    /// </summary>
+    public class EnemySaveData
+    {
+        /// <summary>Enemy definition id.</summary>
+        public string Type { get; set; } = "";
+        public double PositionX { get; set; }
+        public double PositionY { get; set; }
+        public int Floor { get; set; }
+        public int CurrentHealth { get; set; }
+        public double AngleDegrees { get; set; }
+        /// <summary>EnemyAIState as its number.</summary>
+        public int AIState { get; set; }
+        public string? AmbushGroupId { get; set; }
+        public bool IsDormant { get; set; }
+    }
+
+    /// <summary>
+    /// Persisted state of an elevator.
+    /// </summary>
+    public class ElevatorSaveData
+    {
+        public double PositionX { get; set; }
+        public double PositionY { get; set; }
+        public int CurrentFloor { get; set; }
+        public int Direction { get; set; }
+        public int MinFloor { get; set; }
+        public int MaxFloor { get; set; }
+        public bool Active { get; set; }
+    }
+
+    /// <summary>
+    /// Persisted state of a pickup item. Nothing is stored yet: the items left in boxes are kept
+    /// in <see cref="BoxSaveData"/>.
+    /// </summary>
+    public class ItemSaveData
+    {
+    }
 }

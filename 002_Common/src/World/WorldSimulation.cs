@@ -1,4 +1,7 @@
 using Common.Protocol;
+using SimulatedPlayer = Common.Protocol.PlayerSnapshot;
+using SimulatedEnemy = Common.Protocol.EnemySnapshot;
+using DoorState = Common.Protocol.DoorEvent;
 
 namespace Common.World
 {
