@@ -1,4 +1,6 @@
 using System;
+using Common.Bot;
+using Common.SaveSystem;
 
 namespace Common;
 
@@ -10,6 +12,63 @@ public static class AppLauncher
     public static int Run(string[] args)
     {
         var options = LaunchOptions.Parse(args);
+
+        // Levels, data and textures are opened relative to the current directory, so it is the
+        // content beside the program.
+        Directory.SetCurrentDirectory(AppContext.BaseDirectory);
+        Game.DebugStartFloor = options.DebugStartFloor;
+
+        if (options.SolveLevel)
+            return SetExitCode(SolveLevel(options));
         return 0;
+    }
+
+    // The caller ignores the return value, so the exit code is set on the process too.
+    private static int SetExitCode(int code)
+    {
+        Environment.ExitCode = code;
+        return code;
+    }
+
+    /// <summary>
+    /// --solve [path]: plays the level headless with bots, and prints the level check and the
+    /// run's log. The level is the folder (or a level bitmap in it) given, else --level N, else the
+    /// demo level. Exit code 0 when the bots reach the exit, 1 when they do not, 2 when the level
+    /// cannot be found.
+    /// </summary>
+    private static int SolveLevel(LaunchOptions options)
+    {
+        var harness = new BotSimulationHarness(options.ExpectedPlayers, options.BotSeed);
+        if (!string.IsNullOrEmpty(options.SolveLevelPath))
+        {
+            string dir = File.Exists(options.SolveLevelPath)
+                ? Path.GetDirectoryName(Path.GetFullPath(options.SolveLevelPath))!
+                : Path.GetFullPath(options.SolveLevelPath);
+            if (!CampaignLevelResolver.LoadOriginalLevelMaps(dir))
+            {
+                Console.Error.WriteLine($"[SOLVE] Level folder not found: {options.SolveLevelPath}");
+                return 2;
+            }
+        }
+        else if (options.Level >= 1)
+        {
+            harness.LevelNumber = options.Level;
+            if (CampaignLevelResolver.GetLevelDirectory(options.Level) == null)
+            {
+                Console.Error.WriteLine($"[SOLVE] Campaign level {options.Level} not found");
+                return 2;
+            }
+        }
+        else
+        {
+            harness.IsDemo = true;
+        }
+
+        harness.Initialize();
+        Console.WriteLine(harness.ValidateLevel().ToString());
+        bool solved = harness.RunSimulation();
+        foreach (var line in harness.Log)
+            Console.WriteLine(line);
+        return solved ? 0 : 1;
     }
 }

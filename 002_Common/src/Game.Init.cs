@@ -373,7 +373,7 @@ namespace Common
             if (!File.Exists(path)) return;
             try
             {
-                var data = JsonSerializer.Deserialize<MapItemBoxes>(File.ReadAllText(path));
+                var data = JsonSerializer.Deserialize<MapItemBoxes>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
                 foreach (var box in data?.Boxes ?? new List<ItemBoxData>())
                 {
                     foreach (var r in box.Items)

@@ -56,7 +56,7 @@ public class BotSimulationHarness : IBotEnvironment
     }
 
     /// <summary>
-    /// Content directory path (e.g. HG/bin/Debug/net8.0-windows).
+    /// Content directory path (e.g. 001_CH/bin/Debug/net10.0).
     /// Discovered automatically if not set before Initialize().
     /// </summary>
     public string? ContentDirectory { get; set; }
@@ -345,7 +345,8 @@ public class BotSimulationHarness : IBotEnvironment
     }
 
     /// <summary>
-    /// Search upward from the application base directory for a game build output containing levelmap.bmp.
+    /// Search upward from the application base directory for a game build output containing
+    /// levelmap.bmp or the demo level.
     /// Returns null when the current directory already holds the content or nothing is found.
     /// </summary>
     private static string? FindGameContentDirectory()
@@ -361,12 +362,13 @@ public class BotSimulationHarness : IBotEnvironment
         {
             foreach (var configuration in new[] { "Debug", "Release" })
             {
-                foreach (var framework in new[] { "net8.0-windows", "net8.0" })
+                foreach (var framework in new[] { "net10.0" })
                 {
-                    // Debug is tried before Release and net8.0-windows before net8.0, so the first
-                    // matching build output wins when several exist.
-                    var candidate = Path.Combine(dir, "HG", "bin", configuration, framework);
-                    if (Directory.Exists(candidate) && File.Exists(Path.Combine(candidate, "levelmap.bmp")))
+                    // Debug is tried before Release, so the first matching build output wins when
+                    // both exist.
+                    var candidate = Path.Combine(dir, "001_CH", "bin", configuration, framework);
+                    if (Directory.Exists(candidate) && (File.Exists(Path.Combine(candidate, "levelmap.bmp"))
+                        || File.Exists(Path.Combine(candidate, "DemoLevel", "levelmap.bmp"))))
                         return candidate;
                 }
             }
