@@ -35,7 +35,7 @@ namespace Common
         {
             RegisterEntityTypes();
             controlScheme = PlayerControlSchemes.GetForPlayer(PlayerNumber);
-            AnimationController = new SpriteAnimationController(PlayerNumber);
+            AnimationController = new SpriteAnimationController(PlayerAvatarManager.GetAvatarSpritesForPlayer(PlayerNumber));
             EnemyManager = EnemyManager.GetSharedInstance(BlockSize);
             RegisterEnemyTextures();
             GenerateFloorTextures();
@@ -43,7 +43,7 @@ namespace Common
             // The item box registry is static and shared by all players, so only the first game
             // of a session fills it; the others would add every item again.
             if (Renderer3D.GameInstances.Count == 0)
-                LoadItemBoxes(CampaignLevelResolver.ResolveLevelFilePath("levelmap_itemboxes.json"));
+                ItemBoxes.LoadFromFile(CampaignLevelResolver.ResolveLevelFilePath("levelmap_itemboxes.json"));
 
             // Floors are numbered without gaps, as the editor writes them: levelmap.bmp is floor 0
             // and the scan stops at the first missing levelmap_floorN.bmp.
@@ -364,32 +364,6 @@ namespace Common
         }
 
         /// <summary>
-        /// Reads levelmap_itemboxes.json (the editor's format) into the shared item box registry.
-        /// Item ids the catalogue does not know are dropped.
-        /// </summary>
-        private static void LoadItemBoxes(string path)
-        {
-            ItemBoxes.Clear();
-            if (!File.Exists(path)) return;
-            try
-            {
-                var data = JsonSerializer.Deserialize<MapItemBoxes>(File.ReadAllText(path), new JsonSerializerOptions { PropertyNameCaseInsensitive = true });
-                foreach (var box in data?.Boxes ?? new List<ItemBoxData>())
-                {
-                    foreach (var r in box.Items)
-                    {
-                        var item = ItemCatalog.Resolve(r);
-                        if (item != null) ItemBoxes.AddItem(box.Floor, box.X, box.Y, item);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                Console.WriteLine("[ITEMBOX] Failed to load item boxes: " + ex.Message);
-            }
-        }
-
-        /// <summary>
         /// Gives each Teleportal listed in levelmap_teleportals.json (cells, as the editor keeps
         /// them) its destination: the centre of the destination cell.
         /// </summary>
@@ -427,9 +401,9 @@ namespace Common
             Entities.AddEntity("Door", new EntityType { Type = EntityType.EntityClass.DOOR, Texture = new List<string> { "Door" } });
             Entities.AddEntity("Door90", new EntityType { Type = EntityType.EntityClass.DOOR90, Texture = new List<string> { "Door90" } });
             foreach (var id in BlockingEntityTypes)
-                Entities.AddEntity(id, new EntityType { Type = EntityType.EntityClass.SPRITE, BlocksMovement = true, Texture = new List<string> { id } });
+                Entities.AddEntity(id, new EntityType { Type = EntityType.EntityClass.OBJECT, BlocksMovement = true, Texture = new List<string> { id } });
             foreach (var id in PassableEntityTypes)
-                Entities.AddEntity(id, new EntityType { Type = EntityType.EntityClass.SPRITE, Texture = new List<string> { id } });
+                Entities.AddEntity(id, new EntityType { Type = EntityType.EntityClass.OBJECT, Texture = new List<string> { id } });
         }
 
         /// <summary>
