@@ -715,7 +715,7 @@ namespace System.Windows.Forms
             if (Checked)
             {
                 using var dot = new SolidBrush(ForeColor);
-                g.FillEllipse(dot, 3.5f, y + 3.5f, 6, 6);
+                g.FillEllipse(dot, 3, y + 3, 7, 7);
             }
             DrawText(g, Text, new Rectangle(18, 0, Width - 18, Height), ContentAlignment.MiddleLeft, ForeColor);
             if (Focused) g.DrawRectangle(pen, 17, 1, Width - 18, Height - 2);

@@ -137,7 +137,7 @@ namespace System.Windows.Forms
         {
             if (TitleBarHeight > 0 && Visible)
             {
-                var g = new Graphics(canvas);
+                using var g = new Graphics(canvas);
                 using var frame = new SolidBrush(Color.FromArgb(45, 62, 80));
                 g.FillRectangle(frame, Left - 1, Top - TitleHeight, Width + 2, Height + TitleHeight + 1);
                 using var title = new SolidBrush(Color.White);
@@ -148,7 +148,7 @@ namespace System.Windows.Forms
             {
                 canvas.Save();
                 canvas.Translate(Left, Top);
-                Popup.PaintDropDown(new Graphics(canvas));
+                using (var g = new Graphics(canvas)) Popup.PaintDropDown(g);
                 canvas.Restore();
             }
         }
