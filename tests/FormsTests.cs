@@ -1,5 +1,10 @@
 namespace Common.Tests;
 
+/// <summary>The forms loop is process-wide, so tests that run it must not run side by side.</summary>
+[CollectionDefinition("Forms", DisableParallelization = true)]
+public class FormsCollection { }
+
+[Collection("Forms")]
 public class FormsTests
 {
     [Fact]

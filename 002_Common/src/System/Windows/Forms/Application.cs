@@ -99,7 +99,7 @@ namespace System.Windows.Forms
                 Handle(action);
         }
 
-        private static void Handle(Action action)
+        internal static void Handle(Action action)
         {
             bool wasBusy = _busy;
             _busy = true;
@@ -143,7 +143,8 @@ namespace System.Windows.Forms
             RunPosted();
             RunTimers();
             PumpWindowEvents();
-            bool painted = Paint();
+            bool painted = false;
+            Handle(() => painted = Paint());
             if (wait && !painted) Thread.Sleep(2);
         }
 

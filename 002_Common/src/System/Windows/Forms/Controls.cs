@@ -122,7 +122,9 @@ namespace System.Windows.Forms
         internal override void OnTextInput(string text)
         {
             if (ReadOnly) return;
-            Text = Text.Insert(_caret, text).Replace(Multiline ? "\0" : "\n", "");
+            int caret = _caret;
+            Text = Text.Insert(caret, text);
+            _caret = caret + text.Length;
         }
 
         internal override void DefaultKeyDown(KeyEventArgs e)
@@ -145,7 +147,7 @@ namespace System.Windows.Forms
                     break;
                 case Keys.Return when Multiline && !ReadOnly:
                     OnTextInput("\r\n");
-                    caret += 2;
+                    caret = _caret;
                     break;
                 default:
                     return;
@@ -612,7 +614,7 @@ namespace System.Windows.Forms
             using var pen = new Pen(color, 1f);
             for (int i = 0; i < 4; i++)
             {
-                int y = up ? cy - 2 + i : cy + 2 - i;
+                int y = up ? cy + 2 - i : cy - 2 + i;
                 g.DrawLine(pen, cx - 3 + i, y, cx + 3 - i, y);
             }
         }

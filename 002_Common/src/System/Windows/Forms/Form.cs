@@ -99,9 +99,12 @@ namespace System.Windows.Forms
                 RunningLoop = true;
                 Visible = true;
                 Application.SetWindowTitle(Text);
-                Load?.Invoke(this, EventArgs.Empty);
-                if (_focused == null) SelectNext(true);
-                OnShown(EventArgs.Empty);
+                Application.Handle(() =>
+                {
+                    Load?.Invoke(this, EventArgs.Empty);
+                    if (_focused == null) SelectNext(true);
+                    OnShown(EventArgs.Empty);
+                });
                 while (!_closed && !IsDisposedCore)
                 {
                     // As in WinForms, a result set on a modal form closes it.
