@@ -8,6 +8,7 @@ public class AmbushTests
     // force field at floor 1 (3,4) goes. The enemy type is any one from Data/Enemies.json.
     private static (AmbushManager, EnemyManager) LoadTwoGroups()
     {
+        EnemyManager.EnsureDefinitionsLoaded();
         string type = EnemyManager.GetAllEnemyIds().First();
         string path = Path.Combine(Path.GetTempPath(), $"ambushes-{Guid.NewGuid():N}.json");
         File.WriteAllText(path, $$"""

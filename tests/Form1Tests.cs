@@ -12,12 +12,17 @@ public class Form1Tests
 {
     private static Dictionary<int, Game> LoadGames(int count)
     {
+        // The level tests and the solver run the game on a virtual clock; Form1 runs on real time.
+        GameEngineBase.VirtualTickCount = null;
+        Common.Rendering.Renderer3D.ClearAllGameState();
+        Assert.True(Common.SaveSystem.CampaignLevelResolver.LoadDemoLevelMaps());
         var games = new Dictionary<int, Game>();
         for (int n = 1; n <= count; n++)
         {
             var game = new Game { PlayerNumber = n };
             game.Init();
             games[n] = game;
+            Common.Rendering.Renderer3D.GameInstances[n] = game;
         }
         return games;
     }

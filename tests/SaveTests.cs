@@ -32,6 +32,7 @@ public class SaveTests : IDisposable
     /// </summary>
     private void WriteLevel()
     {
+        Common.Rendering.Renderer3D.ClearAllGameState();
         var model = new MapEditorModel();
         model.CreateNewMap(8, 8);
         var floor1 = new Color[8, 8];
