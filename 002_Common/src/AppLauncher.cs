@@ -1,5 +1,8 @@
 using System;
+using System.Threading.Tasks;
 using Common.Bot;
+using Common.Platform;
+using Common.Rendering;
 using Common.SaveSystem;
 
 namespace Common;
@@ -7,19 +10,58 @@ namespace Common;
 /// <summary>
 /// The program's start: parses the launch options and dispatches to the job they ask for.
 /// </summary>
-public static class AppLauncher
+public static partial class AppLauncher
 {
     public static int Run(string[] args)
     {
         var options = LaunchOptions.Parse(args);
 
+        CrashLogger.Initialize();
+        AppDomain.CurrentDomain.UnhandledException += (_, e) => CrashLogger.Log("Unhandled exception", e.ExceptionObject as Exception);
+        Application.ThreadException += (_, e) => CrashLogger.Log("UI thread exception", e.Exception);
+        TaskScheduler.UnobservedTaskException += (_, e) => CrashLogger.Log("Unobserved task exception", e.Exception);
+
+        WindowSizeOverride.Set(options.WindowWidth, options.WindowHeight);
+        Game.DebugStartFloor = options.DebugStartFloor;
+
+        // Paths given on the command line are taken from where the program was started.
+        if (options.MapDirectory != ".")
+            options.MapDirectory = Path.GetFullPath(options.MapDirectory);
+        if (!string.IsNullOrEmpty(options.SolveLevelPath))
+            options.SolveLevelPath = Path.GetFullPath(options.SolveLevelPath);
+
         // Levels, data and textures are opened relative to the current directory, so it is the
         // content beside the program.
         Directory.SetCurrentDirectory(AppContext.BaseDirectory);
-        Game.DebugStartFloor = options.DebugStartFloor;
 
+        GraphicsSettingsStore.ApplyPreset(GraphicsSettingsStore.Load().Preset);
+        AmbientSoundManager.GetActiveWorlds = () => Renderer3D.GameInstances.Values;
+        PlayerAvatarManager.Initialize();
+        foreach (var (player, folder) in options.Characters)
+            PlayerAvatarManager.SetPlayerCharacter(player, folder);
+
+        return SetExitCode(Dispatch(options));
+    }
+
+    /// <summary>
+    /// Picks the start the options ask for; with none, the menus.
+    /// </summary>
+    internal static int Dispatch(LaunchOptions options)
+    {
         if (options.SolveLevel)
-            return SetExitCode(SolveLevel(options));
+            return SolveLevel(options);
+        if (options.MapEditorView)
+        {
+            using var editor = new MapEditorForm { PreselectedLevelName = options.MapEditorLevelName };
+            Application.Run(editor);
+            return 0;
+        }
+        if (options.IsHost.HasValue)
+            RunNetworkAuto(options);
+        else if (options.IsLocalMode || options.EnableBot || options.Level > 0 || options.MapDirectory != ".")
+            RunDirect(options);
+        else
+            RunMenus(options);
         return 0;
     }
 

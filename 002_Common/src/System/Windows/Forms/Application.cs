@@ -99,11 +99,15 @@ namespace System.Windows.Forms
                 Handle(action);
         }
 
+        /// <summary>Raised for an exception that a handler run by the loop lets escape.</summary>
+        public static event ThreadExceptionEventHandler? ThreadException;
+
         internal static void Handle(Action action)
         {
             bool wasBusy = _busy;
             _busy = true;
             try { action(); }
+            catch (Exception ex) when (ThreadException != null) { ThreadException(null!, new ThreadExceptionEventArgs(ex)); }
             finally { _busy = wasBusy; }
         }
 
