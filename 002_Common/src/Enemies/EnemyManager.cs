@@ -829,7 +829,10 @@ namespace Common.Enemies
 
         private int GetCardinalQuadrantToward(Vector2 from, Vector2 to)
         {
-            return GetCardinalQuadrant(to.X - from.X, to.Y - from.Y);
+            // Enemy positions are cell corners and player positions cell centres, so the cells are
+            // compared.
+            Vector2 fromCell = GetCellForPosition(from), toCell = GetCellForPosition(to);
+            return GetCardinalQuadrant(toCell.X - fromCell.X, toCell.Y - fromCell.Y);
         }
 
         private bool IsCellBlocked(Vector2 cell, Dictionary<Vector2, Tile> tileMap,

@@ -63,6 +63,7 @@ public static class Renderer3D
         ExitedPlayers.Clear();
         EnemyManager.ResetSharedInstance();
         MineManager.ClearAll();
+        HudRenderer.ResetAllHealth();
     }
 
     /// <summary>
