@@ -169,9 +169,6 @@ public static partial class AppLauncher
     /// </summary>
     internal static void PlayLocalGame(LaunchOptions options, GameMode mode, string? originalLevelPath, LocalGameChoice screens, PlayerSelectionResult selection)
     {
-        for (int i = 0; i < selection.SelectedPlayers.Count; i++)
-            PlayerAvatarManager.SetPlayerCharacter(i + 1, selection.SelectedPlayers[i].SpriteFolder);
-
         if (mode == GameMode.Campaign && !PurchaseManager.IsCampaignUnlocked()) return;
         bool restart;
         do
@@ -185,6 +182,8 @@ public static partial class AppLauncher
     internal static Form1? BuildLocalGameForm(LaunchOptions options, GameMode mode, string? originalLevelPath, PlayerSelectionResult selection)
     {
         if (!LoadLevelForMode(mode, originalLevelPath)) return null;
+        for (int i = 0; i < selection.SelectedPlayers.Count; i++)
+            PlayerAvatarManager.SetPlayerCharacter(i + 1, selection.SelectedPlayers[i].SpriteFolder);
         int count = selection.PlayerCount;
         var games = CreateGames(count);
         var form = new Form1(botEnabled: options.EnableBot, botSeed: options.BotSeed, autoDemoMode: false,

@@ -43,25 +43,42 @@ public static partial class AppLauncher
         return SetExitCode(Dispatch(options));
     }
 
+    /// <summary>The kinds of start the launch options can ask for.</summary>
+    internal enum StartKind { Solve, MapEditorView, Network, Direct, Menus }
+
     /// <summary>
     /// Picks the start the options ask for; with none, the menus.
     /// </summary>
-    internal static int Dispatch(LaunchOptions options)
+    internal static StartKind ChooseStart(LaunchOptions options)
     {
-        if (options.SolveLevel)
-            return SolveLevel(options);
-        if (options.MapEditorView)
+        if (options.SolveLevel) return StartKind.Solve;
+        if (options.MapEditorView) return StartKind.MapEditorView;
+        if (options.IsHost.HasValue) return StartKind.Network;
+        if (options.IsLocalMode || options.EnableBot || options.Level > 0 || options.MapDirectory != ".")
+            return StartKind.Direct;
+        return StartKind.Menus;
+    }
+
+    private static int Dispatch(LaunchOptions options)
+    {
+        switch (ChooseStart(options))
         {
-            using var editor = new MapEditorForm { PreselectedLevelName = options.MapEditorLevelName };
-            Application.Run(editor);
-            return 0;
+            case StartKind.Solve:
+                return SolveLevel(options);
+            case StartKind.MapEditorView:
+                using (var editor = new MapEditorForm { PreselectedLevelName = options.MapEditorLevelName })
+                    Application.Run(editor);
+                break;
+            case StartKind.Network:
+                RunNetworkAuto(options);
+                break;
+            case StartKind.Direct:
+                RunDirect(options);
+                break;
+            default:
+                RunMenus(options);
+                break;
         }
-        if (options.IsHost.HasValue)
-            RunNetworkAuto(options);
-        else if (options.IsLocalMode || options.EnableBot || options.Level > 0 || options.MapDirectory != ".")
-            RunDirect(options);
-        else
-            RunMenus(options);
         return 0;
     }
 
