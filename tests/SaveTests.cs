@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Windows.Forms;
 using Common;
 using Common.Items;
 using Common.SaveSystem;
@@ -101,6 +102,29 @@ public class SaveTests : IDisposable
         Assert.False((bool)loaded.Floors[0].Doors[door].data["Closing"]);
         Assert.Equal(boxItemsAtSave, Game.ItemBoxes.GetItems(0, 1, 3).Count);
         Assert.Equal(enemiesAtSave, JsonSerializer.Serialize(loaded.EnemyManager.GetSaveData()));
+    }
+
+    [Fact]
+    public void GoingBackToTheWorldMapStartsTheNextLevelFromTheAutosave()
+    {
+        WriteLevel();
+        var game = NewGame();
+        Common.Rendering.Renderer3D.GameInstances[1] = game;
+        using var form = new Form1(isLocalMode: true, sharedGames: new() { [1] = game });
+        Game? next = null;
+        form.OnWorldMapLevelSelected = _ => form.SwitchToGame(new() { [1] = next = NewGame() });
+        game.Inventory.AddItem(Item("healing_human"));
+        game.Stats.CurrentHealth = 7;
+        SaveGameManager.Autosave(new() { [1] = game }, _dir, new(), false);
+
+        // Pause, then "Go back to world map", and a level picked there.
+        var keyDown = typeof(Form1).GetMethod("Form1_KeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
+        foreach (var key in new[] { Keys.F12, Keys.Down, Keys.Down, Keys.Return })
+            keyDown.Invoke(form, new object[] { form, new KeyEventArgs(key) });
+        form.OnWorldMapLevelSelected(1);
+
+        Assert.Equal(7, next!.Stats.CurrentHealth);
+        Assert.Equal(new[] { "healing_human" }, next.Inventory.AllItems.Select(i => i.Id));
     }
 
     [Fact]

@@ -210,6 +210,8 @@ namespace Common
             // A remote pause always resets the menu cursor to the first entry, so every player's
             // menu starts from the same place.
             _pauseSelectedIndex = 0;
+            if (OnWorldMapLevelSelected == null)
+                _pauseMenuItems = _pauseMenuItems.Where(i => i != GoBackToWorldMapItem).ToArray();
         }
 
         private void OnRemoteUnpause()

@@ -318,6 +318,9 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
         if (_isPaused)
         {
             _pauseSelectedIndex = 0;
+            // Only a campaign has a world map to go back to.
+            if (OnWorldMapLevelSelected == null)
+                _pauseMenuItems = _pauseMenuItems.Where(i => i != GoBackToWorldMapItem).ToArray();
             _networkSession?.SendPause();
             return;
         }

@@ -841,6 +841,7 @@ namespace Common
                 case 41: return Keys.Escape; // SDL_SCANCODE_ESCAPE
                 case 40: return Keys.Return; // SDL_SCANCODE_RETURN
                 case 43: return Keys.Tab;     // SDL_SCANCODE_TAB
+                case 76: return Keys.Delete; // SDL_SCANCODE_DELETE
                 case 82: return Keys.Up;     // SDL_SCANCODE_UP
                 case 81: return Keys.Down;   // SDL_SCANCODE_DOWN
                 case 80: return Keys.Left;   // SDL_SCANCODE_LEFT

@@ -37,6 +37,8 @@ public partial class Form1
         _persistedPlayerStates.Clear();
         SwitchToGame(games);
         SaveGameManager.Restore(games, save);
+        // The next level chosen on the world map starts with the loaded players' health and items.
+        SavePlayerStates();
         Console.WriteLine($"[SAVE] Loaded '{save.SaveName}' ({save.Players.Count} players, level {save.CurrentLevel})");
     }
 }
