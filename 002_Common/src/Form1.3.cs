@@ -635,10 +635,6 @@ namespace Common
         // Map a key to the actual key the engine expects for the local player
         private Keys MapKeyForLocalPlayer(Keys key)
         {
-            // Outside local mode the key passes through unchanged. In local mode localGame must be
-            // set.
-            if (!isLocalMode) return key;
-
             // Player 1 uses standard controls
             if (localGame.PlayerNumber == 1) return key;
 

@@ -102,10 +102,11 @@ namespace Common
                     }
                     else
                     {
-                        // In single-player and network mode keys are stored unmapped, because
-                        // there is only one game to feed.
-                        if (isDown) { if (!localGame.Pressedkeys.Contains(key)) localGame.Pressedkeys.Add(key); }
-                        else localGame.Pressedkeys.Remove(key);
+                        // In single-player and network mode there is only one game to feed, so
+                        // WASD+Space drive it in its player's key set.
+                        var localKey = MapKeyForLocalPlayer(key);
+                        if (isDown) { if (!localGame.Pressedkeys.Contains(localKey)) localGame.Pressedkeys.Add(localKey); }
+                        else localGame.Pressedkeys.Remove(localKey);
                     }
 
                     if (isDown)
