@@ -1,41 +1,17 @@
-using System.Runtime.InteropServices;
-
 namespace Common.Platform;
 
 /// <summary>
 /// What the program needs to know about the machine it runs on: a desktop here, so there is no
-/// touch screen and the app is never sent to the background; only a TERM signal ends the game
-/// loop from outside.
+/// touch screen, the app is never sent to the background, and the system ends the process itself
+/// when asked to.
 /// </summary>
 public static class PlatformInfo
 {
-    private static volatile bool _terminationRequested;
-
-    // The registration must stay referenced, or the handler is dropped with it.
-    private static readonly PosixSignalRegistration? _termRegistration = CreateTermRegistration();
-
-    private static PosixSignalRegistration? CreateTermRegistration()
-    {
-        try
-        {
-            return PosixSignalRegistration.Create(PosixSignal.SIGTERM, ctx =>
-            {
-                // The game loop closes its window itself once it sees the flag.
-                ctx.Cancel = true;
-                _terminationRequested = true;
-            });
-        }
-        catch (PlatformNotSupportedException)
-        {
-            return null;
-        }
-    }
-
     public static bool IsTouchDevice => OperatingSystem.IsIOS() || OperatingSystem.IsAndroid();
 
     public static bool IsBackgrounded => false;
 
-    public static bool IsTerminationRequested => _terminationRequested;
+    public static bool IsTerminationRequested => false;
 
     /// <summary>
     /// The per-user folder for settings, logs and client data, created on first use.
