@@ -494,14 +494,14 @@ public class ItemBoxEditorDialog : Form
     {
         return src switch
         {
-            Common.Items.WeaponItem w => new Common.Items.WeaponItem { Name = w.Name, Weight = w.Weight, Sprite = w.Sprite, Damage = w.Damage, Distance = w.Distance, DistanceReduction = w.DistanceReduction, AmmoType = w.AmmoType, MagazineSize = w.MagazineSize },
-            Common.Items.AmmoItem a => new Common.Items.AmmoItem { Name = a.Name, Weight = a.Weight, Sprite = a.Sprite, AmmoType = a.AmmoType, Amount = a.Amount, SecondaryAmmoType = a.SecondaryAmmoType },
-            Common.Items.GadgetItem g => new Common.Items.GadgetItem { Name = g.Name, Weight = g.Weight, Sprite = g.Sprite, Effect = g.Effect, Duration = g.Duration },
-            Common.Items.HealingItem h => new Common.Items.HealingItem { Name = h.Name, Weight = h.Weight, Sprite = h.Sprite, HealAmount = h.HealAmount, HealingSubType = h.HealingSubType },
+            Common.Items.WeaponItem w => new Common.Items.WeaponItem { Id = w.Id, Name = w.Name, Weight = w.Weight, Sprite = w.Sprite, Damage = w.Damage, Distance = w.Distance, DistanceReduction = w.DistanceReduction, AmmoType = w.AmmoType, MagazineSize = w.MagazineSize },
+            Common.Items.AmmoItem a => new Common.Items.AmmoItem { Id = a.Id, Name = a.Name, Weight = a.Weight, Sprite = a.Sprite, AmmoType = a.AmmoType, Amount = a.Amount, SecondaryAmmoType = a.SecondaryAmmoType },
+            Common.Items.GadgetItem g => new Common.Items.GadgetItem { Id = g.Id, Name = g.Name, Weight = g.Weight, Sprite = g.Sprite, Effect = g.Effect, Duration = g.Duration },
+            Common.Items.HealingItem h => new Common.Items.HealingItem { Id = h.Id, Name = h.Name, Weight = h.Weight, Sprite = h.Sprite, HealAmount = h.HealAmount, HealingSubType = h.HealingSubType },
             Common.Items.AccessCardItem ac => new Common.Items.AccessCardItem { Id = ac.Id, Name = ac.Name, Weight = ac.Weight, Sprite = ac.Sprite, AccessLevel = ac.AccessLevel },
             Common.Items.ArtifactItem art => new Common.Items.ArtifactItem { Id = art.Id, Name = art.Name, Weight = art.Weight, Sprite = art.Sprite, Description = art.Description },
             Common.Items.EquipmentItem eq => new Common.Items.EquipmentItem { Id = eq.Id, Name = eq.Name, Weight = eq.Weight, Sprite = eq.Sprite, Slot = eq.Slot, Description = eq.Description },
-            _ => new Common.Items.ItemDefinition { Name = src.Name, Type = src.Type, Weight = src.Weight, Sprite = src.Sprite }
+            _ => new Common.Items.ItemDefinition { Id = src.Id, Name = src.Name, Type = src.Type, Weight = src.Weight, Sprite = src.Sprite }
         };
     }
 }

@@ -56,8 +56,7 @@ public class MapEditorForm : Form
 			if (presetPath != null)
 			{
 				model.LoadFromDirectory(presetPath);
-				using var viewer = new MapViewerForm(model);
-				viewer.ShowDialog(this);
+				RunViewerAndEditor(model);
 				Close();
 				return;
 			}
@@ -83,34 +82,38 @@ public class MapEditorForm : Form
 			}
 
 			model.LoadFromDirectory(picker.SelectedPath);
+			RunViewerAndEditor(model);
+		}
+	}
 
-			bool showView = true;
-			// Viewer and editor hand off to each other through SwitchToEdit and SwitchToView;
-			// closing either without switching goes back to the picker.
-			while (true)
+	private void RunViewerAndEditor(MapEditorModel model)
+	{
+		bool showView = true;
+		// Viewer and editor hand off to each other through SwitchToEdit and SwitchToView;
+		// closing either without switching goes back to the picker.
+		while (true)
+		{
+			if (showView)
 			{
-				if (showView)
+				using var viewer = new MapViewerForm(model);
+				viewer.ShowDialog(this);
+				if (viewer.SwitchToEdit)
 				{
-					using var viewer = new MapViewerForm(model);
-					viewer.ShowDialog(this);
-					if (viewer.SwitchToEdit)
-					{
-						showView = false;
-						continue;
-					}
-					break;
+					showView = false;
+					continue;
 				}
-				else
+				break;
+			}
+			else
+			{
+				using var editor = new MapEditForm(model);
+				editor.ShowDialog(this);
+				if (editor.SwitchToView)
 				{
-					using var editor = new MapEditForm(model);
-					editor.ShowDialog(this);
-					if (editor.SwitchToView)
-					{
-						showView = true;
-						continue;
-					}
-					break;
+					showView = true;
+					continue;
 				}
+				break;
 			}
 		}
 	}

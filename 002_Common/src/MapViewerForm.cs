@@ -145,6 +145,7 @@ public class MapViewerForm : Form
         Shown += (_, _) =>
         {
             PerformLayout2();
+            BuildFilterButtons();
             AutoFitCells();
             _canvasPanel.Invalidate();
         };

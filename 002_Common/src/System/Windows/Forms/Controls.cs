@@ -735,7 +735,9 @@ namespace System.Windows.Forms
         public BorderStyle BorderStyle { get; set; }
         public bool AutoScroll { get; set; }
 
-        internal override Point ScrollOffset => new Point(0, -_scrollY);
+        // Clamped here too, so a panel whose children were replaced by shorter ones is not left
+        // scrolled past its content.
+        internal override Point ScrollOffset => new Point(0, -Math.Min(_scrollY, Math.Max(0, ContentHeight - Height)));
 
         private int ContentHeight
         {
