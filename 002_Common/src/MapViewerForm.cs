@@ -2087,14 +2087,9 @@ public class MapViewerForm : Form
     private void OnSaveFixedMap()
     {
         if (_model.LoadedDirectory == null) return;
-        for (int f = 0; f < _model.Floors.Count; f++)
-        {
-            // Floor 0 is saved as levelmap.png and floor N as levelmap_floorN.png. These are the
-            // same names the level loader reads from this folder.
-            string path = f == 0 ? Path.Combine(_model.LoadedDirectory, "levelmap.png")
-                : Path.Combine(_model.LoadedDirectory, "levelmap_floor" + f + ".png");
-            _model.SaveToFile(path);
-        }
+        // SaveToFile writes every floor and sky layer, floor N as levelmap_floorN.bmp: the same
+        // names the level loader reads from this folder.
+        _model.SaveToFile(Path.Combine(_model.LoadedDirectory, "levelmap.bmp"));
 
         string itemBoxPath = Path.Combine(_model.LoadedDirectory, "levelmap_itemboxes.json");
         _model.SaveItemBoxes(itemBoxPath);
