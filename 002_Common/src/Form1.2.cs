@@ -276,6 +276,8 @@ namespace Common
                     localModeGames[i] = game;
                     Renderer3D.GameInstances[i] = game;
                 }
+                // The player count above came from the (empty) assignments; this mode has four.
+                _pauseMenuItems = _pauseMenuItemsMulti;
 
                 if (botEnabled)
                 {

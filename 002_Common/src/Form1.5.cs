@@ -23,6 +23,9 @@ namespace Common
             // through this loop.
             _sdlModeActive = true;
             Visible = true;
+            // Without a world map (short and network games) the pause menu cannot go back to one.
+            if (OnWorldMapLevelSelected == null)
+                _pauseMenuItems = Array.FindAll(_pauseMenuItems, item => item != GoBackToWorldMapItem);
             // Any shared SDL window is torn down first so this loop owns the only one it draws
             // into.
             DestroySharedSdlWindow();
@@ -34,6 +37,9 @@ namespace Common
             // always render at the correct small size (e.g. 320×200).
             int width  = WindowSizeOverride.IsSet ? WindowSizeOverride.Width  : Common.Rendering.RenderingConfig.DefaultWindowWidth;
             int height = WindowSizeOverride.IsSet ? WindowSizeOverride.Height : Common.Rendering.RenderingConfig.DefaultWindowHeight;
+            // Otherwise a windowed game takes the place of the menu window, which fills the working area.
+            if (!WindowSizeOverride.IsSet && !useExclusive)
+                (width, height) = (Screen.PrimaryScreen.WorkingArea.Width, Screen.PrimaryScreen.WorkingArea.Height);
             // The loop below presents into this window. The finally block disposes it on every
             // exit path, including the early returns on termination.
             var window = new Common.Platform.GameWindow("HG", width, height, useExclusive);
@@ -80,13 +86,14 @@ namespace Common
                     // Update Pressedkeys for held-key state
                     if (isLocalMode)
                     {
-                        // During viewport setup a key release only clears the setup's held set and
-                        // stops there. It never reaches a player's Pressedkeys or the release
-                        // handling further down.
-                        if (!isDown && _isViewportSetupActive)
+                        // During viewport setup a key press only moves an icon and never reaches a
+                        // player's Pressedkeys. A release clears the setup's held set and still
+                        // goes on, so a key held since before the setup (the Return that chose it)
+                        // is released.
+                        if (_isViewportSetupActive)
                         {
+                            if (isDown) { HandleViewportSetupInput(key); return; }
                             _vpSetupHeldKeys.Remove(key);
-                            return;
                         }
                         // A result of 0 means the key belongs to no player. Such keys still reach
                         // the modal and function-key handling below.
@@ -173,6 +180,9 @@ namespace Common
                                 // Escape is the universal fullscreen exit — always toggle.
                                 window.ToggleFullscreen();
                                 break;
+                            case Keys.Return when window.IsKeyDown(226) || window.IsKeyDown(230): // Alt+Enter (left or right Alt)
+                                window.ToggleFullscreen();
+                                break;
                             case Keys.F1:
                                 // Toggle multiview
                                 multiviewEnabled = !multiviewEnabled;
@@ -191,6 +201,7 @@ namespace Common
                                 break;
                             case Keys.F6:
                                 CycleWindowSizeMode();
+                                window.SetSize(ClientSize.Width, ClientSize.Height);
                                 break;
                             case Keys.F7:
                                 touchOverlayDebug = !touchOverlayDebug;

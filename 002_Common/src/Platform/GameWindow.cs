@@ -482,6 +482,12 @@ namespace Common.Platform
             SDL2.SDL_SetWindowFullscreen(_window, flags);
         }
 
+        /// <summary>Resizes the windowed window; frames are still stretched to whatever size it has.</summary>
+        public void SetSize(int width, int height)
+        {
+            SDL2.SDL_SetWindowSize(_window, width, height);
+        }
+
         /// <summary>Present a BGRA32 int[] frame buffer (used by software rasteriser menu renderer).</summary>
         public unsafe void PresentPixels(int[] pixels, int width, int height)
         {

@@ -93,6 +93,9 @@ namespace Common.Platform
         [DllImport(LibName, CallingConvention = CallingConvention.Cdecl)]
         public static extern void SDL_GetWindowSize(IntPtr window, out int w, out int h);
 
+        [DllImport(LibName, CallingConvention = CallingConvention.Cdecl)]
+        public static extern void SDL_SetWindowSize(IntPtr window, int w, int h);
+
         [DllImport(LibName, CallingConvention = CallingConvention.Cdecl, EntryPoint = "SDL_PollEvent")]
         [return: MarshalAs(UnmanagedType.I1)]
         private static extern bool SDL_PollEvent_Native(out SDL_Event e);
