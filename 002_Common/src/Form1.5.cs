@@ -23,9 +23,6 @@ namespace Common
             // through this loop.
             _sdlModeActive = true;
             Visible = true;
-            // Without a world map (short and network games) the pause menu cannot go back to one.
-            if (OnWorldMapLevelSelected == null)
-                _pauseMenuItems = Array.FindAll(_pauseMenuItems, item => item != GoBackToWorldMapItem);
             // Any shared SDL window is torn down first so this loop owns the only one it draws
             // into.
             DestroySharedSdlWindow();
@@ -37,9 +34,6 @@ namespace Common
             // always render at the correct small size (e.g. 320×200).
             int width  = WindowSizeOverride.IsSet ? WindowSizeOverride.Width  : Common.Rendering.RenderingConfig.DefaultWindowWidth;
             int height = WindowSizeOverride.IsSet ? WindowSizeOverride.Height : Common.Rendering.RenderingConfig.DefaultWindowHeight;
-            // Otherwise a windowed game takes the place of the menu window, which fills the working area.
-            if (!WindowSizeOverride.IsSet && !useExclusive)
-                (width, height) = (Screen.PrimaryScreen.WorkingArea.Width, Screen.PrimaryScreen.WorkingArea.Height);
             // The loop below presents into this window. The finally block disposes it on every
             // exit path, including the early returns on termination.
             var window = new Common.Platform.GameWindow("HG", width, height, useExclusive);
