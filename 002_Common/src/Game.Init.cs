@@ -59,6 +59,11 @@ namespace Common
                 LoadFloorFromFile(floorPath, i);
             }
             _currentLoadingFloor = -1;
+            ApplyPushbuttonConfig(CampaignLevelResolver.ResolveLevelFilePath("levelmap_pushbuttons.json"));
+            // Every game reads the ambush groups so its own pickups can fire them; only the first
+            // game's load spawns their dormant enemies into the shared manager.
+            Ambushes.Load(CampaignLevelResolver.ResolveLevelFilePath("levelmap_ambushes.json"), EnemyManager);
+            ArtifactGate.Load(CampaignLevelResolver.ResolveLevelFilePath("levelmap_artifactgate.json"));
             // The first game spawned the level's enemies into the shared manager; later games
             // must not add a second set.
             EnemyManager.MarkEnemiesSpawned();
@@ -389,6 +394,27 @@ namespace Common
             catch (Exception ex)
             {
                 Console.WriteLine("[TELEPORT] Failed to load config: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Gives the level's pushbuttons the actions the editor saved for them, read with the
+        /// editor's own model.
+        /// </summary>
+        private void ApplyPushbuttonConfig(string path)
+        {
+            var model = new MapEditorModel();
+            model.LoadPushbuttons(path);
+            foreach (var pb in Pushbuttons.Values.SelectMany(list => list))
+            {
+                if (!model.Pushbuttons.TryGetValue((pb.Floor, pb.X, pb.Y), out var d)) continue;
+                pb.ActionType = d.ActionType;
+                (pb.TargetDoorFloor, pb.TargetDoorX, pb.TargetDoorY) = (d.TargetDoorFloor, d.TargetDoorX, d.TargetDoorY);
+                (pb.TargetLiftFloor, pb.TargetLiftX, pb.TargetLiftY) = (d.TargetLiftFloor, d.TargetLiftX, d.TargetLiftY);
+                (pb.TargetBlockFloor, pb.TargetBlockX, pb.TargetBlockY) = (d.TargetBlockFloor, d.TargetBlockX, d.TargetBlockY);
+                (pb.TargetUnlockDoorFloor, pb.TargetUnlockDoorX, pb.TargetUnlockDoorY) = (d.TargetUnlockDoorFloor, d.TargetUnlockDoorX, d.TargetUnlockDoorY);
+                (pb.TargetForceFieldFloor, pb.TargetForceFieldX, pb.TargetForceFieldY) = (d.TargetForceFieldFloor, d.TargetForceFieldX, d.TargetForceFieldY);
+                Console.WriteLine($"[PUSHBUTTON] Configured ({pb.X},{pb.Y}) floor {pb.Floor}: action={pb.ActionType}");
             }
         }
 

@@ -813,7 +813,7 @@ namespace Common
             MapItemBoxes.Load(path, ItemBoxes);
         }
 
-        private void LoadPushbuttons(string path)
+        internal void LoadPushbuttons(string path)
         {
             Pushbuttons.Clear();
             if (!File.Exists(path)) return;
