@@ -116,6 +116,7 @@ public class SaveTests : IDisposable
         game.Inventory.AddItem(Item("healing_human"));
         game.Stats.CurrentHealth = 7;
         SaveGameManager.Autosave(new() { [1] = game }, _dir, new(), false);
+        var itemsAtSave = game.Inventory.AllItems.Select(i => i.Id).ToList();
 
         // Pause, then "Go back to world map", and a level picked there.
         var keyDown = typeof(Form1).GetMethod("Form1_KeyDown", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!;
@@ -124,7 +125,7 @@ public class SaveTests : IDisposable
         form.OnWorldMapLevelSelected(1);
 
         Assert.Equal(7, next!.Stats.CurrentHealth);
-        Assert.Equal(new[] { "healing_human" }, next.Inventory.AllItems.Select(i => i.Id));
+        Assert.Equal(itemsAtSave, next.Inventory.AllItems.Select(i => i.Id));
     }
 
     [Fact]
