@@ -24,16 +24,20 @@ public static partial class AppLauncher
     /// </summary>
     internal static void RunNetworkMenus(LaunchOptions options)
     {
-        var client = LoginWithSavedSession(options);
-        if (client == null)
-        {
-            using var login = new NetworkLoginForm();
-            Application.Run(login);
-            if (login.DialogResult != DialogResult.OK || login.Client == null) return;
-            client = login.Client;
-        }
+        var client = LogIn(options);
+        if (client == null) return;
         using (client)
             RunNetworkMainMenu(options, client);
+    }
+
+    /// <summary>The saved or given login, else the login form; null when Back is chosen.</summary>
+    private static NetworkClient? LogIn(LaunchOptions options)
+    {
+        var client = LoginWithSavedSession(options);
+        if (client != null) return client;
+        using var login = new NetworkLoginForm();
+        Application.Run(login);
+        return login.DialogResult == DialogResult.OK ? login.Client : null;
     }
 
     /// <summary>
@@ -128,14 +132,8 @@ public static partial class AppLauncher
     /// </summary>
     internal static void RunNetworkAuto(LaunchOptions options)
     {
-        var client = LoginWithSavedSession(options);
-        if (client == null)
-        {
-            using var login = new NetworkLoginForm();
-            Application.Run(login);
-            if (login.DialogResult != DialogResult.OK || login.Client == null) return;
-            client = login.Client;
-        }
+        var client = LogIn(options);
+        if (client == null) return;
         using (client)
         {
             if (options.IsHost == true && (options.AutoNewGame || options.AutoInvite != null))
