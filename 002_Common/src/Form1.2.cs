@@ -614,11 +614,12 @@ namespace Common
 
             // path[0] is always the start cell, so path[1] is the next cell to step into.
             Point nextCell = path[1];
-            // A closing door on the next cell is handled by pressing Space for this tick instead
-            // of moving. The move is tried again on a later call.
+            // A closing door on the next cell is handled by tapping Space instead of moving: doors
+            // toggle when Space is released, so a Space the bot holds is let go on the next call.
+            // The move is tried again on a later call.
             if (IsClosedDoorCell(nextCell))
             {
-                SetBotAction(Keys.Space);
+                SetBotAction(botControlledKeys.Contains(Keys.Space) ? Array.Empty<Keys>() : new[] { Keys.Space });
                 return;
             }
 
