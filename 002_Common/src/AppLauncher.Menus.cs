@@ -106,7 +106,6 @@ public static partial class AppLauncher
     {
         var mode = GameMode.None;
         string? originalLevelPath = null;
-        var screens = LocalGameChoice.SingleScreen;
         int playerCount = 0;
         int step = 0;
         while (step >= 0)
@@ -134,7 +133,6 @@ public static partial class AppLauncher
                     {
                         Application.Run(form);
                         step = form.DialogResult == DialogResult.OK ? 2 : 0;
-                        screens = form.Choice;
                     }
                     break;
                 case 2:
@@ -157,7 +155,7 @@ public static partial class AppLauncher
                         step = 2;
                         break;
                     }
-                    PlayLocalGame(options, mode, originalLevelPath, screens, selection);
+                    PlayLocalGame(options, mode, originalLevelPath, selection);
                     return;
             }
         }
@@ -167,7 +165,7 @@ public static partial class AppLauncher
     /// Builds and runs the Form1 of a local game, and plays again while the form asks for a
     /// restart.
     /// </summary>
-    internal static void PlayLocalGame(LaunchOptions options, GameMode mode, string? originalLevelPath, LocalGameChoice screens, PlayerSelectionResult selection)
+    internal static void PlayLocalGame(LaunchOptions options, GameMode mode, string? originalLevelPath, PlayerSelectionResult selection)
     {
         if (mode == GameMode.Campaign && !PurchaseManager.IsCampaignUnlocked()) return;
         bool restart;
@@ -175,7 +173,7 @@ public static partial class AppLauncher
         {
             var form = BuildLocalGameForm(options, mode, originalLevelPath, selection);
             if (form == null) return;
-            restart = RunGameForm(form, mode == GameMode.Campaign);
+            restart = RunGameForm(form);
         } while (restart);
     }
 
@@ -232,13 +230,7 @@ public static partial class AppLauncher
     /// </summary>
     private static void StartCampaign(Form1 form, int playerCount, LaunchOptions options)
     {
-        form.OnWorldMapLevelSelected = level =>
-        {
-            CampaignProgress.CurrentLevel = level;
-            if (!CampaignLevelResolver.LoadLevelMaps(level)) return;
-            form.SwitchToGame(CreateGames(playerCount));
-        };
-        form.OnWorldMapCancelled = form.Close;
+        SetCampaignHandlers(form, playerCount);
         if (options.Level > 0)
         {
             form.AutoSelectLevel = options.Level;
@@ -248,9 +240,29 @@ public static partial class AppLauncher
     }
 
     /// <summary>
+    /// A level chosen on the world map is loaded and replaces the running games; leaving the map
+    /// closes the window.
+    /// </summary>
+    private static void SetCampaignHandlers(Form1 form, int playerCount)
+    {
+        form.OnWorldMapLevelSelected = level =>
+        {
+            CampaignProgress.CurrentLevel = level;
+            if (!CampaignLevelResolver.LoadLevelMaps(level)) return;
+            form.SwitchToGame(CreateGames(playerCount));
+        };
+        form.OnWorldMapCancelled = form.Close;
+    }
+
+    /// <summary>One keyboard group per viewport, in order: player 1 WASD, player 2 the arrows, ...</summary>
+    internal static List<InputAssignment> KeyboardAssignments(int count) =>
+        Enumerable.Range(0, count)
+            .Select(i => new InputAssignment { ViewportIndex = i, DeviceType = InputDeviceType.Keyboard, DeviceIndex = i }).ToList();
+
+    /// <summary>
     /// Runs the game window until it closes; true when it asked to play again.
     /// </summary>
-    private static bool RunGameForm(Form1 form, bool campaign)
+    private static bool RunGameForm(Form1 form)
     {
         using (form)
             Application.Run(form);
@@ -291,22 +303,12 @@ public static partial class AppLauncher
         if (!loaded) return;
         int count = Math.Max(1, save.Players.Count);
         var games = CreateGames(count);
-        var assignments = Enumerable.Range(0, count)
-            .Select(i => new InputAssignment { ViewportIndex = i, DeviceType = InputDeviceType.Keyboard, DeviceIndex = i }).ToList();
         var form = new Form1(botEnabled: options.EnableBot, botSeed: options.BotSeed, enableMultiview: count > 1,
-            isLocalMode: true, sharedGames: games, inputAssignments: assignments);
+            isLocalMode: true, sharedGames: games, inputAssignments: KeyboardAssignments(count));
         if (campaign)
-        {
-            form.OnWorldMapLevelSelected = level =>
-            {
-                CampaignProgress.CurrentLevel = level;
-                if (!CampaignLevelResolver.LoadLevelMaps(level)) return;
-                form.SwitchToGame(CreateGames(count));
-            };
-            form.OnWorldMapCancelled = form.Close;
-        }
+            SetCampaignHandlers(form, count);
         form.ApplyLoadedSave(save);
-        RunGameForm(form, campaign);
+        RunGameForm(form);
     }
 
     /// <summary>
@@ -324,10 +326,9 @@ public static partial class AppLauncher
                 return;
             }
             CampaignProgress.CurrentLevel = options.Level;
-            var selection = new PlayerSelectionResult { PlayerCount = 1 };
-            selection.InputAssignments.Add(new InputAssignment { ViewportIndex = 0, DeviceType = InputDeviceType.Keyboard, DeviceIndex = 0 });
+            var selection = new PlayerSelectionResult { PlayerCount = 1, InputAssignments = KeyboardAssignments(1) };
             var form = BuildLocalGameForm(options, GameMode.Campaign, null, selection);
-            if (form != null) RunGameForm(form, true);
+            if (form != null) RunGameForm(form);
             return;
         }
 
@@ -347,7 +348,7 @@ public static partial class AppLauncher
             var form = new Form1(botEnabled: options.EnableBot, botSeed: options.BotSeed, autoDemoMode: demo,
                 enableMultiview: options.EnableMultiview, isLocalMode: options.IsLocalMode,
                 assignedPlayers: options.AssignedPlayers, screenIndex: options.ScreenIndex);
-            restart = RunGameForm(form, false);
+            restart = RunGameForm(form);
         } while (restart);
 
         // The demo returns to the title screen.

@@ -230,13 +230,12 @@ public static partial class AppLauncher
 
             int count = Math.Max(picks.Count, session.GetLobbyPlayers().Count);
             var games = CreateGames(Math.Max(count, session.LocalPlayerNumber));
-            var assignments = new List<InputAssignment> { new() { ViewportIndex = 0, DeviceType = InputDeviceType.Keyboard, DeviceIndex = 0 } };
             var form = new Form1(botEnabled: options.AutoMove, botSeed: options.BotSeed, isLocalMode: false,
-                assignedPlayers: new[] { session.LocalPlayerNumber }, sharedGames: games, inputAssignments: assignments,
+                assignedPlayers: new[] { session.LocalPlayerNumber }, sharedGames: games, inputAssignments: KeyboardAssignments(1),
                 networkSession: session, accountClient: client, networkSessionId: sessionId);
             if (mode == GameMode.Campaign)
                 StartCampaign(form, games.Count, options);
-            RunGameForm(form, mode == GameMode.Campaign);
+            RunGameForm(form);
         }
     }
 

@@ -100,9 +100,10 @@ public static partial class AppLauncher
         var harness = new BotSimulationHarness(options.ExpectedPlayers, options.BotSeed);
         if (!string.IsNullOrEmpty(options.SolveLevelPath))
         {
+            // Run has already made the path full.
             string dir = File.Exists(options.SolveLevelPath)
-                ? Path.GetDirectoryName(Path.GetFullPath(options.SolveLevelPath))!
-                : Path.GetFullPath(options.SolveLevelPath);
+                ? Path.GetDirectoryName(options.SolveLevelPath)!
+                : options.SolveLevelPath;
             if (!CampaignLevelResolver.LoadOriginalLevelMaps(dir))
             {
                 Console.Error.WriteLine($"[SOLVE] Level folder not found: {options.SolveLevelPath}");

@@ -99,30 +99,11 @@ namespace Common
                 }
             }
 
-            // Players are numbered 1, 2, ... in viewport order, not by device. Keyboard groups are
-            // the device index plus one.
-            var sortedAssignments = _inputAssignments.OrderBy(a => a.ViewportIndex).ToList();
-
-            for (int i = 0; i < sortedAssignments.Count; i++)
-            {
-                var assignment = sortedAssignments[i];
-                int playerNum = i + 1;
-                _viewportToPlayer[assignment.ViewportIndex] = playerNum;
-
-                if (assignment.DeviceType == InputDeviceType.Controller)
-                {
-                    _controllerToPlayer[assignment.DeviceIndex] = playerNum;
-                }
-                else
-                {
-                    var keyboardGroup = assignment.DeviceIndex + 1;
-                    _kbGroupToPlayer[keyboardGroup] = playerNum;
-                }
-            }
+            MapInputAssignmentsToPlayers();
 
             // Passed-in games set the player count when there are any. Otherwise the count is the
             // number of input assignments.
-            int playerCount = sharedGames?.Count ?? sortedAssignments.Count;
+            int playerCount = sharedGames?.Count ?? _inputAssignments.Count;
 
             if (_networkSession != null)
             {
@@ -350,6 +331,37 @@ namespace Common
                 Renderer3D.GameInstances[1] = localGame;
 
                 new Thread(Draw) { IsBackground = true }.Start();
+            }
+        }
+
+        /// <summary>
+        /// Fills the viewport, controller and keyboard-group maps from the input assignments.
+        /// </summary>
+        private void MapInputAssignmentsToPlayers()
+        {
+            _viewportToPlayer.Clear();
+            _controllerToPlayer.Clear();
+            _kbGroupToPlayer.Clear();
+
+            // Players are numbered 1, 2, ... in viewport order, not by device. Keyboard groups are
+            // the device index plus one.
+            var sortedAssignments = _inputAssignments.OrderBy(a => a.ViewportIndex).ToList();
+
+            for (int i = 0; i < sortedAssignments.Count; i++)
+            {
+                var assignment = sortedAssignments[i];
+                int playerNum = i + 1;
+                _viewportToPlayer[assignment.ViewportIndex] = playerNum;
+
+                if (assignment.DeviceType == InputDeviceType.Controller)
+                {
+                    _controllerToPlayer[assignment.DeviceIndex] = playerNum;
+                }
+                else
+                {
+                    var keyboardGroup = assignment.DeviceIndex + 1;
+                    _kbGroupToPlayer[keyboardGroup] = playerNum;
+                }
             }
         }
 

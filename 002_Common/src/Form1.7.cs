@@ -151,7 +151,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
 
     /// <summary>
     /// Turns the icons placed in viewports into the input assignments, then renumbers players in
-    /// viewport order exactly as the constructor does.
+    /// viewport order as the constructor does.
     /// </summary>
     private void ApplyViewportSetupAssignments()
     {
@@ -165,19 +165,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
             }
         }
 
-        _viewportToPlayer.Clear();
-        _controllerToPlayer.Clear();
-        _kbGroupToPlayer.Clear();
-        for (int i = 0; i < _inputAssignments.Count; i++)
-        {
-            var assignment = _inputAssignments[i];
-            int playerNum = i + 1;
-            _viewportToPlayer[assignment.ViewportIndex] = playerNum;
-            if (assignment.DeviceType == InputDeviceType.Controller)
-                _controllerToPlayer[assignment.DeviceIndex] = playerNum;
-            else
-                _kbGroupToPlayer[assignment.DeviceIndex + 1] = playerNum;
-        }
+        MapInputAssignmentsToPlayers();
         gamepadPoller?.UpdateControllerMap(_controllerToPlayer.Count > 0 ? _controllerToPlayer : null);
         VpLog($"APPLY {string.Join(", ", _inputAssignments.Select(a => $"vp{a.ViewportIndex}={a.DeviceType}{a.DeviceIndex}"))}");
     }
