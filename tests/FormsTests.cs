@@ -51,6 +51,24 @@ public class FormsTests
     }
 
     [Fact]
+    public void SdlMiddleAndRightButtonsReachFormsAsMiddleAndRight()
+    {
+        using var form = new Form();
+        var seen = new List<MouseButtons>();
+        form.MouseDown += (_, e) => seen.Add(e.Button);
+
+        foreach (byte sdlButton in new byte[] { 1, 2, 3 })
+        {
+            var e = new Common.Platform.SDL2.SDL_Event();
+            e.button.type = Common.Platform.SDL2.SDL_MOUSEBUTTONDOWN;
+            e.button.button = sdlButton;
+            Application.Dispatch(form, e);
+        }
+
+        Assert.Equal(new[] { MouseButtons.Left, MouseButtons.Middle, MouseButtons.Right }, seen);
+    }
+
+    [Fact]
     public void TimerStartedOnAnotherThreadTicksOnTheLoopThread()
     {
         int? tickThread = null;

@@ -225,7 +225,7 @@ namespace System.Windows.Forms
             }
         }
 
-        private static void Dispatch(Form form, SDL2.SDL_Event e)
+        internal static void Dispatch(Form form, SDL2.SDL_Event e)
         {
             switch (e.type)
             {
@@ -245,16 +245,20 @@ namespace System.Windows.Forms
                     form.RaiseMouseMove(new Point((int)e.motion.x, (int)e.motion.y));
                     break;
                 case SDL2.SDL_MOUSEBUTTONDOWN:
-                    form.RaiseMouseDown(new Point((int)e.button.x, (int)e.button.y), (MouseButtons)e.button.button, e.button.clicks);
+                    form.RaiseMouseDown(new Point((int)e.button.x, (int)e.button.y), ToMouseButtons(e.button.button), e.button.clicks);
                     break;
                 case SDL2.SDL_MOUSEBUTTONUP:
-                    form.RaiseMouseUp(new Point((int)e.button.x, (int)e.button.y), (MouseButtons)e.button.button, e.button.clicks);
+                    form.RaiseMouseUp(new Point((int)e.button.x, (int)e.button.y), ToMouseButtons(e.button.button), e.button.clicks);
                     break;
                 case SDL2.SDL_MOUSEWHEEL:
                     form.RaiseMouseWheel(Control.MousePosition, (int)(e.wheel.y * 120));
                     break;
             }
         }
+
+        // SDL numbers the buttons 1 left, 2 middle, 3 right.
+        private static MouseButtons ToMouseButtons(byte button) =>
+            button == 2 ? MouseButtons.Middle : button == 3 ? MouseButtons.Right : (MouseButtons)button;
 
         private static Keys Modifiers(ushort mod)
         {
