@@ -100,4 +100,23 @@ public class Form1Tests
         Key(form, Keys.D);
         Assert.Contains(Keys.D, games[1].Pressedkeys);
     }
+
+    [Fact]
+    public async Task NetworkHostResumesItsOwnPause()
+    {
+        using var server = NetworkTests.StartServer();
+        using var alice = await NetworkTests.SignIn(server, "alice");
+        string sessionId = (await alice.CreateSessionAsync(new List<string>(), "ShortGame", 4)).SessionId!;
+        using var host = new NetworkSession();
+        await host.StartHostAsync(alice, sessionId);
+        var games = LoadGames(1);
+        using var form = new Form1(assignedPlayers: new[] { 1 }, sharedGames: games,
+            inputAssignments: AppLauncher.KeyboardAssignments(1), networkSession: host, accountClient: alice, networkSessionId: sessionId);
+
+        Key(form, Keys.F12);
+        Key(form, Keys.Return); // "Resume"
+        Key(form, Keys.D);
+
+        Assert.Contains(Keys.D, games[1].Pressedkeys);
+    }
 }

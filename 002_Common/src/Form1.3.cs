@@ -206,7 +206,8 @@ namespace Common
         private void OnRemotePause(int pausingPlayer)
         {
             _isPaused = true;
-            _isRemotePaused = true;
+            // The host's own pause comes back through here; it stays the host's to close.
+            _isRemotePaused = pausingPlayer != _networkSession?.LocalPlayerNumber;
             // A remote pause always resets the menu cursor to the first entry, so every player's
             // menu starts from the same place.
             _pauseSelectedIndex = 0;
