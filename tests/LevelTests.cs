@@ -98,6 +98,27 @@ public class LevelTests
     }
 
     [Fact]
+    public void EveryEnemyBrushSpawnsAnEnemyFromTheShippedData()
+    {
+        var enemyColours = MapEditorModel.BrushDefs.Values.Where(b => b.Category == "Enemies").Select(b => b.Color).ToList();
+        string row = "";
+        foreach (var colour in enemyColours)
+        {
+            char c = (char)('a' + row.Length);
+            Palette[c] = (colour.R, colour.G, colour.B);
+            row += c;
+        }
+        string dir = NewLevelDir();
+        WriteLevelBitmap(Path.Combine(dir, "levelmap.bmp"), "S" + row, "E" + new string('.', row.Length));
+
+        var game = StartLevel(dir);
+
+        var spawned = game.GetEnemiesOnFloor(0).Select(e => e.DefinitionId).ToList();
+        Assert.Equal(enemyColours.Count, spawned.Count);
+        Assert.Equal(4, spawned.Count(id => id == "Sentry"));
+    }
+
+    [Fact]
     public void TheSolverReachesTheDemoExitAndReportsABlockedOne()
     {
         Renderer3D.ClearAllGameState();

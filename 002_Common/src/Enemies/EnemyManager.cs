@@ -133,6 +133,7 @@ namespace Common.Enemies
             if (facingAngle >= 0) enemy.Angle = new Angle(facingAngle);
             enemy.CurrentTexture = "Enemy_" + definitionId;
             _enemies.Add(enemy);
+            Console.WriteLine($"[ENEMY] {definitionId} spawned at ({x},{y}) floor {floor}");
         }
 
         /// <summary>Spawn an ambush enemy — starts dormant until triggered.</summary>
