@@ -180,4 +180,33 @@ public class LevelTests
         Press(game, Keys.W);
         Assert.Equal(new Vector2(5 * 64 + 32, 96), game.PlayerPos);
     }
+
+    [Fact]
+    public void ADebugStartFloorStartsOnItsStairAndLeavesOnlyByWalkingOntoAStair()
+    {
+        string dir = NewLevelDir();
+        WriteLevelBitmap(Path.Combine(dir, "levelmap.bmp"),
+            "#####",
+            "#S.U#",
+            "#####");
+        WriteLevelBitmap(Path.Combine(dir, "levelmap_floor1.bmp"),
+            "#####",
+            "#E.V#",
+            "#####");
+        GameEngineBase.VirtualTickCount = 1000;
+        Game.DebugStartFloor = 1;
+        var game = StartLevel(dir);
+        Game.DebugStartFloor = -1;
+
+        game.Update();
+        Assert.Equal(1, game.CurrentFloor);
+
+        Press(game, Keys.D);
+        Press(game, Keys.D);
+        Press(game, Keys.W);
+        Press(game, Keys.A);
+        Press(game, Keys.A);
+        Press(game, Keys.W);
+        Assert.Equal(0, game.CurrentFloor);
+    }
 }

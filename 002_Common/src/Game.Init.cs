@@ -113,7 +113,11 @@ namespace Common
             LoadTeleportalConfig(CampaignLevelResolver.ResolveLevelFilePath("levelmap_teleportals.json"));
 
             if (DebugStartFloor >= 0 && DebugStartFloor != CurrentFloor && Floors.ContainsKey(DebugStartFloor))
+            {
                 SwitchToFloor(DebugStartFloor);
+                // The stair the start puts the player on counts as just used.
+                _stairLatchedEntity = FindNearbyStair();
+            }
 
             UpdateCurrentSkyTexture();
             GameState.UpdatePlayer(PlayerNumber, PlayerPos, PlayerAngle, skyTexture: CurrentSkyTexture, currentFloor: CurrentFloor);
