@@ -142,6 +142,22 @@ public class LevelTests
         Assert.False(blocked.RunSimulation());
     }
 
+    [Fact]
+    public void BotsThatReachADoorTogetherGetThroughIt()
+    {
+        string dir = NewLevelDir();
+        WriteLevelBitmap(Path.Combine(dir, "levelmap.bmp"),
+            "#####",
+            "#SDE#",
+            "#####");
+        Renderer3D.ClearAllGameState();
+        CampaignLevelResolver.LoadOriginalLevelMaps(dir);
+        var bots = new BotSimulationHarness(2, 42);
+        bots.Initialize();
+
+        Assert.True(bots.RunSimulation(), string.Join("\n", bots.Log));
+    }
+
     // Holds one key through a whole step or turn, then lets go.
     private static void Press(Game game, Keys key)
     {

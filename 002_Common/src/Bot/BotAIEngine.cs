@@ -1011,8 +1011,11 @@ public class BotAIEngine
             return;
         }
 
-        // Tap Space periodically to interact with the door
-        if ((now - bp.DoorInteractNextMs) % 400 < 200)
+        // Tap Space periodically to interact with the door. Every release toggles it, so only one
+        // live bot taps: the first to reach it, the lower player number on a tie.
+        if ((now - bp.DoorInteractNextMs) % 400 < 200 && !_botPlayers.Values.Any(other =>
+            other.Phase == BotPhase.OpeningDoor && other.DoorTarget == bp.DoorTarget && !other.Game.IsDead
+            && (other.DoorInteractNextMs, other.PlayerNumber).CompareTo((bp.DoorInteractNextMs, bp.PlayerNumber)) < 0))
         {
             SetBotAction(bp, Keys.Space);
         }
