@@ -137,7 +137,7 @@ public class BotAIEngine
             }
             finally
             {
-                if (usingLocalData)
+                if (usingLocalData && bp.LocalTraversable != null)
                 {
                     _traversableBotCells = oldTraversable;
                     _botNavigationBounds = oldBounds;
@@ -1297,6 +1297,7 @@ public class BotAIEngine
                     bp.Phase = BotPhase.Moving;
                     bp.FloorWhenStartedStairNav = -1;
                     bp.StairNavStartMs = 0;
+                    bp.TargetFloor = bp.Game.CurrentFloor;
                     _env.Log($"[BOT P{bp.PlayerNumber}] Stair at ({currentCell.X},{currentCell.Y}) didn't trigger after trying all directions, marking failed");
                     SetBotAction(bp);
                     return;
@@ -1447,7 +1448,7 @@ public class BotAIEngine
             if (IsElevatorCell(bp.Game, currentCell))
             {
                 var nearbyCells = GetNearbyTraversableCells(currentCell, 1);
-                var nextCells = nearbyCells.Where(c => c != currentCell && !IsElevatorCell(bp.Game, c)).ToList();
+                var nextCells = nearbyCells.Where(c => GetManhattanDistance(c, currentCell) == 1 && !IsElevatorCell(bp.Game, c)).ToList();
                 if (nextCells.Count > 0)
                 {
                     int quad = GetQuadrantForStep(currentCell, nextCells[0]);
@@ -2321,7 +2322,7 @@ public class BotAIEngine
         // Score each neighbor by distance from enemy (and closeness to final target)
         var neighbors = GetNearbyTraversableCells(currentCell, 1);
         var scored = neighbors
-            .Where(c => c != currentCell)
+            .Where(c => GetManhattanDistance(c, currentCell) == 1)
             .OrderByDescending(c =>
             {
                 int distFromEnemy = GetManhattanDistance(c, enemyCell);
@@ -2330,7 +2331,7 @@ public class BotAIEngine
             })
             .ToList();
 
-        return scored.FirstOrDefault();
+        return scored.Count > 0 ? scored[0] : (Point?)null;
     }
 
     /// <summary>
