@@ -140,6 +140,13 @@ public class LevelTests
         Assert.False(report.ExitReachableIgnoringLocks);
         Assert.Contains("Exit Reachable (ignoring locks): False", report.ToString());
         Assert.False(blocked.RunSimulation());
+
+        var fallen = new BotSimulationHarness(2, 42);
+        fallen.Initialize();
+        fallen.GetReferenceGame().Stats.CurrentHealth = 0;
+        Renderer3D.GameInstances[2].Stats.CurrentHealth = 0;
+        Assert.False(fallen.RunSimulation());
+        Assert.Contains("[FAIL] All players died at tick 0", fallen.Log);
     }
 
     [Fact]

@@ -28,10 +28,10 @@ public class BotSimulationHarness : IBotEnvironment
     public List<string> Log { get; } = new();
     public int TickCount { get; private set; }
     /// <summary>
-    /// Dead players count as finished, so success only needs every survivor at the exit; if all
-    /// die, AllPlayersDead is checked after this and never reached when this is already true.
+    /// Dead players count as finished, so success only needs every survivor at the exit; at least
+    /// one player must have reached it, so a run where all die is not a success.
     /// </summary>
-    public bool AllPlayersReachedExit => _games.Values.All(g => g.HasReachedExit || g.IsDead);
+    public bool AllPlayersReachedExit => _games.Values.All(g => g.HasReachedExit || g.IsDead) && AnyPlayerReachedExit;
     public bool AllPlayersDead => _games.Values.All(g => g.IsDead);
     public bool AnyPlayerReachedExit => _games.Values.Any(g => g.HasReachedExit);
 
