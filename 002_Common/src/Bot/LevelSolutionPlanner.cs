@@ -475,7 +475,8 @@ namespace Common.Bot
                     if (isWalkable)
                     {
                         floorCells.Add(cell);
-                        floorCellsRespectDoors.Add(cell);
+                        if (!hasDoor)
+                            floorCellsRespectDoors.Add(cell);
                     }
 
                     if (hasDoor)
@@ -1449,7 +1450,7 @@ namespace Common.Bot
                             // Add intermediate keys in correct order
                             foreach (var sk in sub)
                             {
-                                if (!workingKeys.Contains(sk))
+                                if (!result.Contains(sk))
                                 {
                                     result.Add(sk);
                                     workingKeys.Add(sk);
