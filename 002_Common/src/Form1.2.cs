@@ -381,6 +381,16 @@ namespace Common
             if (_networkSession != null)
             {
                 _networkSession.SaveRequested -= OnNetworkSaveRequested;
+                _networkSession.PlayerStateReceived -= OnRemotePlayerStateReceived;
+                _networkSession.PauseReceived -= OnRemotePause;
+                _networkSession.UnpauseReceived -= OnRemoteUnpause;
+                _networkSession.PauseSelectionReceived -= OnRemotePauseSelection;
+                _networkSession.WorldMapCrosshairReceived -= OnRemoteWorldMapCrosshair;
+                _networkSession.WorldMapLevelSelectedReceived -= OnRemoteWorldMapLevelSelected;
+                _networkSession.WorldMapCancelledReceived -= OnRemoteWorldMapCancelled;
+                _networkSession.WorldEventReceived -= OnRemoteWorldEvent;
+                _networkSession.EnemyStatesReceived -= OnRemoteEnemyStates;
+                _networkSession.HealthSyncReceived -= OnRemoteHealthSync;
             }
 
             // Resets the static client flag so a later session doesn't start as a client by
