@@ -396,8 +396,11 @@ private bool IsPartnerPlateOccupied(PushbuttonState fb)
 
         // Check PushBlocks
         var blockPos = new Vector2(cellX * BlockSize, cellY * BlockSize);
-        // Blocks is checked only in this instance's live map.
-        if (Blocks.ContainsKey(blockPos) && Blocks[blockPos].EntityType == "PushBlock")
+        // Blocks is checked in the live map for the current floor and in the stored map otherwise.
+        Dictionary<Vector2, Entity>? blockMap = floor == CurrentFloor
+            ? Blocks
+            : (Floors.TryGetValue(floor, out var blockFloorData) ? blockFloorData.Blocks : null);
+        if (blockMap != null && blockMap.ContainsKey(blockPos) && blockMap[blockPos].EntityType == "PushBlock")
         {
             return true;
         }
@@ -427,9 +430,13 @@ private bool IsPartnerPlateOccupied(PushbuttonState fb)
                     if (otherFb != null)
                     {
                         otherFb.IsGreen = fb.IsGreen;
-                        // The peer's live texture map is updated so the colour shows without
-                        // waiting for a server round trip.
-                        otherGame.FloorTextureMap[pos] = fb.IsGreen ? "FloorButtonGreen" : "FloorButtonRed";
+                        // The peer's texture map for the button's floor is updated so the colour
+                        // shows without waiting for a server round trip.
+                        Dictionary<Vector2, string>? otherTextures = otherGame.CurrentFloor == fb.Floor
+                            ? otherGame.FloorTextureMap
+                            : (otherGame.Floors.TryGetValue(fb.Floor, out var otherFloorData) ? otherFloorData.FloorTextureMap : null);
+                        if (otherTextures != null)
+                            otherTextures[pos] = fb.IsGreen ? "FloorButtonGreen" : "FloorButtonRed";
                     }
                 }
             }
