@@ -576,6 +576,10 @@ public partial class Game : GameEngineBase
                 var itemToDrop = items[cursor];
                 Inventory.RemoveItem(itemToDrop);
                 DropItemAtPlayerCell(itemToDrop);
+                if (HeldItemIndex == cursor)
+                    HeldItemIndex = -1;
+                else if (HeldItemIndex > cursor)
+                    HeldItemIndex--;
                 cursor = ClampCursor(cursor, Inventory.NonWeaponItems.Count);
                 Rendering.HudRenderer.SetItemCursor(PlayerNumber, cursor);
             }
