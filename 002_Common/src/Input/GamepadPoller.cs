@@ -19,6 +19,7 @@ namespace Common.Input
         /// </summary>
         private readonly long[] actionHeldSinceMs = new long[4];
         private readonly bool[] pauseTriggered = new bool[4];
+        private readonly bool[] wasConnected = new bool[4];
         /// <summary>
         /// Maps controller index (0 to 3) to player slot (1 to 4). Null or a missing entry falls
         /// back to controller N driving player N+1.
@@ -81,12 +82,23 @@ namespace Common.Input
                     playerSlot = (int)controllerIndex + 1;
                 }
 
-                // A controller with no game in its slot, or one that is not connected, is skipped
-                // entirely: its keys are left as they were and its hold timers are not reset.
-                if (!games.TryGetValue(playerSlot, out GameEngineBase? game) || !XInput.GetState(controllerIndex, out XInputState state))
+                // A controller with no game in its slot is skipped entirely. One that is not
+                // connected is skipped too, after one pass with nothing pressed has released its
+                // keys and hold state on disconnect.
+                if (!games.TryGetValue(playerSlot, out GameEngineBase? game))
                 {
                     continue;
                 }
+
+                bool connected = XInput.GetState(controllerIndex, out XInputState state);
+                if (!connected && !wasConnected[controllerIndex])
+                {
+                    continue;
+                }
+
+                wasConnected[controllerIndex] = connected;
+                if (!connected)
+                    state = default;
 
                 XInputGamepad gp = state.Gamepad;
                 PlayerControlScheme scheme = playerSchemes[playerSlot];
