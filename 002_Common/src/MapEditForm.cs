@@ -601,6 +601,7 @@ namespace Common
                         var key = (_model.CurrentFloor, cell.X, cell.Y);
                         if (!_model.ItemBoxes.ContainsKey(key))
                         {
+                            _isDrawing = false;
                             using var dlg = new ItemBoxEditorDialog(new List<ItemDefinition>());
                             if (dlg.ShowDialog(this) == DialogResult.OK)
                                 _model.ItemBoxes[key] = dlg.Items;
@@ -617,6 +618,7 @@ namespace Common
                         var pbKey = (_model.CurrentFloor, cell.X, cell.Y);
                         if (!_model.Pushbuttons.ContainsKey(pbKey))
                         {
+                            _isDrawing = false;
                             using var dlg = new PushbuttonEditorDialog(new PushbuttonEditorData());
                             if (dlg.ShowDialog(this) == DialogResult.OK)
                                 _model.Pushbuttons[pbKey] = dlg.Data;
