@@ -43,4 +43,26 @@ public class MapEditorModelTests
         Assert.Equivalent(model.Pushbuttons[(0, 3, 1)], read.Pushbuttons[(0, 3, 1)]);
         Assert.Equivalent(model.Pushbuttons[(1, 3, 2)], read.Pushbuttons[(1, 3, 2)]);
     }
+
+    [Fact]
+    public void ALaterLargerFloorAndAMissingSkyLayerLoadAndSaveWhole()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "editor-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        var small = new MapEditorModel();
+        small.CreateNewMap(6, 5);
+        small.SaveToFile(Path.Combine(dir, "levelmap.bmp"));
+        File.Move(Path.Combine(dir, "levelmap_sky.bmp"), Path.Combine(dir, "levelmap_sky_floor1.bmp"));
+        var large = new MapEditorModel();
+        large.CreateNewMap(8, 7);
+        large.Floors[0][7, 6] = BrushDefs[BrushType.Wall].Color;
+        large.SaveToFile(Path.Combine(dir, "levelmap_floor1.bmp"));
+
+        var read = new MapEditorModel();
+        read.LoadFromDirectory(dir);
+        read.SaveToFile(Path.Combine(dir, "levelmap.bmp"));
+
+        Assert.Equal((8, 7), (read.MapWidth, read.MapHeight));
+        Assert.Equal(BrushType.Wall, IdentifyPixel(read.Floors[1][7, 6]));
+    }
 }

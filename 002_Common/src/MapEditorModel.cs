@@ -716,13 +716,15 @@ namespace Common
         /// </summary>
         public void EnsureSkyLayers()
         {
-            while (SkyLayers.Count < Floors.Count)
+            while (SkyLayers.Count < Floors.Count || SkyLayers.Contains(null!))
             {
                 var arr = new Color[MapWidth, MapHeight];
                 for (int x = 0; x < MapWidth; x++)
                     for (int y = 0; y < MapHeight; y++)
                         arr[x, y] = Color.Black;
-                SkyLayers.Add(arr);
+                int gap = SkyLayers.IndexOf(null!);
+                if (gap >= 0) SkyLayers[gap] = arr;
+                else SkyLayers.Add(arr);
             }
         }
 
@@ -772,15 +774,26 @@ namespace Common
             using var fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
             using var bmp = new Bitmap(fs);
 
-            // Every floor that loads overwrites the map size, so the last floor read sets MapWidth
-            // and MapHeight. Floors of different sizes leave earlier arrays at their own size.
-            MapWidth = bmp.Width;
-            MapHeight = bmp.Height;
+            // Floor 0 sets MapWidth and MapHeight and a larger later floor widens them, as in the
+            // game; every floor is padded with black to that size.
+            if (floorIndex == 0 || bmp.Width > MapWidth || bmp.Height > MapHeight)
+            {
+                MapWidth = floorIndex == 0 ? bmp.Width : Math.Max(MapWidth, bmp.Width);
+                MapHeight = floorIndex == 0 ? bmp.Height : Math.Max(MapHeight, bmp.Height);
+                for (int f = 0; f < floorIndex; f++)
+                {
+                    var old = Floors[f];
+                    Floors[f] = new Color[MapWidth, MapHeight];
+                    for (int x = 0; x < MapWidth; x++)
+                        for (int y = 0; y < MapHeight; y++)
+                            Floors[f][x, y] = x < old.GetLength(0) && y < old.GetLength(1) ? old[x, y] : Color.Black;
+                }
+            }
 
             var pixels = new Color[MapWidth, MapHeight];
             for (int x = 0; x < MapWidth; x++)
                 for (int y = 0; y < MapHeight; y++)
-                    pixels[x, y] = bmp.GetPixel(x, y);
+                    pixels[x, y] = x < bmp.Width && y < bmp.Height ? bmp.GetPixel(x, y) : Color.Black;
 
             // Pads with null placeholders so the floor can be stored at its index; the loaders
             // fill indices in order, so a placeholder is replaced at once.
@@ -801,8 +814,8 @@ namespace Common
                 for (int y = 0; y < Math.Min(bmp.Height, MapHeight); y++)
                     pixels[x, y] = bmp.GetPixel(x, y);
 
-            // Sky layers may be skipped, so placeholders can remain here; EnsureSkyLayers only
-            // appends and does not replace them.
+            // Sky layers may be skipped, so placeholders can remain here; EnsureSkyLayers
+            // replaces them with black layers.
             while (SkyLayers.Count <= floorIndex)
                 SkyLayers.Add(null!);
             SkyLayers[floorIndex] = pixels;
