@@ -41,6 +41,7 @@ public class MapViewerForm : Form
     private int _walkthroughStep;
     private long _walkthroughLastStepTime;
     private bool _walkthroughDoorOpened;
+    private bool _walkthroughButtonPressed;
     private bool _walkthroughReachedExit;
     private List<string> _autoFixLog = new();
     private Bitmap? _viewportFrame;
@@ -124,6 +125,7 @@ public class MapViewerForm : Form
         _viewportPanel.MouseDown += (_, _) => { _viewportActive = true; _viewportPanel.BorderStyle = BorderStyle.Fixed3D; Focus(); _canvasPanel.Invalidate(); };
         _viewportTimer = new System.Windows.Forms.Timer { Interval = 16 };
         _viewportTimer.Tick += (_, _) => { UpdateViewportGame(); RefreshViewport(); };
+        FormClosed += (_, _) => _viewportTimer.Stop();
 
         KeyDown += OnKeyDown;
         KeyUp += OnKeyUp;
@@ -1501,6 +1503,7 @@ public class MapViewerForm : Form
         _walkthroughActive = true;
         _walkthroughStep = 0;
         _walkthroughDoorOpened = false;
+        _walkthroughButtonPressed = false;
         _walkthroughReachedExit = false;
         _walkthroughLastStepTime = Environment.TickCount64;
         _viewportActive = true;
@@ -1625,19 +1628,23 @@ public class MapViewerForm : Form
         {
             _viewportGame.Pressedkeys.Add(Keys.Space);
             _viewportGame.Pressedkeys.Add(Keys.W);
+            _walkthroughButtonPressed = false;
             _walkthroughLastStepTime = now + 500;
             return;
         }
         // This also checks the cell the player is standing on, so a button entered on the previous
         // step is pressed again before moving on.
         var curPb = MapEditorModel.IdentifyPixel(_model.Floors[_viewportGame.CurrentFloor][ncx, ncy]);
-        if (curPb == MapEditorModel.BrushType.Pushbutton)
+        if (curPb == MapEditorModel.BrushType.Pushbutton && !_walkthroughButtonPressed)
         {
             _viewportGame.Pressedkeys.Add(Keys.Space);
+            _walkthroughStep--;
+            _walkthroughButtonPressed = true;
             _walkthroughLastStepTime = now + 500;
             return;
         }
 
+        _walkthroughButtonPressed = false;
         _viewportGame.Pressedkeys.Add(Keys.W);
         _walkthroughLastStepTime = now;
     }
@@ -1869,10 +1876,15 @@ public class MapViewerForm : Form
         foreach (var pbRC in pbPositions)
         {
             var pd = pbActions[pbRC];
-            if (pd.ActionType == "OpenDoor" || pd.ActionType == "UnlockDoor")
+            if (pd.ActionType == "OpenDoor")
             {
                 if (pd.TargetDoorFloor >= 0)
                     pushbuttonDoors.Add((pd.TargetDoorFloor, pd.TargetDoorX, pd.TargetDoorY));
+            }
+            else if (pd.ActionType == "UnlockDoor")
+            {
+                if (pd.TargetUnlockDoorFloor >= 0)
+                    pushbuttonDoors.Add((pd.TargetUnlockDoorFloor, pd.TargetUnlockDoorX, pd.TargetUnlockDoorY));
             }
         }
 
@@ -1957,9 +1969,14 @@ public class MapViewerForm : Form
                     {
                         if (((1 << pi) & pbs) == 0) continue;
                         var pd2 = pbActions[pbPositions[pi]];
-                        if (pd2.ActionType == "OpenDoor" || pd2.ActionType == "UnlockDoor")
+                        if (pd2.ActionType == "OpenDoor")
                         {
                             if (pd2.TargetDoorFloor == curFloor && pd2.TargetDoorX == nx && pd2.TargetDoorY == ny)
+                            { canPass = true; break; }
+                        }
+                        else if (pd2.ActionType == "UnlockDoor")
+                        {
+                            if (pd2.TargetUnlockDoorFloor == curFloor && pd2.TargetUnlockDoorX == nx && pd2.TargetUnlockDoorY == ny)
                             { canPass = true; break; }
                         }
                     }
@@ -2003,11 +2020,12 @@ public class MapViewerForm : Form
             }
         }
 
-        // Every locked door the search bumped into without its key is turned into the matching
-        // unlocked door type. The change is made in the floor bitmap and, if that floor is shown,
-        // in the live pixel buffer too.
+        // Every locked door the search bumped into without its key, and never got through in any
+        // state, is turned into the matching unlocked door type. The change is made in the floor
+        // bitmap and, if that floor is shown, in the live pixel buffer too.
         foreach (var btn in blockedBtns)
         {
+            if (visited.Contains(btn)) continue;
             var bt = MapEditorModel.IdentifyPixel(_model.Floors[btn.Item1][btn.Item2, btn.Item3]);
             if (bt == null || !lockedToRegular.TryGetValue(bt.Value, out var regular)) continue;
             string oldKey = doorKeyReq.ContainsKey(btn) ? doorKeyReq[btn] : "?";
@@ -2029,8 +2047,10 @@ public class MapViewerForm : Form
             foreach (var kvp in pbActions)
             {
                 var pd = kvp.Value;
-                if ((pd.ActionType == "OpenDoor" || pd.ActionType == "UnlockDoor")
+                if ((pd.ActionType == "OpenDoor"
                     && pd.TargetDoorFloor == cell.Item1 && pd.TargetDoorX == cell.Item2 && pd.TargetDoorY == cell.Item3)
+                    || (pd.ActionType == "UnlockDoor"
+                    && pd.TargetUnlockDoorFloor == cell.Item1 && pd.TargetUnlockDoorX == cell.Item2 && pd.TargetUnlockDoorY == cell.Item3))
                 { hasButton = true; break; }
             }
             if (!hasButton)
