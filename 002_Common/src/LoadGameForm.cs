@@ -89,6 +89,7 @@ public class LoadGameForm : Form
 
         // Controller input with delayed repeat
         ushort prevControllerButtons = 0;
+        bool wasActive = false;
         // Seeding with buttons already held prevents a press carried over from the previous
         // screen, such as A or B, from firing again on the first tick.
         if (XInput.GetState(0, out var initPadState))
@@ -112,6 +113,13 @@ public class LoadGameForm : Form
             // fires once rather than every 100 ms.
             ushort pressedButtons = (ushort)(currentButtons & ~prevControllerButtons);
             prevControllerButtons = currentButtons;
+
+            // Presses count only while this form was active on this tick and the previous one,
+            // so a press meant for the delete dialog over it is not read here too.
+            bool active = ActiveForm == this;
+            bool act = active && wasActive;
+            wasActive = active;
+            if (!act) return;
 
             if ((pressedButtons & XInputGamepad.DPadUp) != 0)
             {

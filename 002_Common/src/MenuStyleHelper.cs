@@ -391,6 +391,7 @@ namespace Common
             // --- Gamepad abstraction timer ---
 
             uint _prevButtons = 0;
+            bool _wasActive = false;
             var pollTimer = new System.Windows.Forms.Timer { Interval = 100 };
             // Initialize to current state so held-from-launch buttons don't fire
             if (XInput.GetState(0, out var initGp))
@@ -411,6 +412,12 @@ namespace Common
                 // Edge detection: fire once per new press
                 ushort pressed = (ushort)(current & ~_prevButtons);
                 _prevButtons = current;
+
+                // Presses count only while this form was active on this tick and the previous one.
+                bool active = Form.ActiveForm == form;
+                bool act = active && _wasActive;
+                _wasActive = active;
+                if (!act) return;
 
                 int focusedIndex = GetFocusedIndex(buttons);
 

@@ -196,7 +196,7 @@ namespace System.Windows.Forms
             if (_window != IntPtr.Zero) SDL2.SDL_SetWindowTitle(_window, title);
         }
 
-        private static Form? TopForm => _openForms.Count > 0 ? _openForms[^1] : null;
+        internal static Form? TopForm => _openForms.Count > 0 ? _openForms[^1] : null;
 
         /// <summary>
         /// Reads the window's events and hands them to the topmost form. Nothing is read while the

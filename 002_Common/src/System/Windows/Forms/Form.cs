@@ -35,6 +35,9 @@ namespace System.Windows.Forms
         public Button? AcceptButton { get; set; }
         public Button? CancelButton { get; set; }
 
+        /// <summary>The form on top of the shared window, which gets its input.</summary>
+        public static Form? ActiveForm => Application.TopForm;
+
         /// <summary>Whether the shared menu window is (or, once destroyed, was last) fullscreen.</summary>
         public static bool IsMenuFullscreen => Application.MenuFullscreen;
 
