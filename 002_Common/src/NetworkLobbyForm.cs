@@ -145,11 +145,11 @@ public sealed class NetworkLobbyForm : Form
             // A fresh list replaces any earlier one so a reopened or reused form never carries
             // invites over.
             InvitedFriends = [];
-            // Only the first selected friend is invited even though the list allows multi-select,
-            // because SelectedItem returns just one item. With nothing selected the game starts
-            // with an empty invite list.
-            if (_friendsList.SelectedItem is string selected)
-                InvitedFriends.Add(selected.Split(' ')[0]);
+            // Every selected friend is invited, since the list allows multi-select. With nothing
+            // selected the game starts with an empty invite list.
+            foreach (var item in _friendsList.SelectedItems)
+                if (item is string selected)
+                    InvitedFriends.Add(selected.Split(' ')[0]);
             Result = NetworkLobbyResult.StartNewGame;
             DialogResult = DialogResult.OK;
             Close();
