@@ -44,6 +44,7 @@ public sealed class NetworkLoginForm : Form
         _passwordBox = new TextBox
         {
             Width = 260,
+            UseSystemPasswordChar = true,
             BackColor = Color.FromArgb(30, 50, 70),
             ForeColor = Color.White,
         };

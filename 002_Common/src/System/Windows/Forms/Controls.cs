@@ -106,6 +106,8 @@ namespace System.Windows.Forms
 
         public bool Multiline { get; set; }
         public bool ReadOnly { get; set; }
+        /// <summary>A single-line box then shows a dot for each character.</summary>
+        public bool UseSystemPasswordChar { get; set; }
         public BorderStyle BorderStyle { get; set; } = BorderStyle.Fixed3D;
         public ScrollBars ScrollBars { get; set; }
 
@@ -187,10 +189,11 @@ namespace System.Windows.Forms
             }
             else
             {
-                float caretX = g.MeasureString(Text.Substring(0, _caret), Font).Width;
+                string shown = UseSystemPasswordChar ? new string('\u25CF', Text.Length) : Text;
+                float caretX = g.MeasureString(shown.Substring(0, _caret), Font).Width;
                 float shift = Math.Max(0, caretX - (Width - 8));
                 float y = (Height - lineHeight) / 2f;
-                g.DrawString(Text, Font, brush, 3 - shift, y);
+                g.DrawString(shown, Font, brush, 3 - shift, y);
                 if (Focused && !ReadOnly)
                 {
                     using var pen = new Pen(ForeColor, 1f);
