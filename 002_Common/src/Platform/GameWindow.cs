@@ -271,11 +271,18 @@ namespace Common.Platform
                             IntPtr ctrl = SDL2.SDL_GameControllerOpen((int)evt.cdevice.which);
                             if (ctrl != IntPtr.Zero)
                             {
-                                int idx = _controllers.Count;
-                                _controllers.Add(ctrl);
                                 IntPtr joy = SDL2.SDL_GameControllerGetJoystick(ctrl);
                                 int instId = SDL2.SDL_JoystickInstanceID(joy);
-                                _instanceIdToIndex[instId] = idx;
+                                if (_instanceIdToIndex.ContainsKey(instId))
+                                {
+                                    SDL2.SDL_GameControllerClose(ctrl);
+                                }
+                                else
+                                {
+                                    int idx = _controllers.Count;
+                                    _controllers.Add(ctrl);
+                                    _instanceIdToIndex[instId] = idx;
+                                }
                             }
                         }
                         break;
