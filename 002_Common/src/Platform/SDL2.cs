@@ -379,6 +379,11 @@ namespace Common.Platform
         /// </summary>
         public static int SDL_Init(uint flags)
         {
+            if (OperatingSystem.IsWindows() && _nativeBackend == NativeBackend.Unknown)
+            {
+                NativeLibrary.TryLoad(LibName, typeof(SDL2).Assembly, null, out _);
+            }
+
             if (!UseLegacyWindowsSdl2)
             {
                 return SDL_Init_Native(flags) ? 0 : -1;
@@ -1024,10 +1029,10 @@ namespace Common.Platform
         }
 
         /// <summary>
-        /// All legacy event views share offset 0. No explicit size is given, so the struct's size
-        /// comes from its largest member.
+        /// All legacy event views share offset 0. The explicit size matches the native SDL2 event
+        /// union.
         /// </summary>
-        [StructLayout(LayoutKind.Explicit)]
+        [StructLayout(LayoutKind.Explicit, Size = 56)]
         private struct SDL2_EventNative
         {
             [FieldOffset(0)] public uint type;
@@ -1286,7 +1291,7 @@ namespace Common.Platform
 
         // ---- Pixel formats ----
         public const uint SDL_PIXELFORMAT_ARGB8888 = 372645892u; // 0x16362004
-        public const uint SDL_PIXELFORMAT_BGRA8888 = 374743044u; // 0x16562004
+        public const uint SDL_PIXELFORMAT_BGRA8888 = 377888772u; // 0x16862004
 
         public const string SDL_HINT_JOYSTICK_ALLOW_BACKGROUND_EVENTS = "SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS";
 
