@@ -539,9 +539,9 @@ namespace Common.Rendering
                 baseColor.R, baseColor.G, baseColor.B), 1f))
             {
                 // Phase is cast to long before the modulo so a large accumulated phase still wraps
-                // into 0..aH-1; the range check still guards against aH of zero or a negative
-                // remainder.
-                int scanningY = (int)(aY + (long)(phase * 50) % aH);
+                // into 0..aH-1; aH of zero skips the modulo, and the range check guards against
+                // that case and a negative remainder.
+                int scanningY = aH != 0 ? (int)(aY + (long)(phase * 50) % aH) : aY;
                 int bottom = aY + aH, right = aX + aW;
                 if (scanningY >= aY && scanningY < bottom)
                     g.DrawLine(scanPen, aX, scanningY, right, scanningY);
