@@ -56,7 +56,7 @@ public class BotSimulationHarness : IBotEnvironment
     }
 
     /// <summary>
-    /// Content directory path (e.g. 001_CH/bin/Debug/net10.0).
+    /// Content directory path (e.g. CH/bin/Debug/net10.0).
     /// Discovered automatically if not set before Initialize().
     /// </summary>
     public string? ContentDirectory { get; set; }
@@ -366,7 +366,7 @@ public class BotSimulationHarness : IBotEnvironment
                 {
                     // Debug is tried before Release, so the first matching build output wins when
                     // both exist.
-                    var candidate = Path.Combine(dir, "001_CH", "bin", configuration, framework);
+                    var candidate = Path.Combine(dir, "CH", "bin", configuration, framework);
                     if (Directory.Exists(candidate) && (File.Exists(Path.Combine(candidate, "levelmap.bmp"))
                         || File.Exists(Path.Combine(candidate, "DemoLevel", "levelmap.bmp"))))
                         return candidate;
