@@ -27,7 +27,7 @@ public class LevelSolverTests
     }
 
     private static void Paint(MapEditorModel model, int floor, int x, int y, BrushType brush)
-        => model.Floors[floor][x, y] = BrushDefs[brush].Item2;
+        => model.Floors[floor][x, y] = BrushDefs[brush].Color;
 
     [Fact]
     public void FindsARouteUpTheStairsToTheExit()

@@ -267,7 +267,7 @@ public class AddItemDialog : Form
             3 => new AmmoItem
             {
                 Name = name, Weight = weight, Sprite = sprite,
-                AmmoType = (AmmoType)(Enum.TryParse<AmmoType>(_ammoTypeCombo.SelectedItem?.ToString(), out var at) ? (int)at : 2),
+                AmmoType = Enum.TryParse<AmmoType>(_ammoTypeCombo.SelectedItem?.ToString(), out var at) ? at : AmmoType.Cal9mm,
                 Amount = int.TryParse(_ammoAmountBox.Text, out int a) ? a : 0
             },
             4 => new ArtifactItem
@@ -278,12 +278,12 @@ public class AddItemDialog : Form
             5 => new AccessCardItem
             {
                 Name = name, Weight = weight, Sprite = sprite,
-                AccessLevel = (AccessCardLevel)(Enum.TryParse<AccessCardLevel>(_accessLevelCombo.SelectedItem?.ToString(), out var al) ? (int)al : 0)
+                AccessLevel = Enum.TryParse<AccessCardLevel>(_accessLevelCombo.SelectedItem?.ToString(), out var al) ? al : AccessCardLevel.Civilian
             },
             6 => new EquipmentItem
             {
                 Name = name, Weight = weight, Sprite = sprite,
-                Slot = (EquipmentSlot)(Enum.TryParse<EquipmentSlot>(_equipmentSlotCombo.SelectedItem?.ToString(), out var slot) ? (int)slot : 0),
+                Slot = Enum.TryParse<EquipmentSlot>(_equipmentSlotCombo.SelectedItem?.ToString(), out var slot) ? slot : EquipmentSlot.Boots,
                 Description = _equipmentDescBox.Text
             },
             _ => null

@@ -51,9 +51,9 @@ public static class CrashLogger
                 string path = Initialize();
                 // The header line is written only when the file does not exist yet, i.e. on the
                 // first entry of this run.
-                bool initialized = !File.Exists(path);
+                bool isNewFile = !File.Exists(path);
                 var sb = new StringBuilder();
-                if (initialized)
+                if (isNewFile)
                 {
                     sb.AppendLine($"[{DateTime.Now:O}] Crash log initialized");
                 }

@@ -116,8 +116,8 @@ public class GameModeForm : Form
         float titleSize = Math.Max(28f, clientWidth / 20f);
         using var titleFont = new Font("Impact", titleSize, FontStyle.Bold, GraphicsUnit.Pixel);
         string title = "SELECT GAME MODE";
-        var titleSize2 = g.MeasureString(title, titleFont);
-        float titleX = (clientWidth - titleSize2.Width) / 2, titleY = clientHeight * 0.12f;
+        var titleTextSize = g.MeasureString(title, titleFont);
+        float titleX = (clientWidth - titleTextSize.Width) / 2, titleY = clientHeight * 0.12f;
         using var shadowBrush = new SolidBrush(Color.FromArgb(100, 0, 0, 0));
         g.DrawString(title, titleFont, shadowBrush, titleX + 3, titleY + 3);
         using var textBrush = new SolidBrush(Color.FromArgb(200, 210, 220));

@@ -126,7 +126,7 @@ public class ItemBoxEditorDialog : Form
             string desc = item switch
             {
                 Common.Items.WeaponItem w => $"[Weapon] {w.Name} (Dmg:{w.Damage} Dist:{w.Distance} Ammo:{w.AmmoType} Mag:{w.MagazineSize} Wt:{w.Weight})",
-                Common.Items.AmmoItem a => $"[Ammo] {a.Name} ({a.AmmoType} x{a.Amount}{(a.SecondaryAmmoType != 0 ? $"+{a.SecondaryAmmoType}" : "")} Wt:{a.Weight})",
+                Common.Items.AmmoItem a => $"[Ammo] {a.Name} ({a.AmmoType} x{a.Amount}{(a.SecondaryAmmoType != Common.Items.AmmoType.None ? $"+{a.SecondaryAmmoType}" : "")} Wt:{a.Weight})",
                 Common.Items.GadgetItem g => $"[Gadget] {g.Name} (Effect:{g.Effect} Wt:{g.Weight})",
                 Common.Items.HealingItem h => $"[Healing] {h.Name} (Heal:{h.HealAmount} Wt:{h.Weight})",
                 Common.Items.AccessCardItem ac => $"[AccessCard] {ac.Name} (Level:{ac.AccessLevel} Wt:{ac.Weight})",

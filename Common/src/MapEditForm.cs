@@ -64,7 +64,7 @@ namespace Common
             _canvasPanel.DoubleClick += OnCanvasDoubleClick;
 
             KeyDown += OnKeyDown;
-            Resize += (_, _) => PerformLayout2();
+            Resize += (_, _) => LayoutPanels();
 
             SuspendLayout();
             Controls.Add(_canvasPanel);
@@ -85,7 +85,7 @@ namespace Common
             // size is not final.
             Shown += (_, _) =>
             {
-                PerformLayout2();
+                LayoutPanels();
                 AutoFitCells();
                 _canvasPanel.Invalidate();
             };
@@ -93,7 +93,7 @@ namespace Common
             UpdateStatus();
         }
 
-        private void PerformLayout2()
+        private void LayoutPanels()
         {
             int w = ClientSize.Width;
             int h = ClientSize.Height;
@@ -143,7 +143,7 @@ namespace Common
             int cellH = ch / _model.MapHeight;
             // Picks the largest cell size at which the whole map fits, kept within 8 to 64.
             // Example: an 800 by 600 canvas with a 40 by 30 map gives min(20, 20) = 20.
-            _cellSize = Math.Clamp(Math.Min(cellW, cellH), 8, 64);
+            _cellSize = Math.Clamp(Math.Min(cellW, cellH), MapEditorModel.MinCellSize, MapEditorModel.MaxCellSize);
             _scrollOffset = Point.Empty;
         }
 
@@ -279,7 +279,7 @@ namespace Common
             if (_floorPanel.Height != newFloorH)
             {
                 _floorPanel.Height = newFloorH;
-                PerformLayout2();
+                LayoutPanels();
             }
         }
 
@@ -477,22 +477,22 @@ namespace Common
                     // on the tile layer.
                     if (_showAdjacentFloors && _editLayer == EditLayer.Tiles)
                     {
-                        int fa = _model.CurrentFloor + 1;
-                        if (fa < _model.Floors.Count && _model.Floors[fa] is not null)
+                        int floorAbove = _model.CurrentFloor + 1;
+                        if (floorAbove < _model.Floors.Count && _model.Floors[floorAbove] is not null)
                         {
-                            var ga = MapEditorModel.IdentifyPixel(_model.Floors[fa][x, y]);
-                            if (ga.HasValue && ga != MapEditorModel.BrushType.Eraser)
+                            var aboveBrushType = MapEditorModel.IdentifyPixel(_model.Floors[floorAbove][x, y]);
+                            if (aboveBrushType.HasValue && aboveBrushType != MapEditorModel.BrushType.Eraser)
                             {
                                 using var aboveBrush = new SolidBrush(Color.FromArgb(60, 80, 140, 255));
                                 g.FillRectangle(aboveBrush,
                                     screenX + 2, screenY + 2, _cellSize - 4, _cellSize - 4);
                             }
                         }
-                        int fb = _model.CurrentFloor - 1;
-                        if (fb >= 0 && fb < _model.Floors.Count && _model.Floors[fb] is not null)
+                        int floorBelow = _model.CurrentFloor - 1;
+                        if (floorBelow >= 0 && floorBelow < _model.Floors.Count && _model.Floors[floorBelow] is not null)
                         {
-                            var gb = MapEditorModel.IdentifyPixel(_model.Floors[fb][x, y]);
-                            if (gb.HasValue && gb != MapEditorModel.BrushType.Eraser)
+                            var belowBrushType = MapEditorModel.IdentifyPixel(_model.Floors[floorBelow][x, y]);
+                            if (belowBrushType.HasValue && belowBrushType != MapEditorModel.BrushType.Eraser)
                             {
                                 using var belowBrush = new SolidBrush(Color.FromArgb(50, 255, 160, 40));
                                 g.FillRectangle(belowBrush,
@@ -762,7 +762,7 @@ namespace Common
             var oldCellSize = _cellSize;
             // Each wheel notch zooms by 4 pixels, and the size stays within 8 to 64. At either
             // limit the size does not change, so the offset is left alone and nothing repaints.
-            _cellSize = Math.Clamp(_cellSize + (e.Delta > 0 ? 4 : -4), 8, 64);
+            _cellSize = Math.Clamp(_cellSize + (e.Delta > 0 ? 4 : -4), MapEditorModel.MinCellSize, MapEditorModel.MaxCellSize);
             if (oldCellSize != _cellSize)
             {
                 float scale = (float)_cellSize / oldCellSize;

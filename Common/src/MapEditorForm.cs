@@ -25,7 +25,7 @@ public class MapEditorForm : Form
 		var model = new MapEditorModel();
 		// A 32x32 blank map is created first so the model is never empty, although each path below
 		// loads a level before showing it.
-		model.CreateNewMap(32, 32);
+		model.CreateNewMap(MapEditorModel.DefaultMapWidth, MapEditorModel.DefaultMapHeight);
 
 		var campaignLevels = CampaignLevelResolver.GetAllLevelDirectoriesForEditor();
 		// With no campaign levels there is nothing to pick, so the form closes at once.

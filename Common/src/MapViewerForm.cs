@@ -130,7 +130,7 @@ public class MapViewerForm : Form
         KeyDown += OnKeyDown;
         KeyUp += OnKeyUp;
 
-        Resize += (_, _) => PerformLayout2();
+        Resize += (_, _) => LayoutPanels();
 
         SuspendLayout();
         Controls.Add(_canvasPanel);
@@ -146,7 +146,7 @@ public class MapViewerForm : Form
         BuildFilterButtons();
         Shown += (_, _) =>
         {
-            PerformLayout2();
+            LayoutPanels();
             BuildFilterButtons();
             AutoFitCells();
             _canvasPanel.Invalidate();
@@ -154,7 +154,7 @@ public class MapViewerForm : Form
         UpdateStatus();
     }
 
-    private void PerformLayout2()
+    private void LayoutPanels()
     {
         int w = ClientSize.Width;
         int h = ClientSize.Height;
@@ -346,7 +346,7 @@ public class MapViewerForm : Form
         int cellH = ch / _model.MapHeight;
         // The cell size is the largest square that fits the whole map, clamped to 8..64 px. For
         // example, a 640x480 canvas and a 64x64 map gives min(10,7) = 7, clamped to 8.
-        _cellSize = Math.Clamp(Math.Min(cellW, cellH), 8, 64);
+        _cellSize = Math.Clamp(Math.Min(cellW, cellH), MapEditorModel.MinCellSize, MapEditorModel.MaxCellSize);
         _scrollOffset = Point.Empty;
     }
 
@@ -451,7 +451,7 @@ public class MapViewerForm : Form
         if (_filterPanel.Height != newH)
         {
             _filterPanel.Height = newH;
-            PerformLayout2();
+            LayoutPanels();
         }
     }
 
@@ -498,7 +498,7 @@ public class MapViewerForm : Form
         if (_floorPanel.Height != newH)
         {
             _floorPanel.Height = newH;
-            PerformLayout2();
+            LayoutPanels();
         }
     }
 
@@ -559,8 +559,7 @@ public class MapViewerForm : Form
 
                 if (_activeFilter != MapFilter.None)
                 {
-                    bool matches = CellMatchesFilter(brush, _model.CurrentFloor, cx, cy);
-                    if (!matches)
+                    if (!CellMatchesFilter(brush, _model.CurrentFloor, cx, cy))
                     {
                         using var overlay = new SolidBrush(Color.FromArgb(180, 0, 0, 0));
                         g.FillRectangle(overlay, sx, sy, _cellSize, _cellSize);
@@ -652,8 +651,7 @@ public class MapViewerForm : Form
                 int sx = rx * _cellSize + _scrollOffset.X;
                 int sy = ry * _cellSize + _scrollOffset.Y;
                 if (sx + _cellSize < 0 || sy + _cellSize < 0 || sx > _canvasPanel.Width || sy > _canvasPanel.Height) continue;
-                var key = (rf, rx, ry);
-                var steps = cellToSteps[key];
+                var steps = cellToSteps[(rf, rx, ry)];
                 if (steps[0] == i + 1)
                 {
                     using var highlight = new SolidBrush(Color.FromArgb(120, 255, 220, 0));
@@ -814,7 +812,7 @@ public class MapViewerForm : Form
         int oldSize = _cellSize;
         // Each wheel notch changes the cell size by 4 px, only within 8..64. At a limit the size
         // does not change and nothing is redrawn.
-        _cellSize = Math.Clamp(_cellSize + (e.Delta > 0 ? 4 : -4), 8, 64);
+        _cellSize = Math.Clamp(_cellSize + (e.Delta > 0 ? 4 : -4), MapEditorModel.MinCellSize, MapEditorModel.MaxCellSize);
         if (oldSize != _cellSize)
         {
             // This zooms around the cursor. The map point under the mouse keeps its screen
@@ -1099,8 +1097,7 @@ public class MapViewerForm : Form
         {
             case MapEditorModel.BrushType.Door:
             case MapEditorModel.BrushType.Door90:
-                bool hasButton = _model.IsPushbuttonDoor(floor, cx, cy);
-                if (hasButton)
+                if (_model.IsPushbuttonDoor(floor, cx, cy))
                 {
                     sb.AppendLine("Opened by: Pushbutton");
                     var pbPos = FindPushbuttonTargetingDoor(floor, cx, cy);
@@ -1561,29 +1558,29 @@ public class MapViewerForm : Form
         var target = _solveRoute[_walkthroughStep];
         int floor = target.floor, tx = target.cx, ty = target.cy;
 
-        double ncs = _viewportGame.BlockSize;
-        int ncf = _viewportGame.CurrentFloor;
-        int ncx = (int)(_viewportGame.PlayerPos.X / ncs);
-        int ncy = (int)(_viewportGame.PlayerPos.Y / ncs);
+        double blockSize = _viewportGame.BlockSize;
+        int playerFloor = _viewportGame.CurrentFloor;
+        int playerCellX = (int)(_viewportGame.PlayerPos.X / blockSize);
+        int playerCellY = (int)(_viewportGame.PlayerPos.Y / blockSize);
 
         // Floor changes are not walked. The player is placed directly on the target cell of the
         // new floor.
-        if (floor != ncf)
+        if (floor != playerFloor)
         {
             if (_viewportGame.Floors.ContainsKey(floor))
                 _viewportGame.SwitchToFloor(floor);
-            _viewportGame.PlayerPos = new Vector2(tx * ncs + ncs / 2, ty * ncs + ncs / 2);
+            _viewportGame.PlayerPos = new Vector2(tx * blockSize + blockSize / 2, ty * blockSize + blockSize / 2);
             _walkthroughLastStepTime = now;
             return;
         }
 
-        int dx = tx - ncx, dy = ty - ncy;
+        int dx = tx - playerCellX, dy = ty - playerCellY;
         double targetAngle;
         if (dx == 0 && dy == -1) targetAngle = 0;
         else if (dx == 1 && dy == 0) targetAngle = 90;
         else if (dx == 0 && dy == 1) targetAngle = 180;
         else if (dx == -1 && dy == 0) targetAngle = 270;
-        else { _viewportGame.PlayerPos = new Vector2(tx * ncs + ncs / 2, ty * ncs + ncs / 2); _walkthroughLastStepTime = now; return; }
+        else { _viewportGame.PlayerPos = new Vector2(tx * blockSize + blockSize / 2, ty * blockSize + blockSize / 2); _walkthroughLastStepTime = now; return; }
 
         double currentAngle = (double)_viewportGame.PlayerAngle;
         // The difference is normalised to 0..360. Values within 1 degree of 0 or 360 count as
@@ -1601,12 +1598,12 @@ public class MapViewerForm : Form
         }
 
         _viewportGame.Pressedkeys.Clear();
-        var pb = MapEditorModel.IdentifyPixel(_model.Floors[floor][tx, ty]);
-        if (pb != null && (pb.Value == MapEditorModel.BrushType.Door || pb.Value == MapEditorModel.BrushType.Door90
-            || pb.Value == MapEditorModel.BrushType.DoorLock_Civilian || pb.Value == MapEditorModel.BrushType.DoorLock_Employee
-            || pb.Value == MapEditorModel.BrushType.DoorLock_Officers || pb.Value == MapEditorModel.BrushType.DoorLock_Master
-            || pb.Value == MapEditorModel.BrushType.Door90Lock_Civilian || pb.Value == MapEditorModel.BrushType.Door90Lock_Employee
-            || pb.Value == MapEditorModel.BrushType.Door90Lock_Officers || pb.Value == MapEditorModel.BrushType.Door90Lock_Master))
+        var targetBrush = MapEditorModel.IdentifyPixel(_model.Floors[floor][tx, ty]);
+        if (targetBrush != null && (targetBrush.Value == MapEditorModel.BrushType.Door || targetBrush.Value == MapEditorModel.BrushType.Door90
+            || targetBrush.Value == MapEditorModel.BrushType.DoorLock_Civilian || targetBrush.Value == MapEditorModel.BrushType.DoorLock_Employee
+            || targetBrush.Value == MapEditorModel.BrushType.DoorLock_Officers || targetBrush.Value == MapEditorModel.BrushType.DoorLock_Master
+            || targetBrush.Value == MapEditorModel.BrushType.Door90Lock_Civilian || targetBrush.Value == MapEditorModel.BrushType.Door90Lock_Employee
+            || targetBrush.Value == MapEditorModel.BrushType.Door90Lock_Officers || targetBrush.Value == MapEditorModel.BrushType.Door90Lock_Master))
         {
             // A door target takes two visits. The first presses Space, waits about 900 ms and
             // retries the same step. The second, with the flag set, walks through and clears the
@@ -1624,7 +1621,7 @@ public class MapViewerForm : Form
 
         // A button cell on the route is pressed by interacting and moving into it together. The
         // step counter is not moved back here, so the route goes on past the button.
-        if (pb != null && pb.Value == MapEditorModel.BrushType.Pushbutton)
+        if (targetBrush != null && targetBrush.Value == MapEditorModel.BrushType.Pushbutton)
         {
             _viewportGame.Pressedkeys.Add(Keys.Space);
             _viewportGame.Pressedkeys.Add(Keys.W);
@@ -1634,8 +1631,8 @@ public class MapViewerForm : Form
         }
         // This also checks the cell the player is standing on, so a button entered on the previous
         // step is pressed again before moving on.
-        var curPb = MapEditorModel.IdentifyPixel(_model.Floors[_viewportGame.CurrentFloor][ncx, ncy]);
-        if (curPb == MapEditorModel.BrushType.Pushbutton && !_walkthroughButtonPressed)
+        var currentBrush = MapEditorModel.IdentifyPixel(_model.Floors[_viewportGame.CurrentFloor][playerCellX, playerCellY]);
+        if (currentBrush == MapEditorModel.BrushType.Pushbutton && !_walkthroughButtonPressed)
         {
             _viewportGame.Pressedkeys.Add(Keys.Space);
             _walkthroughStep--;
@@ -1904,8 +1901,8 @@ public class MapViewerForm : Form
         int maxKeyBits = 0;
         int maxPbBits = 0;
 
-        var blockedBtns = new HashSet<(int, int, int)>();
-        var blockedFF = new HashSet<(int, int, int)>();
+        var blockedLockedDoors = new HashSet<(int, int, int)>();
+        var blockedPushbuttonDoors = new HashSet<(int, int, int)>();
 
         while (queue.Count > 0)
         {
@@ -1980,7 +1977,7 @@ public class MapViewerForm : Form
                             { canPass = true; break; }
                         }
                     }
-                    if (!canPass) { blockedFF.Add(nb); continue; }
+                    if (!canPass) { blockedPushbuttonDoors.Add(nb); continue; }
                 }
                 else if (doorKeyReq.TryGetValue(nb, out var keyType) && !string.IsNullOrEmpty(keyType))
                 {
@@ -1990,7 +1987,7 @@ public class MapViewerForm : Form
                         // This reads the four-bit field for the door's key type. A door counts as
                         // passable only when that field is non-zero in the current state.
                         int hasKey = (keys >> (kIdx * 4)) & 0xF;
-                        if (hasKey == 0) { blockedBtns.Add(nb); continue; }
+                        if (hasKey == 0) { blockedLockedDoors.Add(nb); continue; }
                         // Passing a keyed door subtracts one unit from that key's field, so each
                         // key is spent on one door along this path.
                         nk = keys - (1 << (kIdx * 4));
@@ -2023,25 +2020,25 @@ public class MapViewerForm : Form
         // Every locked door the search bumped into without its key, and never got through in any
         // state, is turned into the matching unlocked door type. The change is made in the floor
         // bitmap and, if that floor is shown, in the live pixel buffer too.
-        foreach (var btn in blockedBtns)
+        foreach (var lockedDoor in blockedLockedDoors)
         {
-            if (visited.Contains(btn)) continue;
-            var bt = MapEditorModel.IdentifyPixel(_model.Floors[btn.Item1][btn.Item2, btn.Item3]);
+            if (visited.Contains(lockedDoor)) continue;
+            var bt = MapEditorModel.IdentifyPixel(_model.Floors[lockedDoor.Item1][lockedDoor.Item2, lockedDoor.Item3]);
             if (bt == null || !lockedToRegular.TryGetValue(bt.Value, out var regular)) continue;
-            string oldKey = doorKeyReq.ContainsKey(btn) ? doorKeyReq[btn] : "?";
+            string oldKey = doorKeyReq.ContainsKey(lockedDoor) ? doorKeyReq[lockedDoor] : "?";
             // The door is rewritten by painting the brush's defined colour. Brush identity is
             // stored only as pixel colour.
             var regularColor = MapEditorModel.BrushDefs[regular].Color;
-            _model.Floors[btn.Item1][btn.Item2, btn.Item3] = regularColor;
+            _model.Floors[lockedDoor.Item1][lockedDoor.Item2, lockedDoor.Item3] = regularColor;
             // Pixels is the buffer for the current floor only, so it is patched too; otherwise the
             // canvas would still show the old lock.
-            if (btn.Item1 == _model.CurrentFloor)
-                _model.Pixels[btn.Item2, btn.Item3] = regularColor;
+            if (lockedDoor.Item1 == _model.CurrentFloor)
+                _model.Pixels[lockedDoor.Item2, lockedDoor.Item3] = regularColor;
             string keyName = oldKey.Replace("access_", "");
-            _autoFixLog.Add($"DOOR UNLOCKED: ({btn.Item2},{btn.Item3}) floor {btn.Item1} — was locked [{keyName}], changed to regular door. Reason: no {keyName} keycard was reachable.");
+            _autoFixLog.Add($"DOOR UNLOCKED: ({lockedDoor.Item2},{lockedDoor.Item3}) floor {lockedDoor.Item1} — was locked [{keyName}], changed to regular door. Reason: no {keyName} keycard was reachable.");
         }
 
-        foreach (var cell in blockedFF)
+        foreach (var cell in blockedPushbuttonDoors)
         {
             bool hasButton = false;
             foreach (var kvp in pbActions)

@@ -424,9 +424,9 @@ public class LocalGameMenuForm : Form
         var titleSizeM = g.MeasureString(title, titleFont);
         var titleX = (w - titleSizeM.Width) / 2f;
         var titleY = ClientSize.Height * 0.15f;
-        using (var shadowBrush = new SolidBrush(Color.FromArgb(200, 210, 220)))
+        using (var titleBrush = new SolidBrush(Color.FromArgb(200, 210, 220)))
         {
-            g.DrawString(title, titleFont, shadowBrush, titleX, titleY);
+            g.DrawString(title, titleFont, titleBrush, titleX, titleY);
         }
 
         // The count is re-read on every paint, so the note and the disabled button can disagree
@@ -527,8 +527,8 @@ public sealed class LocalPlayMenuForm : Form
         var titleSizeM = g.MeasureString(title, titleFont);
         var titleX = (ClientSize.Width - titleSizeM.Width) / 2f;
         var titleY = ClientSize.Height * 0.15f;
-        using (var shadowBrush = new SolidBrush(Color.FromArgb(200, 210, 220)))
-            g.DrawString(title, titleFont, shadowBrush, titleX, titleY);
+        using (var titleBrush = new SolidBrush(Color.FromArgb(200, 210, 220)))
+            g.DrawString(title, titleFont, titleBrush, titleX, titleY);
     }
 }
 
@@ -749,9 +749,9 @@ public class MainMenuForm : Form
             var fullSz = g.MeasureString(fullText, titleFont);
             // The suffix starts 4 pixels before the measured end of the base text, which trims
             // some of the padding that MeasureString adds.
-            var twoX = baseX + fullSz.Width - 4f;
+            var suffixX = baseX + fullSz.Width - 4f;
             using var red = new SolidBrush(Color.FromArgb(210, 20, 0));
-            g.DrawString(suffix, titleFont, red, twoX, titleY);
+            g.DrawString(suffix, titleFont, red, suffixX, titleY);
         }
 
         // Build indicator

@@ -75,11 +75,11 @@ namespace Common
             // 24.
             int left = (int)(w * BorderLeft);
             int top = (int)(h * BorderTop);
-            // Right and bottom are passed to Rectangle as width and height, not edges. With 800 by
-            // 600 the panel is 12,24 sized 776 by 552.
-            int right = w - left - (int)(w * BorderRight);
-            int bottom = h - top - (int)(h * BorderBottom);
-            var inner = new Rectangle(left, top, right, bottom);
+            // The inner width and height leave out both margins. With 800 by 600 the panel is
+            // 12,24 sized 776 by 552.
+            int innerW = w - left - (int)(w * BorderRight);
+            int innerH = h - top - (int)(h * BorderBottom);
+            var inner = new Rectangle(left, top, innerW, innerH);
 
             // Clip to inner panel so effects don't cover text
             var oldClip = g.Clip;
@@ -87,8 +87,6 @@ namespace Common
 
             int innerX = left;
             int innerY = top;
-            int innerW = right;
-            int innerH = bottom;
 
             // --- Scan beam (sweeps downward, spread across inner panel) ---
             const float beamPeriod = 6f; // 6 seconds per sweep
@@ -144,9 +142,9 @@ namespace Common
                 {
                     // The band stays between 30% and 70% of panel height, measured from the top
                     // edge.
-                    float wx = innerY + innerH * (0.3f + 0.4f * (float)Math.Sin(t * 7.1));
+                    float wy = innerY + innerH * (0.3f + 0.4f * (float)Math.Sin(t * 7.1));
                     float wh = innerH * 0.012f;
-                    g.FillRectangle(wiggleBrush, innerX, wx, innerW, wh);
+                    g.FillRectangle(wiggleBrush, innerX, wy, innerW, wh);
                 }
             }
 
@@ -171,8 +169,8 @@ namespace Common
             var oldClip = g.Clip;
             g.SetClip(rect);
 
-            int x = (int)rect.X, y = (int)rect.Y;
-            int w = (int)rect.Width, h = (int)rect.Height;
+            int x = rect.X, y = rect.Y;
+            int w = rect.Width, h = rect.Height;
 
             // --- Scan beam (sweeps downward) ---
             const float beamPeriod = 6f;
@@ -422,17 +420,17 @@ namespace Common
                 int focusedIndex = GetFocusedIndex(buttons);
 
                 // D-pad up/down moves focus
-                if ((pressed & 0x0001) != 0)
+                if ((pressed & XInputGamepad.DPadUp) != 0)
                     MoveFocus(buttons, focusedIndex, -1);
-                else if ((pressed & 0x0002) != 0)
+                else if ((pressed & XInputGamepad.DPadDown) != 0)
                     MoveFocus(buttons, focusedIndex, 1);
 
                 // A button → PerformClick
-                if ((pressed & 0x1000) != 0 && focusedIndex >= 0)
+                if ((pressed & XInputGamepad.A) != 0 && focusedIndex >= 0)
                     buttons[focusedIndex].PerformClick();
 
                 // B button → DialogResult = Cancel
-                if ((pressed & 0x2000) != 0)
+                if ((pressed & XInputGamepad.B) != 0)
                 {
                     // B sets Cancel before closing, so a modal caller gets Cancel from ShowDialog.
                     form.DialogResult = DialogResult.Cancel;

@@ -240,9 +240,9 @@ public sealed class NetworkFriendsForm : Form
         _addFriendBox.SetBounds(margin, addY, listW - addW - 10, 32);
         _addFriendButton.SetBounds(margin + listW - addW, addY - 2, addW, btnH);
         _removeFriendButton.SetBounds(margin, addY + btnH + 8, addW, btnH);
-        int x2 = margin * 2 + listW;
-        _acceptButton.SetBounds(x2, addY - 2, addW, btnH);
-        _declineButton.SetBounds(x2 + addW + 10, addY - 2, addW, btnH);
+        int requestsX = margin * 2 + listW;
+        _acceptButton.SetBounds(requestsX, addY - 2, addW, btnH);
+        _declineButton.SetBounds(requestsX + addW + 10, addY - 2, addW, btnH);
 
         _statusLabel.SetBounds(margin, addY + btnH * 2 + 20, w - margin * 2, 24);
 

@@ -352,14 +352,14 @@ namespace Common
             using var nameFont = new Font("Segoe UI", Math.Max(12f, width / 80f), FontStyle.Bold, GraphicsUnit.Pixel);
             using var occFont = new Font("Segoe UI", Math.Max(10f, width / 100f), FontStyle.Italic, GraphicsUnit.Pixel);
             int arrowSize = Math.Max(30, cardH / 3);
-            int arrowY2 = charStartY + cardH / 2 - arrowSize / 2;
+            int arrowY = charStartY + cardH / 2 - arrowSize / 2;
             using var arrowB = new SolidBrush(Color.FromArgb(180, 200, 220));
             using var arrowFont = new Font("Segoe UI", arrowSize * 0.6f, FontStyle.Bold, GraphicsUnit.Pixel);
 
             if (_charScrollOffset > 0)
-                g.DrawString("<", arrowFont, arrowB, 5f, arrowY2);
+                g.DrawString("<", arrowFont, arrowB, 5f, arrowY);
             if (_charScrollOffset + visibleChars < _allBios.Count)
-                g.DrawString(">", arrowFont, arrowB, charMargin + visibleChars * (cardW + cardSpacing) + 5, arrowY2);
+                g.DrawString(">", arrowFont, arrowB, charMargin + visibleChars * (cardW + cardSpacing) + 5, arrowY);
 
             for (int vi = 0; vi < visibleChars && _charScrollOffset + vi < _allBios.Count; vi++)
             {
@@ -373,12 +373,12 @@ namespace Common
 
                 if (_avatarImages.TryGetValue(actualIdx, out var avatar))
                 {
-                    int nameH = 6;
-                    int imgW = cardW - nameH * 2;
+                    int imageInset = 6;
+                    int imgW = cardW - imageInset * 2;
                     // The bottom 50 px of the card are left clear for the name and occupation
                     // lines drawn below.
-                    int imgH = cardH - 50 - nameH;
-                    g.DrawImage(avatar, x + nameH, charStartY + nameH, imgW, imgH);
+                    int imgH = cardH - 50 - imageInset;
+                    g.DrawImage(avatar, x + imageInset, charStartY + imageInset, imgW, imgH);
                 }
 
                 g.DrawRectangle(actualIdx == _cursorIndex ? selPen : borderPen, rect);
@@ -482,8 +482,7 @@ namespace Common
                 int x = charMargin + vi * (cardW + cardSpacing);
                 if (e.X >= x && e.X <= x + cardW && e.Y >= charStartY && e.Y <= charStartY + cardH)
                 {
-                    int actualIdx = _charScrollOffset + vi;
-                    _cursorIndex = actualIdx;
+                    _cursorIndex = _charScrollOffset + vi;
                     ConfirmSelection();
                     return;
                 }

@@ -173,15 +173,15 @@ namespace Common
 
             _titleLabel.SetBounds(0, pad, w, 50);
 
-            int listTop = pad + 55;
-            _headerLabel.SetBounds(pad, listTop, w - pad * 2, 20);
+            int headerTop = pad + 55;
+            _headerLabel.SetBounds(pad, headerTop, w - pad * 2, 20);
             int listY = pad + 80;
-            // Example at 1920x1080: buttonHeight max(45, 77) = 77 and listHeight 1080-77-80 = 923.
+            // Example at 1920x1080: buttonHeight max(45, 77) = 77 and listBottom 1080-77-80 = 923.
             // The list spans y 120 to 923 with height 803, and the buttons sit at 923+20 = 943.
-            int listHeight = h - buttonHeight - pad * 2;
-            _inviteList.SetBounds(pad, listY, w - pad * 2, listHeight - listY);
+            int listBottom = h - buttonHeight - pad * 2;
+            _inviteList.SetBounds(pad, listY, w - pad * 2, listBottom - listY);
 
-            int btnY = listHeight + pad / 2;
+            int btnY = listBottom + pad / 2;
             // Three buttons plus two 20-pixel spacings.
             int totalWidth = buttonWidth * 3 + 40;
             int cx = (w - totalWidth) / 2;

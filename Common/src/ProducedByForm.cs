@@ -86,8 +86,7 @@ public class ProducedByForm : Form
         double alpha = 0.0;
         // The phase boundaries are 0.5 s, 2.5 s, 4.5 s and 5.5 s. Alpha ramps 0 to 1, holds, then
         // ramps back to 0.
-        double phaseEnd = FadeInStart;
-        double fadeInEnd = phaseEnd + FadeInDuration;
+        double fadeInEnd = FadeInStart + FadeInDuration;
         double holdEnd   = fadeInEnd + HoldDuration;
         double fadeOutEnd = holdEnd + FadeOutDuration;
 

@@ -220,8 +220,7 @@ public class WorldMapForm : Form
         int row = index / cols;
         int col = index % cols;
         if (row % 2 == 1) col = cols - 1 - col;
-        float margin = 0.08f;
-        float leftRight = margin;
+        float leftRight = 0.08f;
         float topBottom = 0.10f;
         int rows = (total + cols - 1) / cols;
         float x = leftRight + col * ((1f - 2 * leftRight) / Math.Max(1, cols - 1));
