@@ -50,22 +50,22 @@ public static class TouchControls
 
     public static int ToScancode(TouchButton button) => button switch
     {
-        TouchButton.Up => 26,
-        TouchButton.Down => 22,
-        TouchButton.Left => 4,
-        TouchButton.Right => 7,
-        TouchButton.Action => 44,
+        TouchButton.Up => SDL2.SDL_SCANCODE_W,
+        TouchButton.Down => SDL2.SDL_SCANCODE_S,
+        TouchButton.Left => SDL2.SDL_SCANCODE_A,
+        TouchButton.Right => SDL2.SDL_SCANCODE_D,
+        TouchButton.Action => SDL2.SDL_SCANCODE_SPACE,
         TouchButton.Pause => 69,
         _ => -1,
     };
 
     public static TouchButton HitTestScancode(int scancode) => scancode switch
     {
-        26 => TouchButton.Up,
-        22 => TouchButton.Down,
-        4 => TouchButton.Left,
-        7 => TouchButton.Right,
-        44 => TouchButton.Action,
+        SDL2.SDL_SCANCODE_W => TouchButton.Up,
+        SDL2.SDL_SCANCODE_S => TouchButton.Down,
+        SDL2.SDL_SCANCODE_A => TouchButton.Left,
+        SDL2.SDL_SCANCODE_D => TouchButton.Right,
+        SDL2.SDL_SCANCODE_SPACE => TouchButton.Action,
         69 => TouchButton.Pause,
         _ => TouchButton.None,
     };

@@ -128,11 +128,11 @@ public static class TouchOverlayRenderer
         canvas.DrawCircle(cx, cy, radius, CircleStrokePaint);
 
         // Arrow
-        float as_ = radius * 0.5f;
+        float arrowSize = radius * 0.5f;
         using var arrow = new SKPath();
-        arrow.MoveTo(0, -as_);
-        arrow.LineTo(-as_ * 0.6f, as_ * 0.4f);
-        arrow.LineTo(as_ * 0.6f, as_ * 0.4f);
+        arrow.MoveTo(0, -arrowSize);
+        arrow.LineTo(-arrowSize * 0.6f, arrowSize * 0.4f);
+        arrow.LineTo(arrowSize * 0.6f, arrowSize * 0.4f);
         arrow.Close();
         canvas.Save();
         canvas.Translate(cx, cy);

@@ -137,7 +137,7 @@ namespace Common.Rendering
                 // Override cell caching: changes only when crossing cell boundaries,
                 // so consecutive pixels skip the dictionary lookup entirely.
                 int ovCellX = int.MinValue, ovCellY = int.MinValue;
-                bool ovIsStair = false, ovIsSealed = false;
+                bool ovIsStair = false, ovIsOpen = false;
 
                 bool hasOverrideFlags = false;
                 int ovLastCellX = int.MinValue, ovLastCellY = int.MinValue;
@@ -154,8 +154,7 @@ namespace Common.Rendering
 
                     for (int x = 0; x < drawWidth; x++)
                     {
-                        double pcd = colCosDiff[x];
-                        double pixelDist = vertDist / pcd;
+                        double pixelDist = vertDist / colCosDiff[x];
                         double worldX = playerPos.X + colSinRay[x] * pixelDist;
                         double worldY = playerPos.Y + colCosRay[x] * pixelDist;
 
@@ -176,7 +175,7 @@ namespace Common.Rendering
                                 ovCellX = ovCellXi;
                                 ovCellY = ovCellYi;
                                 ovIsStair = false;
-                                ovIsSealed = false;
+                                ovIsOpen = false;
 
                                 var overrideTexId = roomSkyManager.GetSkyTextureForCell(roomSkyManager.CurrentFloor, ovCellXi, ovCellYi);
                                 if (overrideTexId == "StairOpen")
@@ -185,11 +184,11 @@ namespace Common.Rendering
                                 }
                                 else if (overrideTexId != TextureId)
                                 {
-                                    ovIsSealed = !roomSkyManager.IsCeilingSealed(roomSkyManager.CurrentFloor, ovCellXi, ovCellYi);
+                                    ovIsOpen = !roomSkyManager.IsCeilingSealed(roomSkyManager.CurrentFloor, ovCellXi, ovCellYi);
                                 }
                             }
 
-                            if (ovIsSealed) continue;
+                            if (ovIsOpen) continue;
                             isStair = ovIsStair;
                         }
 

@@ -473,7 +473,7 @@ namespace Common.Rendering
             // Highlight dots on the peaks while alive
             if (healthPct > 0)
             {
-                using (var noiseBrush = new Pen(Color.FromArgb((int)(120 * glowMult), 255, 255, 255), 1f))
+                using (var highlightPen = new Pen(Color.FromArgb((int)(120 * glowMult), 255, 255, 255), 1f))
                 {
                     for (int i = 0; i < wave.Length; i++)
                     {
@@ -482,7 +482,7 @@ namespace Common.Rendering
                         if (Math.Abs(wave[i]) > 0.5f)
                         {
                             float x = aX + i, y = midY - wave[i] * amp;
-                            g.DrawLine(noiseBrush, x, y, x + 1, y);
+                            g.DrawLine(highlightPen, x, y, x + 1, y);
                         }
                     }
                 }
@@ -512,7 +512,7 @@ namespace Common.Rendering
                 {
                     // aW * i is computed in int before dividing, so the lines fall at exact sixths
                     // rounded down.
-                    int x = aX + (int)(aW * i / divisions);
+                    int x = aX + aW * i / divisions;
                     g.DrawLine(gridPen, x, aY, x, bottom);
                 }
             }

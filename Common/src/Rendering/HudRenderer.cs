@@ -131,7 +131,7 @@ public static class HudRenderer
     private const double RotatorWidthScale = 0.9;
 
     private const double CompassWidthScale = 0.8; // 20% smaller than the widest HUD strip (mockup proportions).
-    private const double EquipmentPanelWidthScale = 0.65; // "a little smaller"
+    private const double EquipmentPanelWidthScale = 0.65; // compact equipment panel: 65% of three tab heights
 
     /// <summary>High GFX only: shift the right-side rotator to the left by this many pixels.</summary>
     private const int HighModeCompassShiftLeft = 20;
@@ -290,7 +290,7 @@ public static class HudRenderer
     {
         int topBarH = GetTopBarHeight(viewportHeight);
         int tabH = GetTabHeight(viewportHeight);
-        const int border = 3;
+        const int border = FrameThickness;
         int cw = GetCompassWidth(viewportWidth);
         int rw = GetTopHudRightInset(viewportWidth);
         // Same right anchor as the compass, plus one more border, so the health box ends one frame
@@ -462,31 +462,31 @@ public static class HudRenderer
         EnsureHudIconsLoaded();
         int topBarH = GetTopBarHeight(viewportHeight);
         int tabH = GetTabHeight(viewportHeight);
-        const int border = 3;
+        const int border = FrameThickness;
         int cw = GetCompassWidth(viewportWidth);
-        int cy = tabH;
+        int compassH = tabH;
         int rw = GetTopHudRightInset(viewportWidth);
         // Must match the anchor used by DrawHealthMeter and DrawEquipmentPanel, which both lay out
         // against this compass position.
         int cx = viewportWidth - 6 - cw - border - rw;
-        int cy2 = (topBarH - cy) / 2;
+        int compassY = (topBarH - compassH) / 2;
 
-        DrawStampFrame(g, cx, cy2, cw, cy, border);
+        DrawStampFrame(g, cx, compassY, cw, compassH, border);
 
-        var cropInner = new System.Drawing.Rectangle(cx, cy2, cw, cy);
+        var cropInner = new System.Drawing.Rectangle(cx, compassY, cw, compassH);
         // The previous clip is saved here and restored after the letter and tick are drawn.
         var oldClip = g.Clip;
         g.SetClip(cropInner);
 
         // dark background
-        using (var red = new SolidBrush(Color.FromArgb(220, 15, 18, 22)))
+        using (var backgroundBrush = new SolidBrush(Color.FromArgb(220, 15, 18, 22)))
         {
-            g.FillRectangle(red, cropInner);
+            g.FillRectangle(backgroundBrush, cropInner);
 
             // blue scan lines
             using (var scan = new Pen(Color.FromArgb(20, 0, 200, 220), 1f))
             {
-                for (int yy = cy2; yy < cy2 + cy; yy += 2)
+                for (int yy = compassY; yy < compassY + compassH; yy += 2)
                 {
                     g.DrawLine(scan, cx, yy, cx + cw, yy);
                 }
@@ -496,20 +496,20 @@ public static class HudRenderer
             int idx = (int)Math.Floor(((((angleDegrees % 360) + 360) % 360) + 45) % 360 / 90);
             string letter = new[] { "N", "E", "S", "W" }[idx];
 
-            float fontSize = Math.Max(9f, cy * 0.68f);
+            float fontSize = Math.Max(9f, compassH * 0.68f);
             using var font = new Font("Segoe UI", fontSize, FontStyle.Bold, GraphicsUnit.Pixel);
             var size = g.MeasureString(letter, font);
             float lx = cx + (cw - size.Width) / 2f;
-            float ly = cy2 + (cy - size.Height) / 2f;
+            float ly = compassY + (compassH - size.Height) / 2f;
 
             var accent = GetHudAccentColor(playerNumber);
-            using var blue = new SolidBrush(Color.FromArgb(255, accent.R, accent.G, accent.B));
-            DrawHudTextWithShadow(g, letter, font, blue, lx, ly);
+            using var accentBrush = new SolidBrush(Color.FromArgb(255, accent.R, accent.G, accent.B));
+            DrawHudTextWithShadow(g, letter, font, accentBrush, lx, ly);
 
             // compass marker tick at the top edge
             using var tick = new Pen(GetHudAccentColor(playerNumber), 1f);
             int centerX = cx + cw / 2;
-            g.DrawLine(tick, centerX, cy2, centerX, cy2 + 3);
+            g.DrawLine(tick, centerX, compassY, centerX, compassY + 3);
             g.Clip = oldClip;
         }
     }
@@ -523,7 +523,7 @@ public static class HudRenderer
         // The same size formula as the portrait and weapon icon, so the widget lines up under
         // them.
         int iconSize = Math.Max(16, viewportHeight / 6); // same icon size as the weapon information icon
-        const int border = 3;
+        const int border = FrameThickness;
         const int widgetX = 8; // far-left edge, matching the weapon information icon
         int innerH = tabH;
         int innerW = iconSize;
@@ -566,14 +566,14 @@ public static class HudRenderer
     {
         int iconSize = Math.Max(16, viewportHeight / 6);
         int widgetX = 8;
-        const int border = 3;
-        int hbfX = widgetX + iconSize + border;
+        const int border = FrameThickness;
+        int portraitRight = widgetX + iconSize + border;
         int th = GetTabHeight(viewportHeight);
         int panelW = GetWeaponPanelWidth(th);
         // Mirrors the layout in DrawTopBarWeaponInfo: the portrait column, a 4 px gap, the hand
         // icon (tab height wide), another 4 px gap, the panel, and both frame borders. Changing
         // either method without the other misplaces the rotator and the equipment panel.
-        return hbfX + 4 + th + 4 + panelW + (border * 2);
+        return portraitRight + 4 + th + 4 + panelW + (border * 2);
     }
 
     /// <summary>Draws text with the HUD's standard black drop shadow so it stays legible against any background.</summary>
@@ -594,29 +594,29 @@ public static class HudRenderer
     {
         int topBarH = GetTopBarHeight(viewportHeight);
         int tabH = GetTabHeight(viewportHeight);
-        const int border = 3;
+        const int border = FrameThickness;
         int iconLeftEdge = GetWeaponInfoRight(viewportHeight); // row-1 info panel's right edge
         int rotatorIndex = GetRotatorIndex(playerNumber);
         int selected = GetSelectedTab(playerNumber);
         int w = GetRotatorWidth(tabH);
         int h = tabH;
-        int rhbfX = iconLeftEdge + 4;
-        int rhbfY = (topBarH - h) / 2;
+        int rotatorX = iconLeftEdge + 4;
+        int rotatorY = (topBarH - h) / 2;
 
-        DrawStampFrame(g, rhbfX, rhbfY, w, h, border);
+        DrawStampFrame(g, rotatorX, rotatorY, w, h, border);
 
-        var cropInner = new System.Drawing.Rectangle(rhbfX, rhbfY, w, h);
+        var cropInner = new System.Drawing.Rectangle(rotatorX, rotatorY, w, h);
         var oldClip = g.Clip;
         g.SetClip(cropInner);
 
-        using (var red = new SolidBrush(Color.FromArgb(220, 15, 18, 22)))
+        using (var backgroundBrush = new SolidBrush(Color.FromArgb(220, 15, 18, 22)))
         {
-            g.FillRectangle(red, cropInner);
+            g.FillRectangle(backgroundBrush, cropInner);
             using (var scan = new Pen(Color.FromArgb(20, 0, 200, 220), 1f))
             {
-                for (int yy = rhbfY; yy < rhbfY + h; yy += 2)
+                for (int yy = rotatorY; yy < rotatorY + h; yy += 2)
                 {
-                    g.DrawLine(scan, rhbfX, yy, rhbfX + w, yy);
+                    g.DrawLine(scan, rotatorX, yy, rotatorX + w, yy);
                 }
             }
 
@@ -628,8 +628,8 @@ public static class HudRenderer
             int idx = ((rotatorIndex % TabLabels.Length) + TabLabels.Length) % TabLabels.Length;
             string centerLabel = TabLabels[idx];
             var centerSize = g.MeasureString(centerLabel, font);
-            float lcx = rhbfX + w / 2f - centerSize.Width / 2f;
-            float lcy = rhbfY + (h - centerSize.Height) / 2f;
+            float lcx = rotatorX + w / 2f - centerSize.Width / 2f;
+            float lcy = rotatorY + (h - centerSize.Height) / 2f;
             // The center label turns green only while its own tab is open. Otherwise it uses the
             // player's accent colour.
             using (var brush = new SolidBrush((selected == idx && IsTabOpen(playerNumber)) ? Color.FromArgb(255, 120, 255, 120) : GetHudAccentColor(playerNumber)))
@@ -643,7 +643,7 @@ public static class HudRenderer
                 string label = TabLabels[sideIndex];
                 // Each side label is centered one third of the box width to the left or right of
                 // the middle.
-                float cxLbl = rhbfX + w / 2.0f + side * segW;
+                float cxLbl = rotatorX + w / 2.0f + side * segW;
                 float maxLabelW = segW - (edgeGap * 2f); // middle of the segment, never touching its own edges
                 var sz = g.MeasureString(label, font);
                 // A side label wider than its segment is left out, and only the center label is
@@ -654,7 +654,7 @@ public static class HudRenderer
                 }
 
                 float lx = cxLbl - sz.Width / 2f;
-                float ly = rhbfY + (h - sz.Height) / 2f;
+                float ly = rotatorY + (h - sz.Height) / 2f;
                 using var brush = new SolidBrush(Color.FromArgb(165, 150, 200, 215));
                 DrawHudTextWithShadow(g, label, font, brush, lx, ly);
             }
@@ -662,8 +662,8 @@ public static class HudRenderer
             // Tick at the top edge, matching the compass widget's styling.
             using (var tick = new Pen(GetHudAccentColor(playerNumber), 1f))
             {
-                int centerX = rhbfX + w / 2;
-                g.DrawLine(tick, centerX, rhbfY, centerX, rhbfY + 3);
+                int centerX = rotatorX + w / 2;
+                g.DrawLine(tick, centerX, rotatorY, centerX, rotatorY + 3);
                 g.Clip = oldClip;
             }
         }
@@ -677,7 +677,7 @@ public static class HudRenderer
         EnsureHudIconsLoaded();
         int topBarH = GetTopBarHeight(viewportHeight);
         int tabH = GetTabHeight(viewportHeight);
-        const int border = 3;
+        const int border = FrameThickness;
         int infoRight = GetWeaponInfoRight(viewportHeight);
         int rotatorW = GetRotatorWidth(tabH);
         // Right edge of the rotator frame, built the same way DrawCategoryRotator places it.
@@ -781,14 +781,14 @@ public static class HudRenderer
         EnsureHudIconsLoaded();
         int topBarH = GetTopBarHeight(viewportHeight);
         int portraitSize = Math.Max(16, viewportHeight / 6);
-        const int portraitBorder = 3;
-        int hbfX = 8 + portraitSize + portraitBorder;
+        const int portraitBorder = FrameThickness;
+        int portraitRight = 8 + portraitSize + portraitBorder;
         int tabH = GetTabHeight(viewportHeight);
-        const int border = 3;
+        const int border = FrameThickness;
         int iconSize = tabH;
         int panelW = GetWeaponPanelWidth(tabH);
         int panelH = tabH;
-        int iconX = hbfX + 4;
+        int iconX = portraitRight + 4;
         int iconY = (topBarH - iconSize) / 2;
 
         if (_handIcon != null)
@@ -955,11 +955,11 @@ public static class HudRenderer
         for (int i = 0; i < noise; i++)
         {
             int nx = x + rnd.Next(w), ny = y + rnd.Next(h);
-            int br = rnd.Next(25, 75);
-            int rd = rnd.Next(100, 155);
-            int or = rnd.Next(35, 65);
-            using var n = new SolidBrush(Color.FromArgb(br, rd, or, 12));
-            g.FillRectangle(n, nx, ny, 1, 1);
+            int alpha = rnd.Next(25, 75);
+            int red = rnd.Next(100, 155);
+            int green = rnd.Next(35, 65);
+            using var noiseBrush = new SolidBrush(Color.FromArgb(alpha, red, green, 12));
+            g.FillRectangle(noiseBrush, nx, ny, 1, 1);
         }
 
         using (var scratch = new Pen(Color.FromArgb(20, 200, 200, 190), 1f))
@@ -982,8 +982,8 @@ public static class HudRenderer
 
             if (selected)
             {
-                using var g1 = new Pen(Color.FromArgb(180, 120, 200, 120), 2f);
-                g.DrawLine(g1, x + 2, y + 1, x + w - 3, y + 1);
+                using var selectedPen = new Pen(Color.FromArgb(180, 120, 200, 120), 2f);
+                g.DrawLine(selectedPen, x + 2, y + 1, x + w - 3, y + 1);
             }
         }
 
@@ -1187,7 +1187,7 @@ public static class HudRenderer
     /// </summary>
     public static void DrawViewportFrame(Graphics g, int width, int height, int playerNumber = 1)
     {
-        const int border = 3; // metallic strip thickness
+        const int border = FrameThickness; // metallic strip thickness
         int topBarH = GetTopBarHeight(height);
 
         // top bar background: Top_box.png when available, otherwise a metallic strip.
@@ -1292,33 +1292,33 @@ public static class HudRenderer
         }
 
         using var brush = new LinearGradientBrush(
-            new Rectangle((int)rect.X, (int)rect.Y, Math.Max(rect.Width, 1), Math.Max(rect.Height, 1)),
+            new Rectangle(rect.X, rect.Y, Math.Max(rect.Width, 1), Math.Max(rect.Height, 1)),
             Color.FromArgb(110, 105, 95),
             Color.FromArgb(70, 65, 55),
             mode);
         g.FillRectangle(brush, rect);
 
         // scratches / noise for a worn metal look
-        var rnd = new Random((int)(rect.X * 31 + rect.Y * 17));
+        var rnd = new Random(rect.X * 31 + rect.Y * 17);
         // About one noise pixel for every 8 pixels of area. The division is done in integer
         // arithmetic before the value is stored.
         double noise = rect.Width * rect.Height / 8;
         for (int i = 0; i < noise; i++)
         {
-            int nx = (int)rect.X + rnd.Next((int)rect.Width);
-            int ny = (int)rect.Y + rnd.Next((int)rect.Height);
-            int br = rnd.Next(30, 90);
-            int rd = rnd.Next(100, 160);
-            int or = rnd.Next(40, 70);
-            using var n = new SolidBrush(Color.FromArgb(br, rd, or, 15));
-            g.FillRectangle(n, nx, ny, 1, 1);
+            int nx = rect.X + rnd.Next(rect.Width);
+            int ny = rect.Y + rnd.Next(rect.Height);
+            int alpha = rnd.Next(30, 90);
+            int red = rnd.Next(100, 160);
+            int green = rnd.Next(40, 70);
+            using var noiseBrush = new SolidBrush(Color.FromArgb(alpha, red, green, 15));
+            g.FillRectangle(noiseBrush, nx, ny, 1, 1);
         }
 
         using var scratch = new Pen(Color.FromArgb(25, 200, 200, 190), 1f);
         for (int s = 0; s < 3; s++)
         {
-            int sx = (int)rect.X + rnd.Next((int)rect.Width);
-            int sy = (int)rect.Y + rnd.Next((int)rect.Height);
+            int sx = rect.X + rnd.Next(rect.Width);
+            int sy = rect.Y + rnd.Next(rect.Height);
             int tx = sx + rnd.Next(-8, 9);
             int ty = sy + rnd.Next(-2, 3);
             g.DrawLine(scratch, sx, sy, tx, ty);
@@ -1627,16 +1627,16 @@ public static class HudRenderer
         // Case numbers follow the order of AllTabLabels: WPN, AMO, ITM, EQP, STS, CMD.
         switch (tab)
         {
-            case 0:
+            case (int)InventoryTab.Weapons:
                 DrawWeaponsTab(g, game, x, y, font, textBrush, dimBrush);
                 break;
-            case 1:
+            case (int)InventoryTab.Ammo:
                 DrawAmmoTab(g, game, x, y, font, textBrush, dimBrush);
                 break;
-            case 2:
+            case (int)InventoryTab.Items:
                 DrawItemsTab(g, game, x, y, font, textBrush, dimBrush);
                 break;
-            case 3:
+            case (int)InventoryTab.Equipment:
                 DrawEquipmentTab(g, game, x, y, font, textBrush, dimBrush);
                 break;
             case 4:
@@ -1780,11 +1780,11 @@ public static class HudRenderer
                     itemFull = Path.Combine("Textures", "Items", weapon.Sprite);
                 }
 
-                var w = GetItemSprite(itemFull);
-                if (w != null)
+                var icon = GetItemSprite(itemFull);
+                if (icon != null)
                 {
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
-                    g.DrawImage(w, rx, (int)ry, rowSize, rowSize);
+                    g.DrawImage(icon, rx, (int)ry, rowSize, rowSize);
                 }
             }
 
@@ -1882,11 +1882,11 @@ public static class HudRenderer
                     itemFull = Path.Combine("Textures", "Items", ammo.Sprite);
                 }
 
-                var w = GetItemSprite(itemFull);
-                if (w != null)
+                var icon = GetItemSprite(itemFull);
+                if (icon != null)
                 {
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
-                    g.DrawImage(w, rx, (int)ry, rowSize, rowSize);
+                    g.DrawImage(icon, rx, (int)ry, rowSize, rowSize);
                 }
             }
 
@@ -1967,11 +1967,11 @@ public static class HudRenderer
                     itemFull = Path.Combine("Textures", "Items", "Access", item.Sprite);
                 }
 
-                var w = GetItemSprite(itemFull);
-                if (w != null)
+                var icon = GetItemSprite(itemFull);
+                if (icon != null)
                 {
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
-                    g.DrawImage(w, rx, (int)ry, rowSize, rowSize);
+                    g.DrawImage(icon, rx, (int)ry, rowSize, rowSize);
                 }
             }
 
@@ -2074,11 +2074,11 @@ public static class HudRenderer
                     itemFull = Path.Combine("Textures", "Items", "Equipment", eq.Sprite);
                 }
 
-                var w = GetItemSprite(itemFull);
-                if (w != null)
+                var icon = GetItemSprite(itemFull);
+                if (icon != null)
                 {
                     g.InterpolationMode = InterpolationMode.NearestNeighbor;
-                    g.DrawImage(w, rx, (int)ry, rowSize, rowSize);
+                    g.DrawImage(icon, rx, (int)ry, rowSize, rowSize);
                 }
             }
 
@@ -2117,8 +2117,8 @@ public static class HudRenderer
 
         int contentX = x;
         // Width from x to 22 px short of the right edge, never less than 22.
-        int rightPad = Math.Max(22, viewportWidth - x - 22);
-        int availableW = Math.Max(220, rightPad);
+        int widthToRightPad = Math.Max(22, viewportWidth - x - 22);
+        int availableW = Math.Max(220, widthToRightPad);
         int gap = Math.Max(16, availableW / 24);
         // The left column takes about 34% of the width, kept between 120 and 220. If that leaves
         // the right column under 140, the left column shrinks, but not below 90.
@@ -2491,17 +2491,16 @@ public static class HudRenderer
         int gap = 4;
         float infoFontSize = Math.Max(8, iconSize * 0.38f);
 
-        using var closeFont = new Font("Segoe UI", infoFontSize, FontStyle.Bold, GraphicsUnit.Pixel);
+        using var infoFont = new Font("Segoe UI", infoFontSize, FontStyle.Bold, GraphicsUnit.Pixel);
         using var textBrush = new SolidBrush(Color.FromArgb(230, 200, 255, 200));
         using var shadowBrush = new SolidBrush(Color.FromArgb(120, 0, 0, 0));
         using var panelEdge = new Pen(Color.FromArgb(140, 100, 200, 255), 1f);
 
         // Height of a panel: the icon plus one line of text plus 6 px. It is used to anchor the
         // row above the bottom padding.
-        int buffY = iconSize + (int)closeFont.GetHeight(g) + 6;
-        int left = pad;
-        int x = left;
-        int y = viewportHeight - pad - buffY;
+        int buffPanelH = iconSize + (int)infoFont.GetHeight(g) + 6;
+        int x = pad;
+        int y = viewportHeight - pad - buffPanelH;
         // Only the first four active buffs are considered. Skipped entries still count toward the
         // four.
         for (int i = 0; i < buffs.Count && i < 4; i++)
@@ -2533,8 +2532,8 @@ public static class HudRenderer
             var sprite = GetItemSprite(Path.Combine("Textures", "Items", file));
 
             // Panel chrome behind the icon + readout
-            g.FillRectangle(shadowBrush, x - 2, y - 2, iconSize + 4, iconSize + (int)closeFont.GetHeight(g) + 6);
-            g.DrawRectangle(panelEdge, x - 2, y - 2, iconSize + 4, iconSize + (int)closeFont.GetHeight(g) + 6);
+            g.FillRectangle(shadowBrush, x - 2, y - 2, iconSize + 4, iconSize + (int)infoFont.GetHeight(g) + 6);
+            g.DrawRectangle(panelEdge, x - 2, y - 2, iconSize + 4, iconSize + (int)infoFont.GetHeight(g) + 6);
 
             if (sprite != null)
             {
@@ -2543,8 +2542,8 @@ public static class HudRenderer
             }
 
             string timeText = $"{remaining:F0}s";
-            var ts = g.MeasureString(timeText, closeFont);
-            g.DrawString(timeText, closeFont, textBrush, x + (iconSize - ts.Width) / 2f, y + iconSize + 2);
+            var ts = g.MeasureString(timeText, infoFont);
+            g.DrawString(timeText, infoFont, textBrush, x + (iconSize - ts.Width) / 2f, y + iconSize + 2);
 
             x += iconSize + gap + 4;
         }

@@ -69,7 +69,7 @@ public static class RayMathUtilities
         var tileSize = 32;
         var angleInRad = Angle.GetRad(angle);
         // Cotangent is used here; at 0° or 180° it is infinite, so the Y offset is too.
-        var angleTan = 1 / Math.Tan(angleInRad);
+        var angleCot = 1 / Math.Tan(angleInRad);
 
         var quadrant = (int)angle / 90;
 
@@ -90,7 +90,7 @@ public static class RayMathUtilities
             }
         }
 
-        var distanceToX = Math.Abs(Math.Abs(ray_X - current.X) * angleTan);
+        var distanceToX = Math.Abs(Math.Abs(ray_X - current.X) * angleCot);
 
         double newY = current.Y;
         switch (quadrant)
@@ -147,7 +147,7 @@ public static class RayMathUtilities
     public static Vector2 GetPointVertical(Vector2 current, Angle angle)
     {
         var angleInRad = Angle.GetRad(angle);
-        var angleTan = 1 / Math.Tan(angleInRad);
+        var angleCot = 1 / Math.Tan(angleInRad);
 
         var quadrant = (int)angle / 90;
 
@@ -166,7 +166,7 @@ public static class RayMathUtilities
             }
         }
 
-        var distanceToX = Math.Abs(Math.Abs(current.X - ray_X) * angleTan);
+        var distanceToX = Math.Abs(Math.Abs(current.X - ray_X) * angleCot);
 
         double newY = current.Y;
         switch (quadrant)
