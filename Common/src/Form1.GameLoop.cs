@@ -92,13 +92,13 @@ namespace Common
                         // A result of 0 means the key belongs to no player. Such keys still reach
                         // the modal and function-key handling below.
                         int pNum = GetPlayerForKey(key);
-                        if (pNum > 0 && localModeGames.TryGetValue(pNum, out Game? ppg))
+                        if (pNum > 0 && localModeGames.TryGetValue(pNum, out Game? playerGame))
                         {
                             var mappedKey = MapKeyForPlayer(key, pNum);
                             // A second down event for an already held key adds no duplicate, so a
                             // single release always removes it.
-                            if (isDown) { if (!ppg.Pressedkeys.Contains(mappedKey)) ppg.Pressedkeys.Add(mappedKey); }
-                            else ppg.Pressedkeys.Remove(mappedKey);
+                            if (isDown) { if (!playerGame.Pressedkeys.Contains(mappedKey)) playerGame.Pressedkeys.Add(mappedKey); }
+                            else playerGame.Pressedkeys.Remove(mappedKey);
                         }
                     }
                     else
@@ -347,10 +347,10 @@ namespace Common
                         return;
                     }
 
-                    // Button 6 opens the pause menu from any state that gets this far.
-                    if (btn == 6 && isDown) { ShowPauseMenu(); return; }
-                    // Button 1 closes a local pause before any other pause routing.
-                    if (btn == 1 && isDown && _isPaused) { _isPaused = false; return; }
+                    // Start opens the pause menu from any state that gets this far.
+                    if (btn == SDL2.SDL_CONTROLLER_BUTTON_START && isDown) { ShowPauseMenu(); return; }
+                    // B closes a local pause before any other pause routing.
+                    if (btn == SDL2.SDL_CONTROLLER_BUTTON_B && isDown && _isPaused) { _isPaused = false; return; }
                     if (_isViewportSetupActive && isDown)
                     {
                         // In viewport setup B cancels and A applies the assignments. Every other
@@ -467,13 +467,13 @@ namespace Common
                     InputManager.HandleControllerAxis(idx, axis, value);
 
                     // Block stick input during viewport setup
-                    if (_isViewportSetupActive && axis == 1)
+                    if (_isViewportSetupActive && axis == SDL2.SDL_CONTROLLER_AXIS_LEFTY)
                         return;
-                    if (_isViewportSetupActive && axis == 0)
+                    if (_isViewportSetupActive && axis == SDL2.SDL_CONTROLLER_AXIS_LEFTX)
                         return;
 
                     // During pause menu or load screen, left stick vertical navigates menu
-                    if ((_isPaused || _isLoadScreenActive) && axis == 1)
+                    if ((_isPaused || _isLoadScreenActive) && axis == SDL2.SDL_CONTROLLER_AXIS_LEFTY)
                     {
                         // The dead zone is ±8000 of the signed 16-bit axis range, about a quarter of full
                         // deflection. A value of exactly ±8000 counts as centred.
@@ -503,50 +503,50 @@ namespace Common
                     }
 
                     // Normal gameplay: left stick drives player movement via key injection
-                    int playerIndex = idx;
+                    int playerNumber = idx;
                     // A non-empty controller-to-player map decides the player, but a controller missing
                     // from it still becomes idx + 1, the same as when the map is empty. Player numbers are
                     // 1-based, so controller 0 is player 1 by default.
                     if (_controllerToPlayer.Count > 0 && _controllerToPlayer.TryGetValue(idx, out int val))
-                        playerIndex = val;
+                        playerNumber = val;
                     else
-                        playerIndex = idx + 1;
+                        playerNumber = idx + 1;
                     // In local mode each mapped player has its own Game; a player with no entry, and every
                     // player outside local mode, falls back to localGame.
-                    Game g = (isLocalMode && localModeGames.TryGetValue(playerIndex, out Game gVal)) ? gVal : localGame;
+                    Game g = (isLocalMode && localModeGames.TryGetValue(playerNumber, out Game gVal)) ? gVal : localGame;
 
-                    // GetControllerPlayerKeys takes a 0-based slot, hence playerIndex - 1. The tuple names
-                    // do not match the stick directions below: vertical drives leftKey and rightKey,
-                    // horizontal drives downKey and upKey.
-                    var (leftKey, rightKey, upKey, downKey) = GetControllerPlayerKeys(playerIndex - 1);
+                    // GetControllerPlayerKeys takes a 0-based slot, hence playerNumber - 1. The names follow
+                    // its (Fwd, Back, Left, Right) tuple: vertical drives forwardKey and backKey,
+                    // horizontal drives rightKey and leftKey.
+                    var (forwardKey, backKey, leftKey, rightKey) = GetControllerPlayerKeys(playerNumber - 1);
 
-                    // Vertical stick up injects leftKey and down injects rightKey. Each key is added or
+                    // Vertical stick up injects forwardKey and down injects backKey. Each key is added or
                     // removed on every event, so centring the stick releases it.
-                    if (axis == 1) // Left stick vertical
+                    if (axis == SDL2.SDL_CONTROLLER_AXIS_LEFTY) // Left stick vertical
                     {
                         if (value < -8000) // Up
                         {
                             // The Contains check keeps Pressedkeys free of duplicates while the stick
                             // stays deflected, so one Remove always releases the key.
-                            if (!g.Pressedkeys.Contains(leftKey))
-                                g.Pressedkeys.Add(leftKey);
+                            if (!g.Pressedkeys.Contains(forwardKey))
+                                g.Pressedkeys.Add(forwardKey);
                         }
                         else
                         {
-                            g.Pressedkeys.Remove(leftKey);
+                            g.Pressedkeys.Remove(forwardKey);
                         }
 
                         if (value > 8000) // Down
                         {
-                            if (!g.Pressedkeys.Contains(rightKey))
-                                g.Pressedkeys.Add(rightKey);
+                            if (!g.Pressedkeys.Contains(backKey))
+                                g.Pressedkeys.Add(backKey);
                         }
                         else
                         {
-                            g.Pressedkeys.Remove(rightKey);
+                            g.Pressedkeys.Remove(backKey);
                         }
                     }
-                    else if (axis == 0) // Left stick horizontal
+                    else if (axis == SDL2.SDL_CONTROLLER_AXIS_LEFTX) // Left stick horizontal
                     {
                         bool left = value < -8000;
                         bool right = value > 8000;
@@ -557,41 +557,41 @@ namespace Common
                             if (left && !_sdlTabLeftHeld[idx])
                             {
                                 _sdlTabLeftHeld[idx] = true;
-                                HudRenderer.CycleTabLeft(playerIndex);
+                                HudRenderer.CycleTabLeft(playerNumber);
                             }
                             if (right && !_sdlTabRightHeld[idx])
                             {
                                 _sdlTabRightHeld[idx] = true;
-                                HudRenderer.CycleTabRight(playerIndex);
+                                HudRenderer.CycleTabRight(playerNumber);
                             }
                             if (!left) _sdlTabLeftHeld[idx] = false;
                             if (!right) _sdlTabRightHeld[idx] = false;
                             // Ensure horizontal keys are not stuck
-                            g.Pressedkeys.Remove(downKey);
-                            g.Pressedkeys.Remove(upKey);
+                            g.Pressedkeys.Remove(rightKey);
+                            g.Pressedkeys.Remove(leftKey);
                             return;
                         }
 
-                        // Horizontal stick left injects downKey and right injects upKey, using the same
+                        // Horizontal stick left injects rightKey and right injects leftKey, using the same
                         // add-or-remove pattern as the vertical axis.
                         if (left)
                         {
-                            if (!g.Pressedkeys.Contains(downKey))
-                                g.Pressedkeys.Add(downKey);
+                            if (!g.Pressedkeys.Contains(rightKey))
+                                g.Pressedkeys.Add(rightKey);
                         }
                         else
                         {
-                            g.Pressedkeys.Remove(downKey);
+                            g.Pressedkeys.Remove(rightKey);
                         }
 
                         if (right)
                         {
-                            if (!g.Pressedkeys.Contains(upKey))
-                                g.Pressedkeys.Add(upKey);
+                            if (!g.Pressedkeys.Contains(leftKey))
+                                g.Pressedkeys.Add(leftKey);
                         }
                         else
                         {
-                            g.Pressedkeys.Remove(upKey);
+                            g.Pressedkeys.Remove(leftKey);
                         }
                     }
                 };
@@ -784,7 +784,7 @@ namespace Common
                         long nowMs = Environment.TickCount64;
                         // Local state is sent at most once every 50 ms, which is about
                         // 20 sends per second, however fast the loop runs.
-                        if (nowMs - _lastNetworkSendMs >= 50)
+                        if (nowMs - _lastNetworkSendMs >= NetworkSendIntervalMs)
                         {
                             _lastNetworkSendMs = nowMs;
                             _networkSession.SendLocalState(state);
@@ -839,36 +839,36 @@ namespace Common
             {
                 // The numbers are SDL scancodes, which follow USB HID keyboard usage IDs. They
                 // identify physical keys, not layout characters.
-                case 26: return Keys.W;      // SDL_SCANCODE_W
-                case 4:  return Keys.A;      // SDL_SCANCODE_A
-                case 22: return Keys.S;      // SDL_SCANCODE_S
-                case 7:  return Keys.D;      // SDL_SCANCODE_D
-                case 44: return Keys.Space;  // SDL_SCANCODE_SPACE
-                case 41: return Keys.Escape; // SDL_SCANCODE_ESCAPE
-                case 40: return Keys.Return; // SDL_SCANCODE_RETURN
-                case 43: return Keys.Tab;     // SDL_SCANCODE_TAB
+                case SDL2.SDL_SCANCODE_W: return Keys.W;
+                case SDL2.SDL_SCANCODE_A: return Keys.A;
+                case SDL2.SDL_SCANCODE_S: return Keys.S;
+                case SDL2.SDL_SCANCODE_D: return Keys.D;
+                case SDL2.SDL_SCANCODE_SPACE: return Keys.Space;
+                case SDL2.SDL_SCANCODE_ESCAPE: return Keys.Escape;
+                case SDL2.SDL_SCANCODE_RETURN: return Keys.Return;
+                case SDL2.SDL_SCANCODE_TAB: return Keys.Tab;
                 case 76: return Keys.Delete; // SDL_SCANCODE_DELETE
-                case 82: return Keys.Up;     // SDL_SCANCODE_UP
-                case 81: return Keys.Down;   // SDL_SCANCODE_DOWN
-                case 80: return Keys.Left;   // SDL_SCANCODE_LEFT
-                case 79: return Keys.Right;  // SDL_SCANCODE_RIGHT
-                case 12: return Keys.I;      // SDL_SCANCODE_I
-                case 13: return Keys.J;      // SDL_SCANCODE_J
-                case 14: return Keys.K;      // SDL_SCANCODE_K
-                case 15: return Keys.L;      // SDL_SCANCODE_L
-                case 16: return Keys.M;      // SDL_SCANCODE_M
-                case 23: return Keys.T;      // SDL_SCANCODE_T
-                case 9:  return Keys.F;      // SDL_SCANCODE_F
-                case 10: return Keys.G;      // SDL_SCANCODE_G
-                case 11: return Keys.H;      // SDL_SCANCODE_H
-                case 98: return Keys.NumPad0; // SDL_SCANCODE_KP_0
-                case 58: return Keys.F1;     // SDL_SCANCODE_F1
-                case 59: return Keys.F2;     // SDL_SCANCODE_F2
-                case 60: return Keys.F3;     // SDL_SCANCODE_F3
-                case 61: return Keys.F4;     // SDL_SCANCODE_F4
-                case 62: return Keys.F5;     // SDL_SCANCODE_F5
-                case 63: return Keys.F6;     // SDL_SCANCODE_F6
-                case 64: return Keys.F7;     // SDL_SCANCODE_F7
+                case SDL2.SDL_SCANCODE_UP: return Keys.Up;
+                case SDL2.SDL_SCANCODE_DOWN: return Keys.Down;
+                case SDL2.SDL_SCANCODE_LEFT: return Keys.Left;
+                case SDL2.SDL_SCANCODE_RIGHT: return Keys.Right;
+                case SDL2.SDL_SCANCODE_I: return Keys.I;
+                case SDL2.SDL_SCANCODE_J: return Keys.J;
+                case SDL2.SDL_SCANCODE_K: return Keys.K;
+                case SDL2.SDL_SCANCODE_L: return Keys.L;
+                case SDL2.SDL_SCANCODE_M: return Keys.M;
+                case SDL2.SDL_SCANCODE_T: return Keys.T;
+                case SDL2.SDL_SCANCODE_F: return Keys.F;
+                case SDL2.SDL_SCANCODE_G: return Keys.G;
+                case SDL2.SDL_SCANCODE_H: return Keys.H;
+                case SDL2.SDL_SCANCODE_KP_0: return Keys.NumPad0;
+                case SDL2.SDL_SCANCODE_F1: return Keys.F1;
+                case SDL2.SDL_SCANCODE_F2: return Keys.F2;
+                case SDL2.SDL_SCANCODE_F3: return Keys.F3;
+                case SDL2.SDL_SCANCODE_F4: return Keys.F4;
+                case SDL2.SDL_SCANCODE_F5: return Keys.F5;
+                case SDL2.SDL_SCANCODE_F6: return Keys.F6;
+                case SDL2.SDL_SCANCODE_F7: return Keys.F7;
                 case 65: return Keys.F8;     // SDL_SCANCODE_F8
                 case 66: return Keys.F9;     // SDL_SCANCODE_F9
                 case 69: return Keys.F12;    // SDL_SCANCODE_F12
@@ -885,11 +885,11 @@ namespace Common
             Keys actionKey = controllerIndex switch { 0 => Keys.Space, 1 => Keys.NumPad0, 2 => Keys.M, 3 => Keys.Return, _ => Keys.Space };
             return button switch
             {
-                0  => actionKey, // A — action key per player type
-                11 => fwd,   // DPAD_UP — per-player forward
-                12 => back,  // DPAD_DOWN — per-player back
-                13 => left,  // DPAD_LEFT — strafe left
-                14 => right, // DPAD_RIGHT — strafe right
+                SDL2.SDL_CONTROLLER_BUTTON_A => actionKey, // A — action key per player type
+                SDL2.SDL_CONTROLLER_BUTTON_DPAD_UP => fwd,   // DPAD_UP — per-player forward
+                SDL2.SDL_CONTROLLER_BUTTON_DPAD_DOWN => back,  // DPAD_DOWN — per-player back
+                SDL2.SDL_CONTROLLER_BUTTON_DPAD_LEFT => left,  // DPAD_LEFT — strafe left
+                SDL2.SDL_CONTROLLER_BUTTON_DPAD_RIGHT => right, // DPAD_RIGHT — strafe right
                 _  => Keys.None
             };
         }

@@ -480,7 +480,7 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
             ApplyLoadedSave(autosave);
 
         _gameOverStartMs = 0L;
-        _gameOverRestartRequested = false;
+        _gameOverExitTriggered = false;
 
         // This may run from a network thread. SwitchToWorldMap touches the form, so it is
         // marshalled onto the UI thread.
@@ -783,8 +783,8 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
             return;
 
         const float step = 0.28f;
-        const int confirmButton = 4096;
-        const int cancelButton = 8192;
+        const ushort confirmButton = XInputGamepad.A;
+        const ushort cancelButton = XInputGamepad.B;
 
         for (int controllerIndex = 0; controllerIndex < 4; controllerIndex++)
         {

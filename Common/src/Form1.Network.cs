@@ -58,7 +58,7 @@ namespace Common
             LevelCompleted = false;
             _exitPortalResetNeeded = true;
             _gameOverStartMs = 0;
-            _gameOverRestartRequested = false;
+            _gameOverExitTriggered = false;
             _screenMode = ScreenMode.Game;
         }
 

@@ -220,9 +220,9 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
         long now = Environment.TickCount64;
         if (_gameOverStartMs == 0)
             _gameOverStartMs = now;
-        else if (!_gameOverRestartRequested && now - _gameOverStartMs >= GameOverDisplayMs)
+        else if (!_gameOverExitTriggered && now - _gameOverStartMs >= GameOverDisplayMs)
         {
-            _gameOverRestartRequested = true;
+            _gameOverExitTriggered = true;
             if (OnWorldMapLevelSelected != null)
                 PerformGoBackToWorldMap();
             else

@@ -653,7 +653,7 @@ namespace Common
         private long _lastBotMovementMs;
         private const int BotIdleDemoExitMs = 3000;
         private long _gameOverStartMs;
-        private bool _gameOverRestartRequested;
+        private bool _gameOverExitTriggered;
         private bool botWasInMotion;
         private Point botCurrentTargetCell;
         private bool _isPaused;

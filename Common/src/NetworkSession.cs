@@ -382,13 +382,12 @@ public sealed class NetworkSession : IDisposable
 
     public void SendWorldEvent(WorldEventState worldEvent)
     {
-        var envelope = new NetworkEnvelope
+        SendEnvelope(new NetworkEnvelope
         {
             Type = "world_event",
             PlayerNumber = LocalPlayerNumber,
             WorldEvent = worldEvent
-        };
-        SendEnvelope(envelope);
+        });
     }
 
     public void SendEnemyStates(List<EnemySyncState> states)
@@ -454,7 +453,7 @@ public sealed class NetworkSession : IDisposable
     private void OnRelayReceived(string payload)
     {
         NetworkLogger.Log($"[NET] OnRelayReceived: len={payload?.Length} isHost={isHost}");
-        // Step 1: always notify welcome handler (caller may be awaiting welcome)
+        // Always notify the welcome handler first (the caller may be awaiting welcome).
         _welcomeHandler?.Invoke(payload);
 
         var message = Deserialize(payload);

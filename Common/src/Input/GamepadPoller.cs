@@ -159,8 +159,7 @@ namespace Common.Input
                 backButtonHeld[controllerIndex] = backButton;
 
                 // Long-press pause menu (5 seconds)
-                bool pauseAsMenu = actionPressed;
-                if (pauseAsMenu)
+                if (actionPressed)
                 {
                     // Environment.TickCount64 is milliseconds since boot and is never zero in
                     // practice, so zero can safely mark "not held". After 5000 ms of continuous

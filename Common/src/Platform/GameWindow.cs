@@ -109,8 +109,7 @@ namespace Common.Platform
             // Nearest-neighbour texture sampling to preserve pixel art textures on the final scale-up.
             SDL2.SDL_SetHint("SDL_RENDER_SCALE_QUALITY", "0");
 
-            // SDL_INIT_VIDEO | SDL_INIT_JOYSTICK | SDL_INIT_GAMECONTROLLER
-            if (SDL2.SDL_Init(0x00000020u | 0x00000200u | 0x00002000u) < 0)
+            if (SDL2.SDL_Init(SDL2.SDL_INIT_VIDEO | SDL2.SDL_INIT_JOYSTICK | SDL2.SDL_INIT_GAMECONTROLLER) < 0)
             {
                 throw new Exception("SDL_Init failed: " + SDL2.GetError());
             }
@@ -131,15 +130,15 @@ namespace Common.Platform
             uint windowFlags = 0;
             // The window is resizable on Windows.
             if (OperatingSystem.IsWindows())
-                windowFlags |= 0x20u; // SDL_WINDOW_RESIZABLE
+                windowFlags |= SDL2.SDL_WINDOW_RESIZABLE;
 
             if (fullscreen)
-                windowFlags |= 0x1u; // SDL_WINDOW_FULLSCREEN
+                windowFlags |= SDL2.SDL_WINDOW_FULLSCREEN;
 
             _window = SDL2.SDL_CreateWindow(
                 title,
-                0x2FFF0000, // SDL_WINDOWPOS_UNDEFINED
-                0x2FFF0000,
+                SDL2.SDL_WINDOWPOS_CENTERED,
+                SDL2.SDL_WINDOWPOS_CENTERED,
                 width,
                 height,
                 windowFlags);
@@ -162,7 +161,7 @@ namespace Common.Platform
             _texture = SDL2.SDL_CreateTexture(
                 _renderer,
                 SDL2.SDL_PIXELFORMAT_ARGB8888, // BGRA32 in SDL terms
-                (int)SDL2.SDL_TEXTUREACCESS_STREAMING,
+                SDL2.SDL_TEXTUREACCESS_STREAMING,
                 width,
                 height);
 
@@ -368,7 +367,7 @@ namespace Common.Platform
                 _texture = SDL2.SDL_CreateTexture(
                     _renderer,
                     SDL2.SDL_PIXELFORMAT_ARGB8888,
-                    (int)SDL2.SDL_TEXTUREACCESS_STREAMING,
+                    SDL2.SDL_TEXTUREACCESS_STREAMING,
                     newW, newH);
 
                 _textureWidth = newW;
@@ -485,7 +484,7 @@ namespace Common.Platform
             _isFullscreen = !_isFullscreen;
             // Switches between real fullscreen and windowed; the flag is flipped before the SDL
             // call whatever its result.
-            uint flags = _isFullscreen ? 0x1u : 0u; // SDL_WINDOW_FULLSCREEN
+            uint flags = _isFullscreen ? SDL2.SDL_WINDOW_FULLSCREEN : 0u;
             SDL2.SDL_SetWindowFullscreen(_window, flags);
         }
 
