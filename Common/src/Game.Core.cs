@@ -264,11 +264,11 @@ namespace Common
                             // The same door in every other local player's world is set to the same
                             // state. The card requirement is copied too, so one player's card
                             // unlocks the door for all.
-                            foreach (var kvp2 in Renderer3D.GameInstances)
+                            foreach (var kvp in Renderer3D.GameInstances)
                             {
-                                int num2 = kvp2.Key;
-                                Game? otherGame = (Game)kvp2.Value;
-                                if (num2 != PlayerNumber && otherGame.Doors.ContainsKey(door.Position))
+                                int otherPlayerNumber = kvp.Key;
+                                Game? otherGame = (Game)kvp.Value;
+                                if (otherPlayerNumber != PlayerNumber && otherGame.Doors.ContainsKey(door.Position))
                                 {
                                     otherGame.Doors[door.Position].data["Closing"] = newState;
                                     otherGame.Doors[door.Position].data["Played"] = false;
@@ -296,9 +296,9 @@ namespace Common
             }
 
             // Door animations advance every frame, even while the player moves or turns.
-            foreach (Entity door2 in Doors.Values)
+            foreach (Entity door in Doors.Values)
             {
-                UpdateDoorAnimation(door2);
+                UpdateDoorAnimation(door);
             }
 
             // Server-side enemy simulation (skipped on client - client receives enemy
@@ -515,12 +515,12 @@ namespace Common
                 {
                     if (!elev.data.ContainsKey("Active") || !(bool)elev.data["Active"]) continue;
                     // An inactive elevator, or one without an Active key, is never a hazard.
-                    int platformY = (int)elev.data["CurrentFloor"];
+                    int platformFloor = (int)elev.data["CurrentFloor"];
                     // Player is in this elevator's shaft while its platform is on a lower floor
                     if ((int)(elev.Position.X / BlockSize) == checkX && (int)(elev.Position.Y / BlockSize) == checkY 
-                        && platformY < CurrentFloor)
+                        && platformFloor < CurrentFloor)
                     {
-                        int bottomFloor = platformY;
+                        int bottomFloor = platformFloor;
                         // If the platform's floor does not exist, the scan stops and nothing
                         // happens.
                         if (!Floors.ContainsKey(bottomFloor)) break;
@@ -610,12 +610,12 @@ namespace Common
                                     OpenDoorAtPosition(doorPos, ArtifactGate.GateDoorFloor);
 
                                     // Sync to other players
-                                    foreach (var kvp2 in Renderer3D.GameInstances)
+                                    foreach (var kvp in Renderer3D.GameInstances)
                                     {
                                         // The gate door opens in every local player's world, so
                                         // each copy of the map stays in step.
-                                        if (kvp2.Key != PlayerNumber)
-                                            kvp2.Value.OpenDoorAtPosition(doorPos, ArtifactGate.GateDoorFloor);
+                                        if (kvp.Key != PlayerNumber)
+                                            kvp.Value.OpenDoorAtPosition(doorPos, ArtifactGate.GateDoorFloor);
                                     }
                                     Console.WriteLine($"[ARTIFACTGATE] Gate door opened at ({ArtifactGate.GateDoorX},{ArtifactGate.GateDoorY}) floor {ArtifactGate.GateDoorFloor}!");
                                 }
@@ -693,23 +693,21 @@ namespace Common
             // Lava/Acid damage check
             UpdateWaterDamage();
 
-            bool isRotating = rotating;
             // A negative target-minus-start angle means a left turn, matching the -90 used for
             // RotateLeft.
             bool rotatingLeft = rotating && (rotationTargetDeg - rotationStartDeg) < 0;
-            bool isFiring = isFiringActive;
 
             GameState.UpdatePlayer(
                 PlayerNumber,
                 PlayerPos,
                 PlayerAngle,
                 AnimationController.CurrentFrameIndex,
-                isRotating,
+                rotating,
                 rotatingLeft,
                 currentFacingQuadrant,
                 moving,
                 CurrentSkyTexture,
-                isFiring,
+                isFiringActive,
                 CurrentFloor);
         }
 
@@ -789,13 +787,13 @@ namespace Common
 
             // ---- Item box browse (change selector with A/D or Left/Right) ----
             {
-                int bx0 = (int)(PlayerPos.X / BlockSize);
-                int by0 = (int)(PlayerPos.Y / BlockSize);
+                int playerCellX = (int)(PlayerPos.X / BlockSize);
+                int playerCellY = (int)(PlayerPos.Y / BlockSize);
                 // The browse index stays while Interact is held on a box and resets to 0 when the
                 // player leaves the box or lets go of Interact.
-                if (ItemBoxes.HasBox(CurrentFloor, bx0, by0) && IsActionPressed(PlayerAction.Interact))
+                if (ItemBoxes.HasBox(CurrentFloor, playerCellX, playerCellY) && IsActionPressed(PlayerAction.Interact))
                 {
-                    var itemsInBox = ItemBoxes.GetItems(CurrentFloor, bx0, by0);
+                    var itemsInBox = ItemBoxes.GetItems(CurrentFloor, playerCellX, playerCellY);
                     if (itemsInBox != null && itemsInBox.Count > 1)
                     {
                         bool rotLeft = IsActionPressed(PlayerAction.RotateLeft);

@@ -711,12 +711,12 @@ namespace Common
                 using var shadowBrush = new SolidBrush(Color.FromArgb(180, 0, 0, 0));   // dark shadow (lighter)
                 using var textBrush = new SolidBrush(Color.FromArgb(220, 80, 80, 80));   // dark gray text (darker)
 
-                var shadowRect = new RectangleF(textX, textY, textWidth, textHeight);
+                var textRect = new RectangleF(textX, textY, textWidth, textHeight);
                 // The shadow brush is drawn one pixel down-right and the text brush over it at the
-                // base position. The variable names are swapped relative to their use.
-                var textRect = new RectangleF(textX + 1, textY + 1, textWidth, textHeight);
-                g.DrawString(ExitPlateText, font, shadowBrush, textRect, fmt); // shadow (lighter)
-                g.DrawString(ExitPlateText, font, textBrush, shadowRect, fmt);   // dark gray
+                // base position.
+                var shadowRect = new RectangleF(textX + 1, textY + 1, textWidth, textHeight);
+                g.DrawString(ExitPlateText, font, shadowBrush, shadowRect, fmt); // shadow (lighter)
+                g.DrawString(ExitPlateText, font, textBrush, textRect, fmt);   // dark gray
                 font.Dispose();
             }
 
@@ -843,14 +843,14 @@ namespace Common
 
             // Phase 2: Ensure stairs have at least one neighbor cell clear of walls/blocks
             // This prevents "stuck in wall" situations when arriving via stairs
-            var allPairs = new List<(int floor, int cellX, int cellY)>();
+            var stairCells = new List<(int floor, int cellX, int cellY)>();
             foreach (var e in GameEntities)
             {
                 if (e.EntityType == "StairUp" || e.EntityType == "StairDown")
                 {
                     int cx = (int)(e.Position.X / BlockSize);
                     int cy = (int)(e.Position.Y / BlockSize);
-                    allPairs.Add((CurrentFloor, cx, cy));
+                    stairCells.Add((CurrentFloor, cx, cy));
                 }
             }
             foreach (var (fl, fd) in Floors)
@@ -862,13 +862,13 @@ namespace Common
                     {
                         int cx = (int)(e.Position.X / BlockSize);
                         int cy = (int)(e.Position.Y / BlockSize);
-                        allPairs.Add((fl, cx, cy));
+                        stairCells.Add((fl, cx, cy));
                     }
                 }
             }
 
             // For each stair, make sure one of its 4 neighbor cells is passable
-            foreach (var (floor, cx, cy) in allPairs)
+            foreach (var (floor, cx, cy) in stairCells)
             {
                 Dictionary<Vector2, Tile> targetTileMap;
                 Dictionary<Vector2, Entity> targetBlocks;

@@ -25,9 +25,9 @@ public partial class Game : GameEngineBase
         Items.MineManager.PlaceMine(CurrentFloor, cell, damage, PlayerNumber);
 
         // Add a PlacedMine entity to GameEntities so other players see it
-        foreach (var chamber in Rendering.Renderer3D.GameInstances)
+        foreach (var kvp in Rendering.Renderer3D.GameInstances)
         {
-            var otherEngine = chamber.Value;
+            var otherEngine = kvp.Value;
             if (otherEngine.CurrentFloor == CurrentFloor)
             {
                 otherEngine.GameEntities.Add(new Entity("PlacedMine", cell));
@@ -259,9 +259,9 @@ public partial class Game : GameEngineBase
         }
 
         // Remove all PlacedMine entities for this mine (the explosion removes the mine)
-        foreach (var chamber in Rendering.Renderer3D.GameInstances)
+        foreach (var kvp in Rendering.Renderer3D.GameInstances)
         {
-            var engine = chamber.Value;
+            var engine = kvp.Value;
             if (engine.CurrentFloor == CurrentFloor)
             {
                 var mineEntity = engine.GameEntities.FirstOrDefault(e =>
@@ -925,10 +925,10 @@ public partial class Game : GameEngineBase
             if (!ArePlayersFacingEachOther(otherGame, otherPlayer))
                 continue;
 
-            var radioRecipientEligibleItems = Inventory.NonWeaponItems;
-            for (int i = 0; i < radioRecipientEligibleItems.Count; i++)
+            var inventoryNonWeapons = Inventory.NonWeaponItems;
+            for (int i = 0; i < inventoryNonWeapons.Count; i++)
             {
-                if (radioRecipientEligibleItems[i] is not HealingItem healingItem)
+                if (inventoryNonWeapons[i] is not HealingItem healingItem)
                     continue;
 
                 if (IsHealingItemCompatible(healingItem))

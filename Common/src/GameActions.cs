@@ -633,17 +633,17 @@ namespace Common
             // Damage check on ALL players on target floor
             foreach (var kvp in Common.Rendering.Renderer3D.GameInstances)
             {
-                var gc = kvp.Value;
+                var playerGame = kvp.Value;
                 // Players who are already dead or have left through the exit are not crushed.
-                if (gc.CurrentFloor == targetFloor && !gc.IsDead && !gc.HasReachedExit)
+                if (playerGame.CurrentFloor == targetFloor && !playerGame.IsDead && !playerGame.HasReachedExit)
                 {
                     // Every player is compared by cell, not exact position, so anyone standing
                     // anywhere in the landing cell is killed.
-                    Vector2 pCell = GetCellForPosition(gc.PlayerPos);
+                    Vector2 pCell = GetCellForPosition(playerGame.PlayerPos);
                     if (pCell.X == blockCell.X && pCell.Y == blockCell.Y)
                     {
                         // Crushed player!
-                        gc.Stats.CurrentHealth = 0;
+                        playerGame.Stats.CurrentHealth = 0;
                         // The HUD is set straight to 0 because health is assigned directly and not
                         // passed through the normal damage path.
                         Common.Rendering.HudRenderer.SetPlayerHealth(kvp.Key, 0);
@@ -684,8 +684,7 @@ namespace Common
             var targetFloorData = Floors[targetFloor];
             // A new entity is built for the target floor rather than reusing the old one, which
             // other instances may still reference.
-            var blockEnt = new Entity("PushBlock", blockCell);
-            targetFloorData.Blocks[blockCell] = blockEnt;
+            targetFloorData.Blocks[blockCell] = new Entity("PushBlock", blockCell);
             targetFloorData.TileMap[blockCell] = new Tile("PushBlock", blockCell);
 
             Console.WriteLine($"[PUSHBLOCK] Block fell from floor {CurrentFloor} to floor {targetFloor} at ({(int)(blockCell.X / BlockSize)},{(int)(blockCell.Y / BlockSize)})");
@@ -699,8 +698,7 @@ namespace Common
                 // another's block through a shared reference.
                 if (other.CurrentFloor == targetFloor)
                 {
-                    Entity otherBlock = new Entity("PushBlock", blockCell);
-                    other.Blocks[blockCell] = otherBlock;
+                    other.Blocks[blockCell] = new Entity("PushBlock", blockCell);
                     other.TileMap[blockCell] = new Tile("PushBlock", blockCell);
                 }
                 else if (other.Floors.TryGetValue(targetFloor, out var otherFloor))

@@ -331,8 +331,7 @@ namespace Common
             Vector2 pCell = GetCellForPosition(this.PlayerPos);
             foreach (var elevator in _elevators)
             {
-                int fl = (int)(elevator.data["CurrentFloor"]);
-                if (CurrentFloor == fl)
+                if (CurrentFloor == (int)elevator.data["CurrentFloor"])
                 {
                     // A horizontal platform counts whether or not it is active. A vertical lift
                     // only counts while Active is true.
@@ -449,8 +448,8 @@ namespace Common
         private void UpdateWaterDamage()
         {
             string sp = (this.PlayerSpecies ?? "").ToLowerInvariant();
-            bool aquatic = sp.Contains("human") || sp == "xenohumanoid" || sp.Contains("luminal");
-            if (!aquatic) return;
+            bool takesWaterDamage = sp.Contains("human") || sp == "xenohumanoid" || sp.Contains("luminal");
+            if (!takesWaterDamage) return;
 
             if (Buffs.IsActive("WaterResistance")) return;
 
@@ -481,10 +480,10 @@ namespace Common
             {
                 // Bot players are never pushed below 10% of max health by water. For example, with
                 // 100 max HP, a bot at 12 HP takes only 2 damage and then none.
-                int floor = (int)(Stats.MaxHealth * 0.1);
-                if (Stats.CurrentHealth - damage < floor)
+                int minBotHealth = (int)(Stats.MaxHealth * 0.1);
+                if (Stats.CurrentHealth - damage < minBotHealth)
                 {
-                    damage = Math.Max(0, Stats.CurrentHealth - floor);
+                    damage = Math.Max(0, Stats.CurrentHealth - minBotHealth);
                 }
             }
             if (damage <= 0) return;
@@ -575,49 +574,49 @@ namespace Common
             // DOOR class doors slide along X and the other door classes along Y. The offset goes
             // from 0 (closed) to 64 (open) in steps of 2 per update, so a full slide takes 32
             // updates.
-            string off = Entities.GetEntity(door.EntityType).Type == EntityType.EntityClass.DOOR ? "OffSetX" : "OffSetY";
+            string offsetKey = Entities.GetEntity(door.EntityType).Type == EntityType.EntityClass.DOOR ? "OffSetX" : "OffSetY";
             // The loop tag includes the player number so each instance can stop its own looping
             // sound without cutting off anyone else's.
             string loopTag = $"doortrans_{door.Position.X}_{door.Position.Y}_{this.PlayerNumber}";
 
             if (closing)
             {
-                double doorPandingOffset = (double)door.data[off];
+                double doorOffset = (double)door.data[offsetKey];
                 // The sliding sound only plays when the player is within 200 units of the door.
                 // The Played flag stops it from restarting on every frame.
-                if (played == false && doorPandingOffset > 0 && IsDoorInRange(door))
+                if (played == false && doorOffset > 0 && IsDoorInRange(door))
                 {
                     Common.Rendering.SfxPlayer.PlayLooping(DoorTransSound, loopTag);
                     door.data["Played"] = true;
                 }
-                if (doorPandingOffset > 0)
+                if (doorOffset > 0)
                 {
-                    doorPandingOffset -= 2;
-                    if (doorPandingOffset <= 0)
+                    doorOffset -= 2;
+                    if (doorOffset <= 0)
                     {
-                        doorPandingOffset = 0;
+                        doorOffset = 0;
                         Common.Rendering.SfxPlayer.StopLooping(loopTag);
                         if (IsDoorInRange(door))
                             Common.Rendering.SfxPlayer.Play(DoorEndSound);
                     }
                 }
-                door.data[off] = doorPandingOffset;
+                door.data[offsetKey] = doorOffset;
             }
             else
             {
-                double doorPandingOffset = (double)door.data[off];
-                if (played == false && doorPandingOffset < 64 && IsDoorInRange(door))
+                double doorOffset = (double)door.data[offsetKey];
+                if (played == false && doorOffset < 64 && IsDoorInRange(door))
                 {
                     Common.Rendering.SfxPlayer.Play(DoorStartSound);
                     Common.Rendering.SfxPlayer.PlayLooping(DoorTransSound, loopTag);
                     door.data["Played"] = true;
                 }
-                if (doorPandingOffset < 64)
+                if (doorOffset < 64)
                 {
-                    doorPandingOffset += 2;
-                    if (doorPandingOffset >= 64)
+                    doorOffset += 2;
+                    if (doorOffset >= 64)
                     {
-                        doorPandingOffset = 64;
+                        doorOffset = 64;
                         Common.Rendering.SfxPlayer.StopLooping(loopTag);
                     }
                 }
@@ -636,7 +635,7 @@ namespace Common
                         door.data["Played"] = false;
                     }
                 }
-                door.data[off] = doorPandingOffset;
+                door.data[offsetKey] = doorOffset;
             }
         }
 

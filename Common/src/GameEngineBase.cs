@@ -225,9 +225,7 @@ namespace Common
 
 		public void AddBlock(string blockId, string tileId, double X, double Y)
 		{
-			var posX = X * BlockSize;
-			var posY = Y * BlockSize;
-			var pos = new Vector2(posX, posY);
+			var pos = new Vector2(X * BlockSize, Y * BlockSize);
 			var block = new Entity(blockId, pos);
 
 			Blocks[pos] = block;

@@ -309,8 +309,8 @@ namespace Common
             if (!System.IO.File.Exists(bmpPath)) return;
 
             System.Drawing.Bitmap bmp;
-            using (var skyFile = new System.IO.FileStream(bmpPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
-                bmp = new System.Drawing.Bitmap(skyFile);
+            using (var sealMapFile = new System.IO.FileStream(bmpPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+                bmp = new System.Drawing.Bitmap(sealMapFile);
 
             var cells = new HashSet<(int, int)>();
             using (bmp)

@@ -349,10 +349,10 @@ public class BotAIEngine
 
         if (bp.FloorObjectivesComplete && bp.Phase == BotPhase.Moving)
         {
-            // Despite the name, true means the bot is a retriever that still has no card; it is
+            // True means the bot is a retriever that still has no card; it is
             // the condition for descending rather than waiting at the door.
-            bool hasKeyFound = bp.IsKeyRetriever && !bp.KeyRetrievalComplete && !bp.Game.Inventory.AllItems.OfType<Common.Items.AccessCardItem>().Any();
-            if (!AreAllLockedDoorsOpen(bp.Game) && _lockedDoorCells.Count > 0 && !hasKeyFound)
+            bool retrieverStillWithoutKey = bp.IsKeyRetriever && !bp.KeyRetrievalComplete && !bp.Game.Inventory.AllItems.OfType<Common.Items.AccessCardItem>().Any();
+            if (!AreAllLockedDoorsOpen(bp.Game) && _lockedDoorCells.Count > 0 && !retrieverStillWithoutKey)
             {
                 // With a known card holder, other bots wait and the holder walks to the first
                 // door-adjacent cell. With no holder yet, a bot carrying a card claims the role,
@@ -384,12 +384,12 @@ public class BotAIEngine
                 }
             }
 
-            if (AreAllLockedDoorsOpen(bp.Game) || _lockedDoorCells.Count == 0 || hasKeyFound)
+            if (AreAllLockedDoorsOpen(bp.Game) || _lockedDoorCells.Count == 0 || retrieverStillWithoutKey)
             {
                 if (bp.IsKeyRetriever && !bp.KeyRetrievalComplete && !bp.Game.Inventory.AllItems.OfType<Common.Items.AccessCardItem>().Any())
                 {
-                    var kRStairDown = FindEntityCellOnFloor(bp.Game, "StairDown");
-                    if (kRStairDown.HasValue)
+                    var stairDownCell = FindEntityCellOnFloor(bp.Game, "StairDown");
+                    if (stairDownCell.HasValue)
                     {
                         // Descend only to a floor not below the lowest already tried, so the
                         // retriever does not keep going down past floors it has searched.
@@ -399,11 +399,11 @@ public class BotAIEngine
                             // A stair that failed is retried only after 15 s since the last clear;
                             // until then the bot idles on this tick rather than choosing another
                             // route.
-                            if (bp.FailedStairTargets.Contains(kRStairDown.Value))
+                            if (bp.FailedStairTargets.Contains(stairDownCell.Value))
                             {
                                 if ((now - bp.LastFailedStairClearMs) > 15000)
                                 {
-                                    bp.FailedStairTargets.Remove(kRStairDown.Value);
+                                    bp.FailedStairTargets.Remove(stairDownCell.Value);
                                     bp.LastFailedStairClearMs = now;
                                     _env.Log($"[BOT P{bp.PlayerNumber}] Key retriever: cleared failed stair target, retrying descent");
                                 }
@@ -415,46 +415,46 @@ public class BotAIEngine
                             }
                             // Stair and elevator cells are not in the walkable grid, so the target
                             // is added before pathing to it.
-                            _traversableBotCells.Add(kRStairDown.Value);
+                            _traversableBotCells.Add(stairDownCell.Value);
                             bp.LowestFloorVisited = bp.Game.CurrentFloor - 1;
                             bp.Phase = BotPhase.NavigatingToStair;
                             bp.FloorWhenStartedStairNav = bp.Game.CurrentFloor;
                             bp.TargetFloor = bp.Game.CurrentFloor - 1;
-                            bp.FinalTargetCell = kRStairDown.Value;
-                            bp.CurrentTargetCell = kRStairDown.Value;
-                            bp.Waypoints = new List<Point> { kRStairDown.Value };
+                            bp.FinalTargetCell = stairDownCell.Value;
+                            bp.CurrentTargetCell = stairDownCell.Value;
+                            bp.Waypoints = new List<Point> { stairDownCell.Value };
                             bp.WaypointIndex = 0;
                             bp.TargetRefreshMs = now + 3000;
                             _env.Log($"[BOT P{bp.PlayerNumber}] Key retriever: no key found, descending via StairDown");
                             return;
                         }
                     }
-                    var kRElevator = FindElevatorCellForBot(bp);
-                    if (kRElevator.HasValue && !bp.FailedStairTargets.Contains(kRElevator.Value))
+                    var elevatorCell = FindElevatorCellForBot(bp);
+                    if (elevatorCell.HasValue && !bp.FailedStairTargets.Contains(elevatorCell.Value))
                     {
-                        _traversableBotCells.Add(kRElevator.Value);
+                        _traversableBotCells.Add(elevatorCell.Value);
                         bp.LowestFloorVisited = bp.Game.CurrentFloor - 1;
                         bp.Phase = BotPhase.NavigatingToStair;
                         bp.FloorWhenStartedStairNav = bp.Game.CurrentFloor;
                         bp.TargetFloor = bp.Game.CurrentFloor - 1;
-                        bp.FinalTargetCell = kRElevator.Value;
-                        bp.CurrentTargetCell = kRElevator.Value;
-                        bp.Waypoints = new List<Point> { kRElevator.Value };
+                        bp.FinalTargetCell = elevatorCell.Value;
+                        bp.CurrentTargetCell = elevatorCell.Value;
+                        bp.Waypoints = new List<Point> { elevatorCell.Value };
                         bp.WaypointIndex = 0;
                         bp.TargetRefreshMs = now + 3000;
                         _env.Log($"[BOT P{bp.PlayerNumber}] Key retriever: no StairDown, trying elevator to descend");
                         return;
                     }
-                    var kRTeleportal = FindEntityCellOnFloor(bp.Game, "Teleportal");
-                    if (kRTeleportal.HasValue && !bp.FailedStairTargets.Contains(kRTeleportal.Value))
+                    var teleportalCell = FindEntityCellOnFloor(bp.Game, "Teleportal");
+                    if (teleportalCell.HasValue && !bp.FailedStairTargets.Contains(teleportalCell.Value))
                     {
-                        _traversableBotCells.Add(kRTeleportal.Value);
+                        _traversableBotCells.Add(teleportalCell.Value);
                         bp.Phase = BotPhase.NavigatingToStair;
                         bp.FloorWhenStartedStairNav = bp.Game.CurrentFloor;
                         bp.TargetFloor = bp.Game.CurrentFloor - 1;
-                        bp.FinalTargetCell = kRTeleportal.Value;
-                        bp.CurrentTargetCell = kRTeleportal.Value;
-                        bp.Waypoints = new List<Point> { kRTeleportal.Value };
+                        bp.FinalTargetCell = teleportalCell.Value;
+                        bp.CurrentTargetCell = teleportalCell.Value;
+                        bp.Waypoints = new List<Point> { teleportalCell.Value };
                         bp.WaypointIndex = 0;
                         bp.TargetRefreshMs = now + 3000;
                         _env.Log($"[BOT P{bp.PlayerNumber}] Key retriever: trying teleportal for floor change");
@@ -748,14 +748,14 @@ public class BotAIEngine
         if (path.Count < 2 && currentCell != step.TargetCell)
         {
             // No path to transition — try pushing a block out of the way
-            var pushPos = FindPushBlockToReachTarget(bp, currentCell, step.TargetCell);
-            if (pushPos.HasValue)
+            var pushBlockCell = FindPushBlockToReachTarget(bp, currentCell, step.TargetCell);
+            if (pushBlockCell.HasValue)
             {
                 bp.PhaseBeforePush = BotPhase.Moving;
                 bp.Phase = BotPhase.PushingBlock;
-                bp.PushBlockTarget = pushPos.Value;
+                bp.PushBlockTarget = pushBlockCell.Value;
                 bp.PushBlockNextMs = now;
-                _env.Log($"[BOT P{bp.PlayerNumber}] Plan navigation blocked by pushblock at ({pushPos.Value.X},{pushPos.Value.Y}), pushing");
+                _env.Log($"[BOT P{bp.PlayerNumber}] Plan navigation blocked by pushblock at ({pushBlockCell.Value.X},{pushBlockCell.Value.Y}), pushing");
                 SetBotAction(bp);
                 return true;
             }
@@ -789,14 +789,14 @@ public class BotAIEngine
         var exitPath = FindBotPath(currentCell, step.TargetCell);
         if (exitPath.Count < 2)
         {
-            var pushPos = FindPushBlockToReachTarget(bp, currentCell, step.TargetCell);
-            if (pushPos.HasValue)
+            var pushBlockCell = FindPushBlockToReachTarget(bp, currentCell, step.TargetCell);
+            if (pushBlockCell.HasValue)
             {
                 bp.PhaseBeforePush = BotPhase.SeekingExit;
                 bp.Phase = BotPhase.PushingBlock;
-                bp.PushBlockTarget = pushPos.Value;
+                bp.PushBlockTarget = pushBlockCell.Value;
                 bp.PushBlockNextMs = now;
-                _env.Log($"[BOT P{bp.PlayerNumber}] Path to exit blocked by pushblock at ({pushPos.Value.X},{pushPos.Value.Y}), pushing");
+                _env.Log($"[BOT P{bp.PlayerNumber}] Path to exit blocked by pushblock at ({pushBlockCell.Value.X},{pushBlockCell.Value.Y}), pushing");
                 SetBotAction(bp);
                 return true;
             }
@@ -1312,12 +1312,12 @@ public class BotAIEngine
             {
                 if (IsElevatorCell(bp.Game, bp.FinalTargetCell))
                 {
-                    var pushPos = FindPushBlockToReachTarget(bp, currentCell, bp.FinalTargetCell);
-                    if (pushPos.HasValue)
+                    var pushBlockCell = FindPushBlockToReachTarget(bp, currentCell, bp.FinalTargetCell);
+                    if (pushBlockCell.HasValue)
                     {
                         bp.PhaseBeforePush = bp.Phase;
                         bp.Phase = BotPhase.PushingBlock;
-                        bp.PushBlockTarget = pushPos.Value;
+                        bp.PushBlockTarget = pushBlockCell.Value;
                         bp.PushBlockNextMs = now;
                         SetBotAction(bp);
                         return;
@@ -2434,10 +2434,10 @@ public class BotAIEngine
             if (IsTraversableCell(pos1))
             {
                 // The cell the block moves into must be free (no tile, block or door)
-                var pushArena1 = new Vector2(pushCell1.X * bp.Game.BlockSize, pushCell1.Y * bp.Game.BlockSize);
-                bool pushCellFree = !(bp.Game.TileMap.ContainsKey(pushArena1) ||
-                                      bp.Game.Blocks.ContainsKey(pushArena1) ||
-                                      bp.Game.Doors.ContainsKey(pushArena1));
+                var pushCell1WorldPos = new Vector2(pushCell1.X * bp.Game.BlockSize, pushCell1.Y * bp.Game.BlockSize);
+                bool pushCellFree = !(bp.Game.TileMap.ContainsKey(pushCell1WorldPos) ||
+                                      bp.Game.Blocks.ContainsKey(pushCell1WorldPos) ||
+                                      bp.Game.Doors.ContainsKey(pushCell1WorldPos));
 
                 if (pushCellFree)
                 {
@@ -2455,10 +2455,10 @@ public class BotAIEngine
             var pushCell2 = new Point(pos2.X - dir.X, pos2.Y - dir.Y);
             if (IsTraversableCell(pos2) && IsTraversableCell(pushCell2))
             {
-                var pushArena2 = new Vector2(pushCell2.X * bp.Game.BlockSize, pushCell2.Y * bp.Game.BlockSize);
-                bool pushCellFree = !(bp.Game.TileMap.ContainsKey(pushArena2) ||
-                                      bp.Game.Blocks.ContainsKey(pushArena2) ||
-                                      bp.Game.Doors.ContainsKey(pushArena2));
+                var pushCell2WorldPos = new Vector2(pushCell2.X * bp.Game.BlockSize, pushCell2.Y * bp.Game.BlockSize);
+                bool pushCellFree = !(bp.Game.TileMap.ContainsKey(pushCell2WorldPos) ||
+                                      bp.Game.Blocks.ContainsKey(pushCell2WorldPos) ||
+                                      bp.Game.Doors.ContainsKey(pushCell2WorldPos));
                 if (pushCellFree)
                 {
                     var path = FindBotPath(currentCell, pos2);
@@ -2810,10 +2810,10 @@ public class BotAIEngine
     {
         if (_keyRetrieverDispatched) return;
 
-        var refGame = _botPlayers.Values.FirstOrDefault();
-        if (refGame == null) return;
+        var firstBot = _botPlayers.Values.FirstOrDefault();
+        if (firstBot == null) return;
 
-        int currentFloor = refGame.Game.CurrentFloor;
+        int currentFloor = firstBot.Game.CurrentFloor;
 
         bool hasItemBelow = false;
         var allBoxStates = Game.ItemBoxes.GetAllBoxStates();

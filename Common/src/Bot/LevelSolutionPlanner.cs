@@ -148,9 +148,9 @@ namespace Common.Bot
                             result.Issues.Add($"StairUp at floor {floorKey} ({cell.X},{cell.Y}) has NO matching StairDown on floor {upperFloor} at same position");
                     }
                 }
-                if (floorEntities.TryGetValue("StairDown", out var downStairs2))
+                if (floorEntities.TryGetValue("StairDown", out var downStairCells))
                 {
-                    foreach (var cell in downStairs2)
+                    foreach (var cell in downStairCells)
                     {
                         int lowerFloor = floorKey - 1;
                         bool hasMatchingUp = _entities.ContainsKey(lowerFloor) &&
@@ -568,26 +568,26 @@ namespace Common.Bot
                                 // The downStairs[0] fallback only runs when the list is non-empty
                                 // and dest is still (0,0). In that case (0,0) was the nearest
                                 // stair, so both choices agree.
-                                var d2 = dest != default ? dest : downStairs[0];
-                                var key = $"S:{floorKey},{cell.X},{cell.Y}->{targetFloor},{d2.X},{d2.Y}";
+                                var arrivalCell = dest != default ? dest : downStairs[0];
+                                var key = $"S:{floorKey},{cell.X},{cell.Y}->{targetFloor},{arrivalCell.X},{arrivalCell.Y}";
                                 if (!seen.Contains(key))
                                 {
                                     seen.Add(key);
                                     _connections.Add(new FloorConnection
                                     {
                                         FromFloor = floorKey, FromCell = cell,
-                                        ToFloor = targetFloor, ToCell = d2,
+                                        ToFloor = targetFloor, ToCell = arrivalCell,
                                         Type = TransitionType.Stair
                                     });
 
                                     // Also add reverse connection (spawning on target floor, going down to this floor)
-                                    var reverseKey = $"S:{targetFloor},{d2.X},{d2.Y}->{floorKey},{cell.X},{cell.Y}";
+                                    var reverseKey = $"S:{targetFloor},{arrivalCell.X},{arrivalCell.Y}->{floorKey},{cell.X},{cell.Y}";
                                     if (!seen.Contains(reverseKey))
                                     {
                                         seen.Add(reverseKey);
                                         _connections.Add(new FloorConnection
                                         {
-                                            FromFloor = targetFloor, FromCell = d2,
+                                            FromFloor = targetFloor, FromCell = arrivalCell,
                                             ToFloor = floorKey, ToCell = cell,
                                             Type = TransitionType.Stair
                                         });
@@ -652,25 +652,25 @@ namespace Common.Bot
                                             Math.Abs(s.X - cell.X) + Math.Abs(s.Y - cell.Y)).First();
                                     if (dest != default || upOnLower.Count > 0)
                                     {
-                                        var d2 = dest != default ? dest : upOnLower[0];
-                                        var key2 = $"S:{floorKey},{cell.X},{cell.Y}->{targetFloor},{d2.X},{d2.Y}";
+                                        var arrivalCell = dest != default ? dest : upOnLower[0];
+                                        var key2 = $"S:{floorKey},{cell.X},{cell.Y}->{targetFloor},{arrivalCell.X},{arrivalCell.Y}";
                                         if (!seen.Contains(key2))
                                         {
                                             seen.Add(key2);
                                             _connections.Add(new FloorConnection
                                             {
                                                 FromFloor = floorKey, FromCell = cell,
-                                                ToFloor = targetFloor, ToCell = d2,
+                                                ToFloor = targetFloor, ToCell = arrivalCell,
                                                 Type = TransitionType.Stair
                                             });
                                             // Add reverse: lower floor → upper floor
-                                            var reverseKey = $"S:{targetFloor},{d2.X},{d2.Y}->{floorKey},{cell.X},{cell.Y}";
+                                            var reverseKey = $"S:{targetFloor},{arrivalCell.X},{arrivalCell.Y}->{floorKey},{cell.X},{cell.Y}";
                                             if (!seen.Contains(reverseKey))
                                             {
                                                 seen.Add(reverseKey);
                                                 _connections.Add(new FloorConnection
                                                 {
-                                                    FromFloor = targetFloor, FromCell = d2,
+                                                    FromFloor = targetFloor, FromCell = arrivalCell,
                                                     ToFloor = floorKey, ToCell = cell,
                                                     Type = TransitionType.Stair
                                                 });
@@ -995,18 +995,18 @@ namespace Common.Bot
                                 if (keyFloor != hop.Floor)
                                 {
                                     // Key is on a different floor — add navigation TO key floor, then back
-                                    var returnRoute = FindFloorRoute(hop.Floor, previousCell, keyFloor, keyCell);
-                                    if (returnRoute != null)
+                                    var keyRoute = FindFloorRoute(hop.Floor, previousCell, keyFloor, keyCell);
+                                    if (keyRoute != null)
                                     {
-                                        foreach (var returnHop in returnRoute)
+                                        foreach (var keyHop in keyRoute)
                                         {
-                                            if (returnHop.TransitionType == TransitionType.Exit)
+                                            if (keyHop.TransitionType == TransitionType.Exit)
                                             {
                                                 steps.Add(new SolutionStep
                                                 {
                                                     Type = SolutionStepType.PickupItem,
-                                                    Floor = returnHop.Floor,
-                                                    TargetCell = returnHop.TargetCell,
+                                                    Floor = keyHop.Floor,
+                                                    TargetCell = keyHop.TargetCell,
                                                     Description = $"Pick up {neededLevel} access card"
                                                 });
                                             }
@@ -1015,11 +1015,11 @@ namespace Common.Bot
                                                 steps.Add(new SolutionStep
                                                 {
                                                     Type = SolutionStepType.NavigateToTransition,
-                                                    Floor = returnHop.Floor,
-                                                    TargetCell = returnHop.TargetCell,
-                                                    NextFloor = returnHop.NextFloor,
-                                                    TransitionType = returnHop.TransitionType,
-                                                    Description = $"Take {returnHop.TransitionType} to floor {returnHop.NextFloor}"
+                                                    Floor = keyHop.Floor,
+                                                    TargetCell = keyHop.TargetCell,
+                                                    NextFloor = keyHop.NextFloor,
+                                                    TransitionType = keyHop.TransitionType,
+                                                    Description = $"Take {keyHop.TransitionType} to floor {keyHop.NextFloor}"
                                                 });
                                             }
                                         }
@@ -1203,10 +1203,10 @@ namespace Common.Bot
                 if (alreadyHave.Contains(level)) continue;
 
                 // Temporarily treat this locked door as walkable and check if it unlocks the path
-                var temp = new HashSet<Point>(_floorCellsRespectingDoors[floor]);
-                temp.Add(doorPos);
+                var cellsWithDoorOpen = new HashSet<Point>(_floorCellsRespectingDoors[floor]);
+                cellsWithDoorOpen.Add(doorPos);
 
-                if (BfsReachable(temp, from, to))
+                if (BfsReachable(cellsWithDoorOpen, from, to))
                     return level;
             }
 
@@ -1248,8 +1248,7 @@ namespace Common.Bot
         {
             // Returns the first box in GetAllBoxStates order that holds a matching card. When
             // several cards share a level, the others are never considered.
-            var allBoxes = Game.ItemBoxes.GetAllBoxStates();
-            foreach (var (floor, cellX, cellY, contents) in allBoxes)
+            foreach (var (floor, cellX, cellY, contents) in Game.ItemBoxes.GetAllBoxStates())
             {
                 foreach (var item in contents)
                 {
@@ -1269,8 +1268,7 @@ namespace Common.Bot
         private List<Point> FindItemBoxesOnFloor(int floor, Point from, Point to)
         {
             var result = new List<Point>();
-            var allBoxes = Game.ItemBoxes.GetAllBoxStates();
-            foreach (var (boxFloor, cellX, cellY, contents) in allBoxes)
+            foreach (var (boxFloor, cellX, cellY, contents) in Game.ItemBoxes.GetAllBoxStates())
             {
                 if (boxFloor != floor || contents.Count == 0)
                     continue; // Box consumed or empty

@@ -468,7 +468,7 @@ namespace Common.Enemies
                     }
 
                     // Clear attack pose if still held from previous tick
-                    if (enemy.IsAttacking && now - enemy.AttackPoseStartMs > 300)
+                    if (enemy.IsAttacking && now - enemy.AttackPoseStartMs > EnemyInstance.AttackPoseDurationMs)
                         enemy.IsAttacking = false;
 
                     // Deal damage on cooldown only
@@ -544,7 +544,7 @@ namespace Common.Enemies
             double dirY = Math.Cos(facingRad);
 
             // Clear attack pose if held from previous tick
-            if (enemy.IsAttacking && now - enemy.AttackPoseStartMs > 300)
+            if (enemy.IsAttacking && now - enemy.AttackPoseStartMs > EnemyInstance.AttackPoseDurationMs)
                 enemy.IsAttacking = false;
 
             // Check attack cooldown
@@ -579,7 +579,7 @@ namespace Common.Enemies
                     break;
                 // A door stops the ray only while its "Closing" entry is true; a door without that
                 // entry lets the ray through.
-                if (doors.ContainsKey(scanCell) && ((bool)(doors[scanCell].data.ContainsKey("Closing") && (bool)doors[scanCell].data["Closing"])))
+                if (doors.ContainsKey(scanCell) && (doors[scanCell].data.ContainsKey("Closing") && (bool)doors[scanCell].data["Closing"]))
                     break;
 
                 // Check for entity walls on the floor
@@ -622,7 +622,7 @@ namespace Common.Enemies
                 }
 
                 // Other enemies block the line of fire
-                bool entityBlock = false;
+                bool enemyBlocks = false;
                 foreach (var otherEnemy in _enemies)
                 {
                     if (otherEnemy == enemy) continue;
@@ -633,11 +633,11 @@ namespace Common.Enemies
                     );
                     if (otherCell == scanCell)
                     {
-                        entityBlock = true;
+                        enemyBlocks = true;
                         break;
                     }
                 }
-                if (entityBlock) break;
+                if (enemyBlocks) break;
 
                 // Check for players at this cell
                 foreach (var p in GameState.GetOtherPlayers(-1))
@@ -1075,7 +1075,7 @@ namespace Common.Enemies
             // Resolve enemy index BEFORE mutating so the event carries a stable handle.
             int enemyIndex = _enemies.IndexOf(enemy);
             enemy.CurrentHealth -= damage;
-            enemy.DamageFlashUntilMs = Environment.TickCount64 + 150;
+            enemy.DamageFlashUntilMs = Environment.TickCount64 + EnemyInstance.DamageFlashDurationMs;
             if (enemy.CurrentHealth <= 0)
             {
                 enemy.CurrentHealth = 0;

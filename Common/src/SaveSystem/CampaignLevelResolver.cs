@@ -154,13 +154,13 @@ public static class CampaignLevelResolver
                 {
                     foreach (var lv in levelsArr.EnumerateArray())
                     {
-                        if (lv.TryGetProperty("level", out var nums)
-                            && nums.ValueKind == System.Text.Json.JsonValueKind.Number
-                            && lv.TryGetProperty("name", out var names2)
-                            && names2.ValueKind == System.Text.Json.JsonValueKind.String)
+                        if (lv.TryGetProperty("level", out var levelProp)
+                            && levelProp.ValueKind == System.Text.Json.JsonValueKind.Number
+                            && lv.TryGetProperty("name", out var nameProp)
+                            && nameProp.ValueKind == System.Text.Json.JsonValueKind.String)
                         {
-                            int levelNum = nums.GetInt32();
-                            string levelName = names2.GetString() ?? string.Empty;
+                            int levelNum = levelProp.GetInt32();
+                            string levelName = nameProp.GetString() ?? string.Empty;
                             string sanitized = SanitizeLevelName(levelName);
                             // Produces names such as 3 and "The Big-Hall!" giving
                             // "Level_03_The_BigHall". D2 pads only to two digits, so 100 gives
