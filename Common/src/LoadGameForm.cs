@@ -114,12 +114,7 @@ public class LoadGameForm : Form
             ushort pressedButtons = (ushort)(currentButtons & ~prevControllerButtons);
             prevControllerButtons = currentButtons;
 
-            // Presses count only while this form was active on this tick and the previous one,
-            // so a press meant for the delete dialog over it is not read here too.
-            bool active = ActiveForm == this;
-            bool act = active && wasActive;
-            wasActive = active;
-            if (!act) return;
+            if (!MenuStyleHelper.PadInputReaches(this, ref wasActive)) return;
 
             if ((pressedButtons & XInputGamepad.DPadUp) != 0)
             {

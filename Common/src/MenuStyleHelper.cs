@@ -411,11 +411,7 @@ namespace Common
                 ushort pressed = (ushort)(current & ~_prevButtons);
                 _prevButtons = current;
 
-                // Presses count only while this form was active on this tick and the previous one.
-                bool active = Form.ActiveForm == form;
-                bool act = active && _wasActive;
-                _wasActive = active;
-                if (!act) return;
+                if (!PadInputReaches(form, ref _wasActive)) return;
 
                 int focusedIndex = GetFocusedIndex(buttons);
 
@@ -470,6 +466,19 @@ namespace Common
                 pollTimer.Stop(); pollTimer.Dispose();
                 stickTimer.Stop(); stickTimer.Dispose();
             };
+        }
+
+        /// <summary>
+        /// Pad presses count only while the form is on top on this tick and was on the previous
+        /// one, so a press meant for a dialog over it, or the one that closed that dialog, is not
+        /// read by the form too.
+        /// </summary>
+        internal static bool PadInputReaches(Form form, ref bool wasActive)
+        {
+            bool active = Form.ActiveForm == form;
+            bool reaches = active && wasActive;
+            wasActive = active;
+            return reaches;
         }
 
         private static int GetFocusedIndex(Button[] buttons)
