@@ -99,6 +99,15 @@ public class Form1Tests
         Key(form, Keys.Return); // "Resume" is the first, selected entry
         Key(form, Keys.D);
         Assert.Contains(Keys.D, games[1].Pressedkeys);
+        Key(form, Keys.D, down: false);
+
+        // Escape closes the load screen opened from the menu, with or without saves.
+        Key(form, Keys.F12);
+        Key(form, Keys.Down);
+        Key(form, Keys.Return); // "Load Game"
+        Key(form, Keys.Escape);
+        Key(form, Keys.D);
+        Assert.Contains(Keys.D, games[1].Pressedkeys);
     }
 
     [Fact]

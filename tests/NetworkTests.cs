@@ -40,6 +40,13 @@ public class NetworkTests
         Assert.Null(alice.LoggedInUsername);
         Assert.True((await alice.LoginAsync("alice", "secret")).Success);
         Assert.Equal("alice", alice.LoggedInUsername);
+        // The remembered login holds the password, so only its user may read the file.
+        ClientSession.Save("alice", "secret");
+        string sessionFile = Path.Combine(Common.Platform.PlatformInfo.GetWritableDataPath(), "ClientData", "session.json");
+        if (!OperatingSystem.IsWindows())
+            Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite, File.GetUnixFileMode(sessionFile));
+        Assert.Equal("secret", ClientSession.Load()!.Password);
+        ClientSession.Clear();
 
         using var bob = await SignIn(server, "bob");
         Assert.True((await alice.AddFriendAsync("bob")).Success);

@@ -17,8 +17,8 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
 {
     /// <summary>
     /// The order of checks sets priority. Congratulations and the world map take every key first,
-    /// then the global toggles, then the modal screens (viewport setup, load, pause), and only
-    /// after those does gameplay input get through.
+    /// then the function-key toggles, then the modal screens (viewport setup, load, pause), then
+    /// full screen and pause, and only after those does gameplay input get through.
     /// </summary>
     private void Form1_KeyDown(object sender, KeyEventArgs e)
     {
@@ -37,14 +37,6 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
                 return;
             }
             _worldMapScreen?.HandleKeyDown(e.KeyCode);
-            return;
-        }
-
-        // Outside the world map, Escape toggles full screen too. Escape is consumed here, so it
-        // never reaches the Escape cases in the pause, load or setup handlers below.
-        if ((e.Modifiers == Keys.Alt && e.KeyCode == Keys.Return) || e.KeyCode == Keys.Escape)
-        {
-            SwitchFullScreen();
             return;
         }
 
@@ -144,14 +136,6 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
             return;
         }
 
-        // F12 is handled before the modal screens, so inside load or viewport setup it toggles the
-        // pause state instead of reaching their F12 cases.
-        if (e.KeyCode == Keys.F12)
-        {
-            ShowPauseMenu();
-            return;
-        }
-
         if (_isViewportSetupActive)
         {
             HandleViewportSetupInput(e.KeyCode);
@@ -167,6 +151,20 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
         if (_isPaused)
         {
             HandlePauseInput(e.KeyCode);
+            return;
+        }
+
+        // Outside the world map and the modal screens, Escape toggles full screen too. The modal
+        // screens above take Escape and F12 themselves, as their close keys.
+        if ((e.Modifiers == Keys.Alt && e.KeyCode == Keys.Return) || e.KeyCode == Keys.Escape)
+        {
+            SwitchFullScreen();
+            return;
+        }
+
+        if (e.KeyCode == Keys.F12)
+        {
+            ShowPauseMenu();
             return;
         }
 
@@ -602,18 +600,13 @@ public partial class Form1 : Form, Common.Bot.IBotEnvironment
             }
         }
 
-        int controllerCount = 0;
-        // Controller icons get DeviceIndex 0..count-1 by count, not by the XInput slot that
-        // answered. If slot 0 is empty but slot 1 is connected, icon 0 maps to slot 0 while slot 1
-        // has no icon.
+        // Controller icons get the XInput slot that answered as DeviceIndex, the index that
+        // PollControllersForViewportSetup and the player mapping look them up by.
         for (uint i = 0; i < 4; i++)
         {
             if (XInput.GetState(i, out XInputState _))
-                controllerCount++;
+                _vpSetupIcons.Add(new ViewportSetupIcon { Type = InputDeviceType.Controller, DeviceIndex = (int)i, X = 0.5f, Y = 0.5f });
         }
-
-        for (int i = 0; i < controllerCount; i++)
-            _vpSetupIcons.Add(new ViewportSetupIcon { Type = InputDeviceType.Controller, DeviceIndex = i, X = 0.5f, Y = 0.5f });
 
         const int keyboardCount = 4;
         for (int i = 0; i < keyboardCount; i++)

@@ -24,6 +24,7 @@ public sealed class NetworkSession : IDisposable
     private Action<string>? _welcomeHandler;
     private int nextPlayerNumber = 2;
     private readonly Dictionary<int, bool> lobbyReadyStates = [];
+    private readonly Dictionary<string, int> joinedPlayers = [];
 
     public int LocalPlayerNumber { get; private set; }
     public bool IsHost => isHost;
@@ -55,6 +56,7 @@ public sealed class NetworkSession : IDisposable
         {
             lobbyReadyStates.Clear();
             lobbyReadyStates[LocalPlayerNumber] = false;
+            joinedPlayers.Clear();
         }
 
         _client.RelayReceived += OnRelayReceived;
@@ -85,13 +87,14 @@ public sealed class NetworkSession : IDisposable
         Console.Error.WriteLine($"[NET] StartClient: subscribe returned, success={subscribe.Success}, setting up welcome handler...");
 
         var welcomeTcs = new TaskCompletionSource<int>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var joinId = Guid.NewGuid().ToString("N");
         _welcomeHandler = payload =>
         {
             NetworkLogger.Log($"[NET] StartClient: _welcomeHandler invoked, payload length={payload?.Length}");
             _client!.SendDebugLog($"NetworkSession.StartClientAsync: welcomeHandler invoked, len={payload?.Length}");
             Console.Error.WriteLine($"[NET] StartClient: welcomeHandler invoked, len={payload?.Length}");
             var message = Deserialize(payload);
-            if (message is not null && string.Equals(message.Type, "welcome", StringComparison.OrdinalIgnoreCase))
+            if (message is not null && string.Equals(message.Type, "welcome", StringComparison.OrdinalIgnoreCase) && message.JoinId == joinId)
             {
                 LocalPlayerNumber = message.PlayerNumber;
                 NetworkLogger.Log($"[NET] StartClient: welcome received, assigned player={message.PlayerNumber}");
@@ -124,7 +127,8 @@ public sealed class NetworkSession : IDisposable
                     await _client.SendRelayAsync(JsonSerializer.Serialize(new NetworkEnvelope
                     {
                         Type = "join_request",
-                        PlayerNumber = 0
+                        PlayerNumber = 0,
+                        JoinId = joinId
                     }, jsonOptions)).ConfigureAwait(false);
                     _client.SendDebugLog($"NetworkSession.StartClientAsync: join_request sent OK attempt={attempt}");
                     Console.Error.WriteLine($"[NET] StartClient: join_request sent OK attempt={attempt}");
@@ -466,19 +470,18 @@ public sealed class NetworkSession : IDisposable
 
         if (isHost && string.Equals(message.Type, "join_request", StringComparison.OrdinalIgnoreCase))
         {
-            // Guard: check for duplicate join_request (already assigned a player)
+            // Guard: a client repeats its join_request until welcomed, so one already assigned a
+            // player gets the same welcome again
             lock (lobbyLock)
             {
-                // If we already have players beyond host, this is a duplicate
-                if (lobbyReadyStates.Count > 1 && nextPlayerNumber > 2)
+                if (joinedPlayers.TryGetValue(message.JoinId ?? "", out var lastAssigned))
                 {
-                    // Already assigned someone before, recheck last assigned
-                    var lastAssigned = nextPlayerNumber - 1;
                     NetworkLogger.Log($"[NET] Host: duplicate join_request, re-sending welcome for player {lastAssigned}");
                     SendEnvelope(new NetworkEnvelope
                     {
                         Type = "welcome",
-                        PlayerNumber = lastAssigned
+                        PlayerNumber = lastAssigned,
+                        JoinId = message.JoinId
                     });
                     PublishLobbySnapshot();
                     return;
@@ -496,13 +499,15 @@ public sealed class NetworkSession : IDisposable
             lock (lobbyLock)
             {
                 lobbyReadyStates[assignedPlayerNumber] = false;
+                joinedPlayers[message.JoinId ?? ""] = assignedPlayerNumber;
             }
 
             // Send welcome to the new player
             SendEnvelope(new NetworkEnvelope
             {
                 Type = "welcome",
-                PlayerNumber = assignedPlayerNumber
+                PlayerNumber = assignedPlayerNumber,
+                JoinId = message.JoinId
             });
             PublishLobbySnapshot();
             return;

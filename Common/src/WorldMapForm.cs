@@ -415,8 +415,8 @@ public class WorldMapForm : Form
     }
 
     /// <summary>
-    /// Moves the crosshair to the press point and selects at once. A press on an unlocked node
-    /// closes the form before the click event.
+    /// Moves the crosshair to the press point and, outside editor mode, selects at once. A press
+    /// on an unlocked node closes the form before the click event.
     /// </summary>
     protected override void OnMouseDown(MouseEventArgs e)
     {
@@ -425,7 +425,7 @@ public class WorldMapForm : Form
         UpdateHoveredNode();
 
         // Click to move + select
-        if (_hoveredNode >= 0 && _nodes[_hoveredNode].IsUnlocked)
+        if (!_editorMode && _hoveredNode >= 0 && _nodes[_hoveredNode].IsUnlocked)
         {
             SelectedLevel = _nodes[_hoveredNode].Level;
             DialogResult = DialogResult.OK;

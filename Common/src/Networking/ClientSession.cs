@@ -36,6 +36,13 @@ public static class ClientSession
         {
             Directory.CreateDirectory(Path.GetDirectoryName(SessionFilePath)!);
             var session = new SavedSession { Username = username, Password = password };
+            // The file holds the password, so outside Windows (whose per-user data folder is
+            // private already) only the user may read it, before anything is written to it.
+            if (!OperatingSystem.IsWindows())
+            {
+                File.WriteAllText(SessionFilePath, "");
+                File.SetUnixFileMode(SessionFilePath, UnixFileMode.UserRead | UnixFileMode.UserWrite);
+            }
             File.WriteAllText(SessionFilePath, JsonSerializer.Serialize(session, JsonOpts));
         }
         catch { }

@@ -22,5 +22,10 @@ namespace Common.Protocol
         public WorldEventState? WorldEvent { get; set; }
         public List<EnemySyncState>? EnemyStates { get; set; }
         public HealthSyncState? HealthSync { get; set; }
+        /// <summary>
+        /// A joining client's own id on its join_request, which the host's welcome carries back,
+        /// so only that client takes the number.
+        /// </summary>
+        public string? JoinId { get; set; }
     }
 }
